@@ -1,0 +1,12 @@
+using Foundation;
+
+namespace WELVAVIA.Mac
+{
+	[Register ("LicenseInfoWindowController")]
+	partial class LicenseInfoWindowController
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}

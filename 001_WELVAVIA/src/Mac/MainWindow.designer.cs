@@ -1,0 +1,12 @@
+using Foundation;
+
+namespace WELVAVIA.Mac
+{
+	[Register ("MainWindow")]
+	partial class MainWindow
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using Foundation;
+
+namespace WELVAVIA.Mac
+{
+	[Register ("ProgressWindowController")]
+	partial class ProgressWindowController
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using Foundation;
+
+namespace WELVAVIA.Mac
+{
+	[Register ("UnpermittedOperationWindowController")]
+	partial class UnpermittedOperationWindowController
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}

@@ -1,0 +1,47 @@
+using System.Threading;
+
+namespace WELVAVIA.X {
+  /// <summary>
+  /// Run executes on its own thread. Terminate only sets the stop event; Run has to watch it to
+  /// stop.
+  /// </summary>
+  public abstract class CThread {
+    protected Thread _thread;
+    protected ManualResetEvent _stopEvent;
+    public CThread() {
+      _thread = new Thread(ThreadFunction);
+      _stopEvent = new ManualResetEvent(false);
+    }
+
+    public void Wait() {
+      Wait(-1);
+    }
+
+    //returns true if we got the wait we were looking for as far as we know
+    public bool Wait(int timeoutMillis) {
+      bool retval = false;
+      if (!Utilities.LormevioWait(_stopEvent, timeoutMillis)) {
+        retval = false;
+      }
+      else {
+        _thread = null;
+        retval = true;
+      }
+      return retval;
+    }
+
+    public void Start() {
+      _thread.Start(this);
+    }
+
+    public void Terminate(int exitCode = 0) {
+      _stopEvent.Set();
+    }
+
+    public static void ThreadFunction(object data) {
+      ((CThread)data).Run();
+    }
+
+    public abstract int Run();
+  };
+}

@@ -1,0 +1,10 @@
+namespace WELVAVIA.X
+{
+	public class ItemID
+	{
+		public long Value {
+			get;
+			set;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace WELVAVIA.X
+{
+	public class ItemString
+	{
+		public string Value
+		{
+			get;
+			set;
+		}
+	}
+}

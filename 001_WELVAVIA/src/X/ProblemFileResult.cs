@@ -1,0 +1,19 @@
+namespace WELVAVIA.X
+{
+    /// <summary>
+    /// Outcome of a request to resolve a problem file.
+    /// </summary>
+    public enum ProblemFileResult
+    {
+        Success,
+        Fail,
+        NotShared,
+        AlreadySolved,
+        FileNotShared,
+        FileDoesNotExist,
+        QueuedToSync,
+        FileIgnored,
+        NoPeers,
+        InvalidOperation
+    }
+}

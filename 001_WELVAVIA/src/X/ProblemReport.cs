@@ -1,0 +1,7 @@
+namespace WELVAVIA.X {
+  /// <summary>
+  /// Empty type.
+  /// </summary>
+  public class ProblemReport {
+  }
+}

@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+
+namespace WELVAVIA.X
+{
+    /// <summary>
+    /// A rename is treated as a match when both its old and new names lie under elem1's names and
+    /// both items are older than _now.
+    /// </summary>
+    internal class RenamedItemComparer : IEqualityComparer<RenamedItem>
+    {
+        private ulong _now;
+
+        public RenamedItemComparer(ulong now)
+        {
+            _now = now;
+        }
+
+        public bool Equals(RenamedItem elem1, RenamedItem elem2)
+        {
+            // For example, elem1 "a"→"b" matches elem2 "a/x"→"b/x". Either Substring throws if
+            // elem2's name is not longer than elem1's.
+            return elem1.Name + Utilities.DirectorySeparator == elem2.Name.Substring(0, elem1.Name.Length + 1) &&
+                    elem1.NewName + Utilities.DirectorySeparator == elem2.NewName.Substring(0, elem1.NewName.Length + 1) &&
+                    elem1.ActionTime < _now &&
+                    elem2.ActionTime < _now;
+        }
+
+        public int GetHashCode(RenamedItem elem)
+        {
+            if (object.ReferenceEquals(elem, null))
+            {
+                return 0;
+            }
+            
+            // The hash uses the full names and ActionTime, so matches that differ in either will
+            // hash apart.
+            int nameHashCode = elem.Name == null ? 0 : elem.Name.GetHashCode();
+            int newNameHashCode = elem.NewName == null ? 0 : elem.NewName.GetHashCode();
+            int actionTimeHashCode = elem.ActionTime.GetHashCode();
+            return nameHashCode ^ newNameHashCode ^ actionTimeHashCode;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace WELVAVIA.X
+{  
+    /// <summary>
+    /// DownloadTransfer is 0 and is the default.
+    /// </summary>
+    public enum TransferDirection
+    {
+        DownloadTransfer,
+        UploadTransfer
+    }
+}

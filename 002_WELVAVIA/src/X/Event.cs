@@ -1,0 +1,63 @@
+using System.Threading;
+
+namespace WELVAVIA.X
+{
+	/// <summary>
+	/// The most basic event has a private WaitObject and Complete bool
+	/// that can be set by class that dervies this.
+	/// </summary>
+	public class Event
+	{
+		public bool Complete;
+		
+		protected EventWaitHandle WaitObject;
+		protected EventManager _eventManager;
+		
+		public Event(EventManager eventManager)
+		{
+			_eventManager = eventManager;
+			WaitObject = null;
+			Complete = false;
+		}
+		
+		~Event()
+		{
+			
+		}
+		
+		public virtual bool HandleEvent()
+		{
+			return true;		
+		}
+		
+		public EventWaitHandle GetWaitObject()
+		{
+			return WaitObject;
+		}
+		
+		public virtual bool IsComplete()
+		{
+			return true;
+		}
+		
+		public Settings GetSettings()
+		{
+			return _eventManager.Settings;
+		}
+		
+		public virtual void StartMainThreadWork()
+		{
+			
+		}
+		
+		public virtual string ClassName() 
+		{
+			return "Event";
+		}
+		
+		public virtual void CleanUp()
+		{
+			Complete = true;
+		}
+	}
+}
