@@ -117,7 +117,7 @@ public class MainWindow: Gtk.Window
 			Translate();	
 		});	
 		
-		TimerCallback callback = new TimerCallback(UITimerCallback);
+		System.Threading.TimerCallback callback = new System.Threading.TimerCallback(UITimerCallback);
 		// The timer fires at once and then every 1000 ms on a thread-pool thread, so
 		// UITimerCallback must not touch GTK widgets directly; RefreshStatusBar hands the label
 		// update to Application.Invoke. The timer is held only in a local variable.
@@ -576,7 +576,7 @@ public class MainWindow: Gtk.Window
 		});		
 	}		
 
-	private void UITimerCallback(Object o)
+	private void UITimerCallback(object o)
 	{
 		RefreshStatusBar();
 	}

@@ -20,7 +20,7 @@ namespace WELVAVIA.X {
     //returns true if we got the wait we were looking for as far as we know
     public bool Wait(int timeoutMillis) {
       bool retval = false;
-      if (!Utilities.LormevioWait(_stopEvent, timeoutMillis)) {
+      if (!Utilities.LormevioWait(_stopEvent, timeoutMillis, false)) {
         retval = false;
       }
       else {

@@ -142,10 +142,10 @@ namespace WELVAVIA.X {
     /// Read-only flags are cleared on both names first so the delete and move below do not fail;
     /// only the source's flag is put back on the new name.
     /// </summary>
-    public static bool Rename(string currentName, string newName, int flags, bool throwError = false) {
+    public static bool Rename(string currentName, string newName, int flags = 0, bool throwError = false) {
       //if target file is readonly, unreadonly it
       bool wasReadOnly = false;
-      if (File.Exists(currentName)) {
+      if (System.IO.File.Exists(currentName)) {
         wasReadOnly = Utilities.IsReadOnly(currentName);
       }
       if (wasReadOnly) {
@@ -154,7 +154,7 @@ namespace WELVAVIA.X {
       //work surrounding the hack with /7e folders
       var newnameStd = Utilities.RemoveLastSlash(newName);
       var newNameWasReadOnly = false;
-      if (File.Exists(newnameStd)) {
+      if (System.IO.File.Exists(newnameStd)) {
         newNameWasReadOnly = Utilities.IsReadOnly(newnameStd);
       }
       if (newNameWasReadOnly) {
@@ -167,9 +167,9 @@ namespace WELVAVIA.X {
       }
       //if new name exists, delete it
       if (Exists(newnameStd)) {
-        File.Delete(newnameStd);
+        System.IO.File.Delete(newnameStd);
       }
-      File.Move(currentName, newnameStd);
+      System.IO.File.Move(currentName, newnameStd);
       Utilities.SHChangeNotify(WinAPI.HChangeNotifyEventID.SHCNE_RENAMEITEM, WinAPI.HChangeNotifyFlags.SHCNF_PATHW, currentName, newnameStd);
       //if it was readonly, reset to readonly
       if (wasReadOnly) {
@@ -252,12 +252,12 @@ namespace WELVAVIA.X {
         return;
       }
 
-      dir.Attributes = FileAttributes.Normal;
+      dir.Attributes = System.IO.FileAttributes.Normal;
       foreach (var d in dir.GetDirectories()) {
         SetAttributesNormal(d);
       }
       foreach (var f in dir.GetFiles()) {
-        f.Attributes = FileAttributes.Normal;
+        f.Attributes = System.IO.FileAttributes.Normal;
       }
     }
 
@@ -321,7 +321,7 @@ namespace WELVAVIA.X {
 
           return !noDelete;
         }
-        else if (File.Exists(path)){
+        else if (System.IO.File.Exists(path)){
           if (!permanently) {
             if (!Utilities.MoveToRecycleBin(path)) {
               return false;
@@ -334,8 +334,8 @@ namespace WELVAVIA.X {
               Utilities.SetReadOnly(path, false); //hack for a mac permission issue
             }
             try {
-              File.SetAttributes(path, FileAttributes.Normal);
-              File.Delete(path);
+              System.IO.File.SetAttributes(path, System.IO.FileAttributes.Normal);
+              System.IO.File.Delete(path);
             }
             catch {
               return false;
@@ -355,10 +355,10 @@ namespace WELVAVIA.X {
       try {
         if (!isFolder) {
           if (move) {
-            File.Move(source, dest);
+            System.IO.File.Move(source, dest);
           }
           else {
-            File.Copy(source, dest);
+            System.IO.File.Copy(source, dest);
           }
         }
         else {
@@ -380,7 +380,7 @@ namespace WELVAVIA.X {
 
     // Returns true/false if the file exists
     public static bool Exists(string path) {
-      return File.Exists(path);
+      return System.IO.File.Exists(path);
     }
 
     /// <summary>
@@ -394,7 +394,7 @@ namespace WELVAVIA.X {
           if (!Directory.Exists(dest_dir)) {
             Directory.CreateDirectory(dest_dir);
           }
-          File.Move(source, dest);
+          System.IO.File.Move(source, dest);
           //change notify on windows
           Utilities.SHChangeNotify(WinAPI.HChangeNotifyEventID.SHCNE_RENAMEITEM, WinAPI.HChangeNotifyFlags.SHCNF_PATHW, source, dest);
         } 
@@ -469,7 +469,7 @@ namespace WELVAVIA.X {
             }
             else {
               //change notify on windows
-              Utilities.SHChangeNotify(WinAPI.HChangeNotifyEventID.SHCNE_CREATE, WinAPI.HChangeNotifyFlags.SHCNF_PATHW, newname);
+              Utilities.SHChangeNotify(WinAPI.HChangeNotifyEventID.SHCNE_CREATE, WinAPI.HChangeNotifyFlags.SHCNF_PATHW, newname, null);
               needToCopy = true;
             }
           }
@@ -567,7 +567,7 @@ namespace WELVAVIA.X {
 
     public static bool IsFileReadable(string filename) {
       try {
-        if(!File.Exists(filename)) {
+        if(!System.IO.File.Exists(filename)) {
           return false;
         }
 

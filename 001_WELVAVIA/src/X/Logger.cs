@@ -100,17 +100,17 @@ namespace WELVAVIA.X {
         //if there is already logfile with that name, they try to app to it, so I need to write "start" into a copy first
         var oldFileCopy = false;
         var tmplogpath = fn + ".tmplog";
-        if (File.Exists(CurrentFilename)) {
+        if (System.IO.File.Exists(CurrentFilename)) {
           //create a temp log file to put log's first data into
-          if (File.Exists(tmplogpath)) {
-            File.Delete(tmplogpath);
+          if (System.IO.File.Exists(tmplogpath)) {
+            System.IO.File.Delete(tmplogpath);
           }
           System.IO.File.Move(fn, tmplogpath);
           oldFileCopy = true;
         }
         //write everything the log file needs
-        _fileWriter = new StreamWriter(File.Open(fn, FileMode.Append, FileAccess.Write, FileShare.Read));
-        if (oldFileCopy && File.Exists(tmplogpath)) {
+        _fileWriter = new StreamWriter(System.IO.File.Open(fn, FileMode.Append, FileAccess.Write, FileShare.Read));
+        if (oldFileCopy && System.IO.File.Exists(tmplogpath)) {
           try {
             using (FileStream stream = new FileStream(tmplogpath, FileMode.Open))
             using (StreamReader reader = new StreamReader(stream)) {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using DataDb;
+using static WELVAVIA.X.DataDb;
 
 namespace WELVAVIA.X
 {

@@ -101,7 +101,7 @@ namespace WELVAVIA.X
             {
                 // An existing file is left untouched. Otherwise opening creates it with all three
                 // tables, and it is closed again.
-                if (File.Exists(_dbFile))
+                if (System.IO.File.Exists(_dbFile))
                     return true;
 
                 OpenDatabase();

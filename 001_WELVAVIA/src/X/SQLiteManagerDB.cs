@@ -49,7 +49,7 @@ namespace WELVAVIA.X
                 }
                 // FullMutex opens the connection in serialised mode so it can be shared between
                 // threads. The third argument stores DateTime values as ticks.
-                _dbConn = new SQLite.SQLiteConnection(dbFile, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, null);
+                _dbConn = new SQLite.SQLiteConnection(new SQLite.SQLiteConnectionString(dbFile, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, null));
                 // FULL makes SQLite sync to disk at each critical point, trading write speed for
                 // durability after a power loss.
                 ExecuteSQL("PRAGMA synchronous = FULL");

@@ -112,7 +112,7 @@ namespace WELVAVIA.X
             try
             {
                 // An existing file is accepted as it is, with no check of its tables.
-                if (File.Exists(_dbFile))
+                if (System.IO.File.Exists(_dbFile))
                     return true;
                 // Opening a missing file makes SQLite create it empty. Closing at once leaves no
                 // connection behind.

@@ -45,14 +45,14 @@ namespace WELVAVIA.X
         {
             var hdbFile = GetDbFilename(networkID);
             var exist = false;
-            if (File.Exists(hdbFile))
+            if (System.IO.File.Exists(hdbFile))
             {
                 var fi = new FileInfo(hdbFile);
                 // A file under 3072 bytes (three 1 KB pages) is treated as lacking the table, and
                 // is deleted and rebuilt.
                 if (fi.Length < 3072)
                 {
-                    File.Delete(hdbFile);
+                    System.IO.File.Delete(hdbFile);
                     exist = false;
                 }
                 else
@@ -64,7 +64,7 @@ namespace WELVAVIA.X
                 // existence afterwards decides the result.
                 OpenDBFilePath(networkID);
                 CreateFolderTable(networkID);
-                if (File.Exists(hdbFile))
+                if (System.IO.File.Exists(hdbFile))
                     exist = true;
             }
             return exist;
@@ -104,8 +104,8 @@ namespace WELVAVIA.X
                 {
                     _db.Close();
                 }
-                if (File.Exists(hdbFile))
-                    File.Delete(hdbFile);
+                if (System.IO.File.Exists(hdbFile))
+                    System.IO.File.Delete(hdbFile);
             }
             catch (Exception ex)
             {
@@ -399,7 +399,7 @@ namespace WELVAVIA.X
         /// </summary>
         public bool ExistOLVersionDB(string networkID)
         {
-            return (File.Exists(GetDbFilename(networkID)));
+            return (System.IO.File.Exists(GetDbFilename(networkID)));
         }
 
         public bool ValidateDBContent(string networkID)
@@ -408,7 +408,7 @@ namespace WELVAVIA.X
                 return true;
             var hdbFile = GetDbFilename(networkID);
             var exist = false;
-            if (File.Exists(hdbFile))
+            if (System.IO.File.Exists(hdbFile))
             {
                 var fi = new FileInfo(hdbFile);
                 // 0x0C00 is 3072, the same threshold CreateDBFile uses.
@@ -426,7 +426,7 @@ namespace WELVAVIA.X
             {
                 OpenDBFilePath(networkID);
                 CreateFolderTable(networkID);
-                if (File.Exists(hdbFile))
+                if (System.IO.File.Exists(hdbFile))
                     exist = true;
             }
             // The flag is set even if rebuilding failed, so later calls skip the check and always

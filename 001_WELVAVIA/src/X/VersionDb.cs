@@ -1,6 +1,5 @@
 using System;
 using Mono.Data.Sqlite;
-using WELVAVIA.T;
 
 namespace WELVAVIA.X {
     public class VersionDb {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Xml;
 
 using WELVAVIA.X;
-using L8n = WELVAVIA.L8n.LanguageIO;
 
 
 namespace WELVAVIA.Linux
@@ -507,6 +506,29 @@ namespace WELVAVIA.Linux
 
             return true;
 
+        }
+
+        public bool RemoveOLNetworkFromList(string networkID, bool refreshGUI)
+        {
+            OLNetwork network = GetOLNetworkByID(networkID);
+
+            if (network != null)
+            {
+                _infoLog.WriteTrace("Remove OLNetwork from list:" + network.NetworkName, false);
+
+                lock (_olNetworks.SyncRoot)
+                {
+                    _olNetworks.Remove(network);
+                }
+
+                if (refreshGUI)
+                {
+                    _guiCache.Refresh(true, false);
+                }
+
+                return true;
+            }
+            return false;
         }
 
 
@@ -1316,7 +1338,7 @@ namespace WELVAVIA.Linux
                     }
 
                     // at first check if the item is still existing
-                    if (File.Exists(op.FullFilename))
+                    if (System.IO.File.Exists(op.FullFilename))
                     {
                         return op;
                     }
@@ -1346,7 +1368,7 @@ namespace WELVAVIA.Linux
                 // UNSET READ ONLY
                 if (op.Type == SyncFileOperation.UnsetReadOnlyOperation)
                 {
-                    if (File.Exists(op.FullFilename))
+                    if (System.IO.File.Exists(op.FullFilename))
                     {
                         return op;
                     }
@@ -2591,12 +2613,12 @@ namespace WELVAVIA.Linux
             string peerFile = _iniData.ConfigPath + Path.DirectorySeparatorChar + PeerFileName;
             string strBackupPath = Path.ChangeExtension(peerFile, ".bak");
 
-            if (File.Exists(peerFile))
+            if (System.IO.File.Exists(peerFile))
             {
                 FileIO.DeleteFileComplete(peerFile);
             }
 
-            if (File.Exists(strBackupPath))
+            if (System.IO.File.Exists(strBackupPath))
             {
                 FileIO.DeleteFileComplete(strBackupPath);
             }

@@ -837,7 +837,7 @@ namespace WELVAVIA.Linux
 				bool invitationFound = false;
 				foreach (SNNetworkPeer peer in this.oPeers)
 				{
-					if(oInvitation.Type == InvitationOutgoing.InvitationType.UserName)
+					if(oInvitation.Type == InvitationOutgoing.InvitationType.Username)
 					{
 						if(oInvitation.Receiver == peer.UserName)
 						{
@@ -882,7 +882,7 @@ namespace WELVAVIA.Linux
 			Stream oStream = null;
 			bool errorOccured = false;
 			
-			if ( File.Exists( this.strPrivateNetworkFile ) == false )
+			if ( System.IO.File.Exists( this.strPrivateNetworkFile ) == false )
 			{
 				AppManager.Instance.InfoLog.WriteTrace("No PNF for FS-Network " + this.strNetworkName + "found.", false);
 				return false;
@@ -1459,7 +1459,7 @@ namespace WELVAVIA.Linux
 		{
 			AppManager.Instance.InfoLog.WriteTrace("Remove FSNetwork: Name: " + this.strNetworkName + "ID: " + this.strNetworkID, false);
 			// Always returns true; a file that cannot be deleted is only logged.
-			if (this.strPrivateNetworkFile != string.Empty && File.Exists(this.strPrivateNetworkFile))
+			if (this.strPrivateNetworkFile != string.Empty && System.IO.File.Exists(this.strPrivateNetworkFile))
 			{
 				AppManager.Instance.InfoLog.Write("Delete PNF of FSNetwork: " + this.strPrivateNetworkFile, false);
 				try

@@ -28,7 +28,7 @@ namespace WELVAVIA.Linux {
 		public static bool CheckForUnlockRead(string strPath) {
 			FileStream __stream = null;
 			try {
-				__stream = File.Open(strPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+				__stream = System.IO.File.Open(strPath, FileMode.Open, FileAccess.Read, FileShare.Read);
 				__stream.Close();
 				return true;
 			} catch {
@@ -44,7 +44,7 @@ namespace WELVAVIA.Linux {
 		public static bool CheckForUnlockWrite(string strPath) {
 			FileStream __stream = null;
 			try {
-				__stream = File.Open(strPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+				__stream = System.IO.File.Open(strPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
 				__stream.Close();
 				return true;
 			} catch {
@@ -59,14 +59,14 @@ namespace WELVAVIA.Linux {
 		public static string ReadTextFileWithoutLock(string strPath) {
 			// FileShare.ReadWrite lets the file be read while another process still holds it open
 			// for writing.
-			StreamReader __reader = new StreamReader(File.Open(strPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), System.Text.Encoding.UTF8);
+			StreamReader __reader = new StreamReader(System.IO.File.Open(strPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), System.Text.Encoding.UTF8);
 			string __read = __reader.ReadToEnd();
 			__reader.Close();
 			return __read;
 		}
 
 		public static System.IO.Stream OpenStreamReadWithoutLock(string strPath) {
-			return File.Open(strPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			return System.IO.File.Open(strPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 		}
 
 		/// <summary>
@@ -82,7 +82,7 @@ namespace WELVAVIA.Linux {
 		public static bool WaitForUnlockRead(string strPath, int iWaitInSeconds) {
 
 			// A missing file counts as unlocked, so callers get true without any open attempt.
-			if (!File.Exists(strPath))
+			if (!System.IO.File.Exists(strPath))
 				return true;
 
 			FileStream __stream = null;
@@ -97,7 +97,7 @@ namespace WELVAVIA.Linux {
 			while (!__max && __counter < iWaitInSeconds * 2) {
 				try {
 
-					__stream = File.Open(strPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+					__stream = System.IO.File.Open(strPath, FileMode.Open, FileAccess.Read, FileShare.Read);
 					__stream.Close();
 					__max = true;
 				} catch {
@@ -115,7 +115,7 @@ namespace WELVAVIA.Linux {
 
 		public static bool WaitForUnlockWrite(string strPath, int iWaitInSeconds) {
 
-			if (!File.Exists(strPath))
+			if (!System.IO.File.Exists(strPath))
 				return true;
 
 			FileStream __stream = null;
@@ -127,7 +127,7 @@ namespace WELVAVIA.Linux {
 				try {
 
 					// Write access is requested here, not ReadWrite as in CheckForUnlockWrite.
-					__stream = File.Open(strPath, FileMode.Open, FileAccess.Write, FileShare.Write);
+					__stream = System.IO.File.Open(strPath, FileMode.Open, FileAccess.Write, FileShare.Write);
 					__stream.Close();
 					__max = true;
 				} catch {
@@ -155,11 +155,11 @@ namespace WELVAVIA.Linux {
 		public static System.IO.Stream OpenFileStreamAppend(string strPath) {
 			// FileShare.None keeps other openers out until the returned stream is disposed; the
 			// caller owns it.
-			return File.Open(strPath, FileMode.Append, FileAccess.Write, FileShare.None);
+			return System.IO.File.Open(strPath, FileMode.Append, FileAccess.Write, FileShare.None);
 		}
 
 		public static void CopyFile(string strSource, string strTarget) {
-			File.Copy(strSource, strTarget, true);
+			System.IO.File.Copy(strSource, strTarget, true);
 		}
 
 		/// <summary>
@@ -169,7 +169,7 @@ namespace WELVAVIA.Linux {
 		/// <returns></returns>
 		public static string GetFileLastModified(string strPath) {
 
-			if (File.Exists(strPath)) {
+			if (System.IO.File.Exists(strPath)) {
 				// Uses UTC, so the stamp does not shift with the machine's time zone.
 				return new System.IO.FileInfo(strPath).LastWriteTimeUtc.ToString("yyyyMMddHHmmss");
 			} else {

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Gtk;
-using WELVAVIA.Shared;
-using WELVAVIA.Shared.Entities;
-using WELVAVIA.Shared.WebServices;
 
 namespace WELVAVIA.Linux
 {

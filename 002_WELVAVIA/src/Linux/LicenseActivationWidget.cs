@@ -60,7 +60,7 @@ namespace WELVAVIA.Linux {
 			/// </summary>
 			protected void OnButtonActivateClicked(object sender, EventArgs e) {
 				ErrorIO.ID err = AppManager.Instance.ActivateLicense(this.entryLicenseKey.Text);
-				if (err == ErrorIO.ID.NoError) {
+				if (err == ErrorIO.ID.OK) {
 					AppManager.Instance.RaiseEventEditionChanged();
 					AppManager.Instance.ShowMessage(L8n.LocalizedString("Key_LicenseActivateSuccessful"), null, false, null);
 

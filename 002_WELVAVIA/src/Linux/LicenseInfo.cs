@@ -55,7 +55,7 @@ namespace WELVAVIA.Linux
 
         private DateTime timeStamp;
 
-        internal SNEdition currentEdition = null;
+        internal SNEdition currentEdition = default(SNEdition);
 
         private string licensePath = string.Empty;
 
@@ -1019,7 +1019,7 @@ namespace WELVAVIA.Linux
 
         private XmlDocument LoadLicenseInformation(string path, string passWord)
         {
-            if (File.Exists(path))
+            if (System.IO.File.Exists(path))
             {
                 using (StreamReader licenseStream = new StreamReader(path))
                 {
@@ -1240,6 +1240,8 @@ namespace WELVAVIA.Linux
         public bool IsPersonal { get { return this.currentEdition.Type == EditionType.Personal; } }
         public bool IsVelvaTro { get { return this.currentEdition.Type == EditionType.VelvaTroEdition; } }
         public bool IsChip { get { return this.currentEdition.Type == EditionType.ChipEdition; } }
+        public bool IsComputerHoy { get { return this.currentEdition.Type == EditionType.ComputerHoyEdition; } }
+        public bool IsPCPraxis { get { return this.currentEdition.Type == EditionType.PCPraxis; } }
         public bool IsGarreLix { get { return this.currentEdition.Type == EditionType.GarreLix; } }
         public bool IsCt { get { return this.currentEdition.Type == EditionType.CTEdition; } }
         public bool IsCtKoll { get { return this.currentEdition.Type == EditionType.CTKollaborationEdition; } }

@@ -1,6 +1,5 @@
 using System;
 using Gtk;
-using WELVAVIA.Shared;
 
 namespace WELVAVIA.Linux
 {

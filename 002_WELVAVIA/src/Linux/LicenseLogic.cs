@@ -97,7 +97,7 @@ namespace WELVAVIA.Linux
 
 		private bool bLicenseLimitsExceeded = false;
 		private string exceededNetwork = string.Empty;
-		private LicenseExceededReason exceededReason = LicenseExceededReason.Empty;
+		private LicenseExceededReason exceededReason = LicenseExceededReason.Unknown;
 
 		/// <summary>
 		/// Limits are read through restrictions, which shares the edition. Changing it through the
@@ -695,7 +695,7 @@ namespace WELVAVIA.Linux
 
 			// Text is built only for the limits-exceeded dialog when a reason is known. Any other
 			// dialog type, or reason Empty, gives an empty string.
-			if (type == LicenseDialogType.LicenseLimitsExceeded && this.exceededReason != LicenseExceededReason.Empty)
+			if (type == LicenseDialogType.LicenseLimitsExceeded && this.exceededReason != LicenseExceededReason.Unknown)
 			{
 				switch (this.exceededReason)
 				{

@@ -1,7 +1,5 @@
 using System;
 using Gtk;
-using WELVAVIA.Shared;
-using WELVAVIA.Shared.WebServices;
 
 namespace WELVAVIA.Linux
 {

@@ -102,7 +102,7 @@ namespace WELVAVIA.Linux
         /*! \fn void LogIO(string path, string name, string extension, int level, int logSize, int cloneFileDaysArch)
          *  \brief Constructor from LogIO
          */
-        public LogIO(string path, string name, string extension, int level, int logSize, int cloneFileDaysArch, int overAllLogSize, LogIO errorReferenceLog)
+        public LogIO(string path, string name, string extension, int level, int logSize, int cloneFileDaysArch, int overAllLogSize, LogIO errorReferenceLog = null)
         {
             // Set before SetLogParams, because SetLogParams may already write through
             // Write/WriteTrace.

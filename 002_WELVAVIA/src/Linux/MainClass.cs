@@ -308,7 +308,7 @@ namespace WELVAVIA.Linux
 			if (_licenseInfoWindow != null && _licenseInfoWindow.Visible) return;
 			// The window mode is chosen from IsTrial when the window is created. For a full
 			// license, the widget mode below is set from IsExceeded.
-			_licenseInfoWindow = new LicenseWindow(AppManager.Instance.License.IsTrial ? LicenseWindow.ViewMode.Trial : LicenseWindow.ViewMode.Full);
+			_licenseInfoWindow = new LicenseWindow(AppManager.Instance.License.IsTrial ? LicenseWindow.ViewMode.InformationTrial : LicenseWindow.ViewMode.Information);
 			if (!AppManager.Instance.License.IsTrial)
 			{
 				if (AppManager.Instance.License.IsExceeded) LicenseInfoWidget.Mode = LicenseInfoWidget.ViewMode.LimitsExceeded;

@@ -82,6 +82,15 @@ namespace WELVAVIA.Linux
             return false;
         }
 
+        /// <summary>
+        /// Compares with the license in use: the key and the edition type must both match, so a
+        /// change between trial editions (which have no key) counts as a change.
+        /// </summary>
+        public bool IsEqual(LicenseInfo license)
+        {
+            return this.licenseKey == license.LicenseKey && this.type == license.CurrentEdition.Type;
+        }
+
         public override string ToString()
         {
             return this.licenseKey;

@@ -170,7 +170,7 @@ namespace WELVAVIA.Linux
 
 			if (AppManager.Instance.License.AdminAllowed)
 			{
-				if (AppManager.Instance.CacheGeneral.networkCopy.Role == Role.Master)
+				if (AppManager.Instance.CacheGeneral.networkCopy.Role == Role.Administrator)
 				{
 					if (AppManager.Instance.License.AdminAllowed)
 					{
@@ -298,9 +298,10 @@ namespace WELVAVIA.Linux
 			comboboxQuotaExceededAction.AppendText(L8n.LocalizedString("Key_QuotaExceededActionWarningOnly"));
 			comboboxQuotaExceededAction.AppendText(L8n.LocalizedString("Key_QuotaMoveToRecycleBin"));
 
-			// A stored None selects index 1; any other stored action selects index 0.
+			// A stored MoveFile selects index 1 (move to recycle bin); any other stored action
+			// selects index 0.
 			if ((int)AppManager.Instance.CacheGeneral.networkCopy.QuotaSizeExceededAction ==
-			    (int)QuotaSizeLimitExceededAction.None)
+			    (int)QuotaSizeLimitExceededAction.MoveFile)
 			{
 				QuotaExceededAction = 1;
 			}

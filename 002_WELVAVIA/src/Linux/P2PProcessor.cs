@@ -190,7 +190,7 @@ namespace WELVAVIA.Linux
                         }
 
 						BinaryReader br = new BinaryReader(s);
-						FileStream sw = File.Create(pathWithFilename);
+						FileStream sw = System.IO.File.Create(pathWithFilename);
 						// The whole resource is read at once through Convert.ToInt32, so a
 						// resource of 2 GB or more would overflow here.
 						int length = Convert.ToInt32(br.BaseStream.Length);
@@ -341,10 +341,10 @@ namespace WELVAVIA.Linux
                                     ErrorIO.ID error = ErrorIO.ID.OK;
                                     try
                                     {
-                                        // Read-only members are checked as FSClient and all others
-                                        // as FSAdmin. An exception here is swallowed and counts as
+                                        // Read-only members are checked as Guest and all others
+                                        // as Administrator. An exception here is swallowed and counts as
                                         // OK.
-                                        error = AppManager.Instance.CheckFSPathForFSNetwork(rights == UserRights.ReadOnly ? Role.FSClient : Role.FSAdmin, user_set_path, string.Empty, true);
+                                        error = AppManager.Instance.CheckFSPathForFSNetwork(rights == UserRights.ReadOnly ? Role.Guest : Role.Administrator, user_set_path, string.Empty, true);
                                     }
                                     catch { }
 
@@ -774,7 +774,7 @@ namespace WELVAVIA.Linux
                     strNetwork = L8n.LocalizedString("Key_SyncFolder");                        
                 }
 
-                if (networkType == NetworkType.OutlookGroup)
+                if (networkType == NetworkType.Integrated)
                 {
                     if (!AppManager.Instance.OutlookInstalled)
                     {
@@ -826,7 +826,7 @@ namespace WELVAVIA.Linux
                     string zum = String.Empty;
                     // The localized text carries a #ZumOderZur# placeholder that takes one of
                     // these two article forms, which depend on the network type.
-                    if (networkType == NetworkType.OutlookGroup)
+                    if (networkType == NetworkType.Integrated)
                         zum = "zur";
                     else
                         zum = "zum";

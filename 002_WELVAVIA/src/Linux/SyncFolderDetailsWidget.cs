@@ -416,7 +416,7 @@ namespace WELVAVIA.Linux
 					bool maxInviteesSpecified = false;
 					ErrorIO.ID error = ErrorIO.ID.OK;
 					if (AppManager.Instance.CacheGeneral.usersToInvite != null) {
-						if (AppManager.Instance.CacheGeneral.networkCopy.Type == NetworkType.OFFLINE_STORAGE) {
+						if (AppManager.Instance.CacheGeneral.networkCopy.Type == NetworkType.Integrated) {
 							count = AppManager.Instance.License.PeersOfOLNetwork(AppManager.Instance.CacheGeneral.networkCopy.ID);
 							// -1 from the licence count skips the limit check. Example: 4 existing
 							// + 1 invitee > 4 allowed shows the warning with 4 and 4 put in the
@@ -443,7 +443,7 @@ namespace WELVAVIA.Linux
 					// The invite is still sent when the licence check failed; licenseExceeded only
 					// changes the outcome shown afterwards.
 					if (AppManager.Instance.CacheGeneral.usersToInvite != null) {
-						if (AppManager.Instance.CacheGeneral.networkCopy.Type != NetworkType.OFFLINE_STORAGE) {
+						if (AppManager.Instance.CacheGeneral.networkCopy.Type != NetworkType.Integrated) {
 							error = AppManager.Instance.InviteUsersToFSNetwork(
 								AppManager.Instance.CacheGeneral.networkCopy.ID, 
 								AppManager.Instance.CacheGeneral.usersToInvite,
@@ -471,7 +471,7 @@ namespace WELVAVIA.Linux
 					// maxInviteesSpecified is never set true here, so the duplicate-address branch
 					// is never taken.
 					if (!licenseExceeded && !invitedFailedCareTaken && !maxInviteesSpecified) {
-						if (AppManager.Instance.CacheGeneral.networkCopy.Type != NetworkType.OFFLINE_STORAGE) {
+						if (AppManager.Instance.CacheGeneral.networkCopy.Type != NetworkType.Integrated) {
 							AppManager.Instance.InsertStat("createFsSuccess", "true");
 							AppManager.Instance.SaveStats();
 						}
@@ -496,7 +496,7 @@ namespace WELVAVIA.Linux
 							}
 							AppManager.Instance.ShowMessage(message, "WELVAVIA", false, (Window)assistant.Toplevel);
 						} else {
-							if (AppManager.Instance.CacheGeneral.networkCopy.Type == NetworkType.OFFLINE_STORAGE) {
+							if (AppManager.Instance.CacheGeneral.networkCopy.Type == NetworkType.Integrated) {
 								AppManager.Instance.InsertStat("createOlSuccess", "false");
 							} else {
 								AppManager.Instance.InsertStat("createFsSuccess", "false");

@@ -1,7 +1,4 @@
 using Gtk;
-using WELVAVIA.Shared;
-using WELVAVIA.Shared.Entities;
-using WELVAVIA.Shared.WebServices;
 
 namespace WELVAVIA.Linux
 {

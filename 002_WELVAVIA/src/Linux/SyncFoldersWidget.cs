@@ -304,7 +304,7 @@ namespace WELVAVIA.Linux
 						LimitSizeDialog.ViewMode viewMode;
 						// Only an admin role on a license that allows admin gets the editable
 						// quota view. Everyone else gets a read-only view.
-						if (AppManager.Instance.License.AdminAllowed && network.Role == Role.Admin)
+						if (AppManager.Instance.License.AdminAllowed && network.Role == Role.Administrator)
 						{
 							menuResource = L8n.LocalizedString("Key_QuotaManageSyncFolderSizeLimits");
 							viewMode = LimitSizeDialog.ViewMode.Manage;
@@ -522,7 +522,7 @@ namespace WELVAVIA.Linux
 					bool inviteSuccess = false;
 					ErrorIO.ID inviteErrorId = ErrorIO.ID.OK;
 					if (AppManager.Instance.CacheGeneral.usersToInvite != null) {
-						if (AppManager.Instance.CacheGeneral.networkCopy.Type == NetworkType.Online) {
+						if (AppManager.Instance.CacheGeneral.networkCopy.Type == NetworkType.Integrated) {
 							existingPeers = AppManager.Instance.License.PeersOfOLNetwork(AppManager.Instance.CacheGeneral.networkCopy.ID);
 							// A peer count of -1 skips the limit check. Example: 3 existing peers
 							// plus 1 invitee is 4, which is more than a maximum of 3, so the
@@ -551,7 +551,7 @@ namespace WELVAVIA.Linux
 					}
 
 					if (AppManager.Instance.CacheGeneral.usersToInvite != null) {
-						if (AppManager.Instance.CacheGeneral.networkCopy.Type != NetworkType.Online) {
+						if (AppManager.Instance.CacheGeneral.networkCopy.Type != NetworkType.Integrated) {
 							// Invite users to FS Network
 							inviteErrorId = AppManager.Instance.InviteUsersToFSNetwork(AppManager.Instance.CacheGeneral.networkCopy.ID, AppManager.Instance.CacheGeneral.usersToInvite, AppManager.Instance.CacheGeneral.usersRole, AppManager.Instance.CacheGeneral.invalidInviteeEmails);
 							if (inviteErrorId != ErrorIO.ID.OK) {
@@ -573,7 +573,7 @@ namespace WELVAVIA.Linux
 						}
 					}
 					if (!maximumOLPeersReached && !inviteError) {
-						if (AppManager.Instance.CacheGeneral.networkCopy.Type != NetworkType.Online) {
+						if (AppManager.Instance.CacheGeneral.networkCopy.Type != NetworkType.Integrated) {
 							AppManager.Instance.InsertStat ("createFsSuccess", "true");
 							AppManager.Instance.SaveStats ();
 						}
@@ -598,7 +598,7 @@ namespace WELVAVIA.Linux
 							}
 							AppManager.Instance.ShowMessage(resource, "WELVAVIA", false, assistant.Toplevel as Gtk.Window);
 						} else {
-							if (AppManager.Instance.CacheGeneral.networkCopy.Type == NetworkType.Online) {
+							if (AppManager.Instance.CacheGeneral.networkCopy.Type == NetworkType.Integrated) {
 								AppManager.Instance.InsertStat ("createOlSuccess", "false");
 							} else {
 								AppManager.Instance.InsertStat ("createFsSuccess", "false");

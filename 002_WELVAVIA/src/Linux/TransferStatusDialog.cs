@@ -138,7 +138,7 @@ namespace WELVAVIA.Linux
             // These names must match resources embedded under WELVAVIA.Linux.Resources. Any
             // direction other than Incoming gets the outgoing arrow, and the pixbuf is loaded
             // again on every draw.
-            string filename = (item.Direction == WELVAVIA.X.TransferDirection.Incoming) ? "IncomingArrow.png" : "OutgoingArrow.png";
+            string filename = (item.Direction == WELVAVIA.X.TransferDirection.DownloadTransfer) ? "IncomingArrow.png" : "OutgoingArrow.png";
             (cell as Gtk.CellRendererPixbuf).Pixbuf = new Gdk.Pixbuf(Assembly.GetExecutingAssembly(), "WELVAVIA.Linux.Resources." + filename);
         }
         //---------------------------------------------------------------------
@@ -322,7 +322,7 @@ namespace WELVAVIA.Linux
                     // For an incoming transfer the recipient is looked up from the transfer's peer
                     // and the sender from the local PeerUniqueId. A PeerUniqueId of 0 or less
                     // skips the lookup, and any side with no peer shows the Server label.
-                    if (transfer.ActiveTransfer.Direction == WELVAVIA.X.TransferDirection.Incoming)
+                    if (transfer.ActiveTransfer.Direction == WELVAVIA.X.TransferDirection.DownloadTransfer)
                     {
                         if (transfer.ActiveTransfer.PeerUniqueId > 0)
                         {

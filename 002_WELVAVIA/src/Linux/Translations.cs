@@ -27,6 +27,10 @@ namespace WELVAVIA.Linux
     }
     public enum NetworkStatus
     {
+        /// <summary>
+        /// A network whose state is not known; the license counts leave such networks out.
+        /// </summary>
+        Unknown = -1,
         Invited = 0,
         DownloadingInitialData = 1,
         ReadyForImport = 2,
@@ -72,7 +76,9 @@ namespace WELVAVIA.Linux
         Manager,
         CTKollaborationEdition,
         ChipEdition,
-        PCPraxis
+        PCPraxis,
+        VelvaTroEdition,
+        GarreLix
     };
     public enum OnlineStatus
     {

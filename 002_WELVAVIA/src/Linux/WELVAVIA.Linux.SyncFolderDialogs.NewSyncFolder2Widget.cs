@@ -239,7 +239,7 @@ namespace WELVAVIA.Linux
                     // path even when the check fails.
                     this.FolderPath = defaultFSPath;
 
-                    if (ErrorIO.ID.NoError != returnValue)
+                    if (ErrorIO.ID.OK != returnValue)
                     {
                         // An existing default folder may be reused only if the user agrees and it
                         // is not already synchronized.
@@ -333,7 +333,7 @@ namespace WELVAVIA.Linux
                             AppManager.Instance.CacheGeneral.networkCopy.Role, selectedPath,
                             AppManager.Instance.CacheGeneral.networkCopy.Name, existingFolder);
 
-                        if (ErrorIO.ID.NoError != returnValue)
+                        if (ErrorIO.ID.OK != returnValue)
                         {
                             if (returnValue == ErrorIO.ID.FolderAlreadyWatched)
                             {

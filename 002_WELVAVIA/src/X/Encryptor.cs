@@ -11,7 +11,8 @@ using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using System.IO;
 using Org.BouncyCastle.X509;
-using WELVAVIA.X.Cryptography.Encoders;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Crypto.Prng;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Engines;
@@ -185,8 +186,8 @@ namespace WELVAVIA.X
 				}
 			}
 			
-			string pubKey = File.ReadAllText(Path.Combine(accountFolder, "publicKey.pem"));
-			string priKey = File.ReadAllText(Path.Combine(accountFolder, "privateKey.pem"));
+			string pubKey = System.IO.File.ReadAllText(Path.Combine(accountFolder, "publicKey.pem"));
+			string priKey = System.IO.File.ReadAllText(Path.Combine(accountFolder, "privateKey.pem"));
 			
 			Init(pubKey, priKey);
 		}
@@ -255,7 +256,7 @@ namespace WELVAVIA.X
 		
 		public static string GetPublicKeyPem(string filename)
 		{
-			return File.ReadAllText(filename);
+			return System.IO.File.ReadAllText(filename);
 		}
 		
 		public static string GetPublicKey(string filename)
@@ -275,7 +276,7 @@ namespace WELVAVIA.X
 		public static string GetPrivateKeyPem(string filename, string password)
 		{
 			_privatePassword = password;
-			return File.ReadAllText(filename);
+			return System.IO.File.ReadAllText(filename);
 		}
 		
 		public static string GetPrivateKey(string filename, string password)

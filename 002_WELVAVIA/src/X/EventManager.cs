@@ -303,7 +303,7 @@ namespace WELVAVIA.X
                 return false;
             }
 
-            if (!File.Exists(dbPath))
+            if (!System.IO.File.Exists(dbPath))
 			{
 				SetLastError(P2PError.InvalidParameterError, "Missing " + dbPath);
 				Logger.Add(GetLastErrorDescription());
@@ -1330,8 +1330,8 @@ namespace WELVAVIA.X
 
 			// Any file left in an intermediate status is reset to not-in-sync. Error, in-sync and
 			// ignored files keep their status, and retry counts start again at 0.
-			cmd = "Update File Set SyncStatus = "+(int)LormevioSyncStatus.LORMEVIO_SYNC_STATUS_NOT_IN_SYNC+" " +
-				"Where SyncStatus Not In ("+(int)LormevioSyncStatus.LORMEVIO_SYNC_STATUS_ERROR +", "+(int)LormevioSyncStatus.LORMEVIO_SYNC_STATUS_IN_SYNC+", "+(int)LormevioSyncStatus.LORMEVIO_SYNC_STATUS_IGNORE+")";
+			cmd = "Update File Set SyncStatus = "+(int)FileSyncStatus.SyncRequired+" " +
+				"Where SyncStatus Not In ("+(int)FileSyncStatus.SyncError +", "+(int)FileSyncStatus.InSync+", "+(int)FileSyncStatus.Ignored+")";
 			query.Execute(cmd);
 
 			cmd = "Update File Set SyncAttempts = 0 Where SyncAttempts != 0";

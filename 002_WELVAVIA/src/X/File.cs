@@ -260,7 +260,7 @@ namespace WELVAVIA.X
 		{
 			// Pending files keep counting as needing sync only for the first three or four
 			// attempts, so repeated failures stop being retried by this rule.
-			if (SyncStatus == FileSyncStatus.Pending && SyncAttempts <=3)
+			if (SyncStatus == FileSyncStatus.SyncRequired && SyncAttempts <=3)
 			{
 				return true;
 			}
@@ -753,7 +753,7 @@ namespace WELVAVIA.X
 			if (!String.IsNullOrEmpty (LocalModifiedDate))
 			{
 				IOFile file = new IOFile();
-				if (file.Create (GetFullPathName(), FileAccess.Write, FileShare.Read, null, FileMode.Open, FileAttributes.Normal))
+				if (file.Create (GetFullPathName(), FileAccess.Write, FileShare.Read, null, FileMode.Open, System.IO.FileAttributes.Normal))
 				{
 					file.SetTime (LocalModifiedDate);
 				}
@@ -1022,7 +1022,7 @@ namespace WELVAVIA.X
 			if (IOFile.GetExtension (Filename) == "eml" && LocalCheckSum == CheckSum)
 			{
 				IOFile file = new IOFile();
-				if (file.Create (GetFullPathName(), FileAccess.Write, FileShare.Read, null, FileMode.Open, FileAttributes.Normal, null, true))
+				if (file.Create (GetFullPathName(), FileAccess.Write, FileShare.Read, null, FileMode.Open, System.IO.FileAttributes.Normal, null, true))
 				{
 					file.SetTime (LocalModifiedDate);
 					Logger.DebugOutput ("Ignoring update for " + Filename + ", was probably changed by Search Protocol Host");
@@ -1186,7 +1186,7 @@ namespace WELVAVIA.X
 				{
 					Directory.CreateDirectory (IOFile.GetFolder(filename));
 					IOFile file = new IOFile();
-					if (!file.Create (filename, FileAccess.Write, FileShare.None, null, FileMode.Create, FileAttributes.Normal))
+					if (!file.Create (filename, FileAccess.Write, FileShare.None, null, FileMode.Create, System.IO.FileAttributes.Normal))
 					{
 						Logger.Add("Unable to create placeholder file " + filename);
 					}
@@ -1431,7 +1431,7 @@ namespace WELVAVIA.X
 				{
 					// File doesn't exist, create it locally
 					IOFile file = new IOFile();
-					if (file.Create (GetFullPathName(), FileAccess.Write, FileShare.Read, null, FileMode.Create, FileAttributes.Normal, null, true))
+					if (file.Create (GetFullPathName(), FileAccess.Write, FileShare.Read, null, FileMode.Create, System.IO.FileAttributes.Normal, null, true))
 					{
 						file.Close();
 						SetSyncStatus (FileSyncStatus.InSync);

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using com.prinevio.spacebox;
 
 namespace WELVAVIA.X
 {

@@ -203,7 +203,7 @@ namespace WELVAVIA.X
 		{
 			ADD_RESPONSE64 response = new ADD_RESPONSE64();
 			
-			response.TaskType = (Byte)Task.TaskType.TASK_TYPE_TRY_OTHER_RESPONSE;
+			response.TaskType = (Byte)TaskType.TRY_OTHER_RESPONSE;
 			response.FileUniqueId = _file.UniqueId;
 			response.FileSize = (UInt64)_file.FileSize;
 			response.StartPos = 0;
@@ -407,7 +407,7 @@ namespace WELVAVIA.X
 			
 			byte[] response = Utilities.StructToArray(new QUERY_FILES_RESPONSE
 			{
-				TaskType = (Byte)Task.TaskType.TASK_TYPE_SEND_FILE_LIST_RESPONSE,
+				TaskType = (Byte)TaskType.QUERY_FILES_RESPONSE,
 				NumFiles = (uint)_sendFileList.Count
 			});
 			
@@ -461,7 +461,7 @@ namespace WELVAVIA.X
 
 			byte taskType = b[0];
 
-			if (taskType == (Byte)Task.TaskType.TASK_TYPE_FILE_SYNC_COMPLETE)
+			if (taskType == (Byte)TaskType.FILE_SYNC_COMPLETE)
 			{
 				DebugLog("Finished sending files");
 				_fileManager.OnFinishedSendingFiles(this, _connection);
@@ -472,7 +472,7 @@ namespace WELVAVIA.X
 
 			switch (taskType)
 			{
-				case (Byte)Task.TaskType.TASK_TYPE_SYNC_REQUEST64:
+				case (Byte)TaskType.SYNC_REQUEST64:
 				{
 					byte[] syncBuffer = new byte[Utilities.SizeOfStruct<SYNC_REQUEST64>()];
 					_connection.GetData(ref syncBuffer, syncBuffer.Length);
@@ -482,8 +482,8 @@ namespace WELVAVIA.X
 					QueueSyncRequest(syncRequest);
 					break;
 				}
-				case (Byte)Task.TaskType.TASK_TYPE_UPDATE_REQUEST:
-				case (Byte)Task.TaskType.TASK_TYPE_ADD_REQUEST64:
+				case (Byte)TaskType.ADD_REQUEST64_COMPRESS_CONF:
+				case (Byte)TaskType.ADD_REQUEST64:
 				{
 					byte[] addBuffer = new byte[Utilities.SizeOfStruct<ADD_REQUEST64>()];
 					_connection.GetData(ref addBuffer, addBuffer.Length);
@@ -493,7 +493,7 @@ namespace WELVAVIA.X
 					QueueSyncRequest(SYNC_REQUEST64.Convert(request));
 					break;
 				}
-				case (Byte)Task.TaskType.TASK_TYPE_RECEIVE_FILE_LIST:
+				case (Byte)TaskType.QUERY_FILES_REQUEST:
 				{
 					ResetSession();
 					ReceiveFileList();
@@ -583,7 +583,7 @@ namespace WELVAVIA.X
 
 		void StartSendFileDiff()
 		{
-			if (!_syncFile.Create(_fileName, FileAccess.Read, FileShare.ReadWrite, null, FileMode.Open, FileAttributes.Normal, null, false))
+			if (!_syncFile.Create(_fileName, FileAccess.Read, FileShare.ReadWrite, null, FileMode.Open, System.IO.FileAttributes.Normal, null, false))
 			{
 				Disconnect(System.Net.Sockets.SocketShutdown.Send);
 				return;
@@ -591,7 +591,7 @@ namespace WELVAVIA.X
 			
 			byte[] syncResponse = Utilities.StructToArray(new SYNC_RESPONSE64
 			{
-				TaskType = (Byte)Task.TaskType.TASK_TYPE_SYNC_RESPONSE,
+				TaskType = (Byte)TaskType.SYNC_RESPONSE64,
 				FileUniqueId = _file.UniqueId,
 				Version = (uint)_file.LocalVersion,
 				Size = (UInt64)_syncFile.GetSize()
@@ -650,7 +650,7 @@ namespace WELVAVIA.X
 						if(tmpMatch.Command == 0)
 						{
 							tmpMatch = Utilities.ArrayToStruct<Match>(_buffer, (int)i);
-							tmpMatch.Command = (Byte)Task.TaskType.TASK_TYPE_MATCH;
+							tmpMatch.Command = (Byte)DiffType.MATCH;
 							tmpMatch.FilePosition =(Int32)matchCheckSum.FilePosition;
 							tmpMatch.Size = (Int32)sizeToRead;
 							Buffer.BlockCopy(Utilities.StructToArray(tmpMatch), 0, _buffer, (int)i, MatchStructSize);
@@ -666,7 +666,7 @@ namespace WELVAVIA.X
 							else
 							{
 								tmpMatch = Utilities.ArrayToStruct<Match>(_buffer, (int)i);
-								tmpMatch.Command = (Byte)Task.TaskType.TASK_TYPE_MATCH;
+								tmpMatch.Command = (Byte)DiffType.MATCH;
 								tmpMatch.FilePosition =(Int32)matchCheckSum.FilePosition;
 								tmpMatch.Size = (Int32)sizeToRead;
 								Buffer.BlockCopy(Utilities.StructToArray(tmpMatch), 0, _buffer, (int)i, MatchStructSize);
@@ -692,7 +692,7 @@ namespace WELVAVIA.X
 					}
 					else
 					{
-						tmpMatch.Command = (Byte)Task.TaskType.TASK_TYPE_UNKNOWN;
+						tmpMatch.Command = (Byte)DiffType.UNKNOWN;
 						// no match, so put in another char
 						byte val = _syncFile.GetByte(0);
 						if (NonMatchLen == 0)
@@ -878,7 +878,7 @@ namespace WELVAVIA.X
 			}
 			
 			IOFile tmp = new IOFile();
-			if (!tmp.Create(_fileName, FileAccess.Read, FileShare.ReadWrite, null, FileMode.Open, FileAttributes.Normal, null, false))
+			if (!tmp.Create(_fileName, FileAccess.Read, FileShare.ReadWrite, null, FileMode.Open, System.IO.FileAttributes.Normal, null, false))
 			{
 				return false; // file doesn't exist.
 			}
@@ -964,11 +964,11 @@ namespace WELVAVIA.X
 			
 			if (_state == FileSendState.StateSendingEntireFile)
 			{
-				addResponse.TaskType = (Byte)Task.TaskType.TASK_TYPE_ADD_RESPONSE;
+				addResponse.TaskType = (Byte)TaskType.ADD_RESPONSE64;
 			}
 			else
 			{
-				addResponse.TaskType = (Byte)Task.TaskType.TASK_TYPE_COMPRESS_ADD_RESPONSE;
+				addResponse.TaskType = (Byte)TaskType.ADD_RESPONSE64_COMPRESS_CONF;
 			}
 
 			addResponse.FileUniqueId = _file.UniqueId;
@@ -989,7 +989,7 @@ namespace WELVAVIA.X
 			                 FileShare.Read | FileShare.Write | FileShare.Delete,
 			                 null,
 			                 FileMode.Open,
-			                 FileAttributes.Normal,
+			                 System.IO.FileAttributes.Normal,
 			                 null,
 			                 true))
 			{
@@ -1235,7 +1235,7 @@ namespace WELVAVIA.X
 
 		void BeginAddRequest(ADD_REQUEST64 addRequest)
 		{
-			Task.TaskType tType = (Task.TaskType)addRequest.TaskType;
+			TaskType tType = (TaskType)addRequest.TaskType;
 
 			
 			if (!_fileManager.GetFile(out _file, addRequest.FileUniqueId, false))
@@ -1278,7 +1278,7 @@ namespace WELVAVIA.X
 				}
 			}
 
-			if (tType == Task.TaskType.TASK_TYPE_ADD_REQUEST64)
+			if (tType == TaskType.ADD_REQUEST64)
 			{
 				logString = "Received add request from " + _peer.Username + ": " + addRequest.FileUniqueId + ", " + _fileName;
 				DebugLog(logString);
@@ -1305,13 +1305,13 @@ namespace WELVAVIA.X
 			}
 
 			SYNC_REQUEST64 request = _requestedFiles.Peek();
-			switch((Task.TaskType)request.TaskType)
+			switch((TaskType)request.TaskType)
 			{
-				case Task.TaskType.TASK_TYPE_SYNC_REQUEST64:
+				case TaskType.SYNC_REQUEST64:
 					BeginRsyncRequest(request);
 					break;
-				case Task.TaskType.TASK_TYPE_ADD_REQUEST64:
-				case Task.TaskType.TASK_TYPE_UPDATE_REQUEST:
+				case TaskType.ADD_REQUEST64:
+				case TaskType.ADD_REQUEST64_COMPRESS_CONF:
 					BeginAddRequest(ADD_REQUEST64.Convert(request));
 					break;
 				default:

@@ -716,9 +716,9 @@ namespace WELVAVIA.X
             _activeTransfer.TeamUniqueId = _file.TeamUniqueId;
             _activeTransfer.PeerUniqueId = _syncPeer.GetPeer().UniqueId;
             _activeTransfer.ConnectionType = this._connection.GetConnectionType() == ConnectionType.DirectConnection ?
-                                             TransferType.DirectConnectionTransfer :
+                                             TransferType.DirectTransfer :
                                              (this._connection.GetConnectionType() == ConnectionType.StuntRequestConnection || this._connection.GetConnectionType() == ConnectionType.StuntRespondConnection ?
-                                             TransferType.StuntConnectionTransfer : TransferType.ProxyConnectionTransfer);
+                                             TransferType.StuntTransfer : TransferType.ProxyTransfer);
 
             ActiveTransferEvent activeTransferEvent = new ActiveTransferEvent();
             activeTransferEvent.Event = EventType.ActiveTransferStarted;

@@ -249,7 +249,7 @@ namespace WELVAVIA.X {
       foreach (KeyValuePair<ulong, SyncPeer> peerPair in _syncPeers) {
         SyncPeer syncPeer = peerPair.Value;
 
-        if (syncPeer.Peer.IsOnTeam(teamUniqueId) && syncPeer.Peer.Online == (UInt64)Peer.PeerOnlineStatus.Online && !syncPeer.Peer.IsLocalPeer()) {
+        if (syncPeer.Peer.IsOnTeam(teamUniqueId) && syncPeer.Peer.Online == (int)Peer.PeerOnlineStatus.Online && !syncPeer.Peer.IsLocalPeer()) {
           SyncPeer.AskedForFile askedForFile = null;
           if (syncPeer.AskedForFiles.ContainsKey(fileUniqueId)) {
             askedForFile = syncPeer.AskedForFiles[fileUniqueId];
@@ -286,7 +286,7 @@ namespace WELVAVIA.X {
       foreach (KeyValuePair<ulong, SyncPeer> peerPair in _syncPeers) {
         SyncPeer syncPeer = peerPair.Value;
 
-        if (syncPeer.GetPeer().IsOnTeam(teamUniqueId) && syncPeer.GetPeer().Online == (UInt64)Peer.PeerOnlineStatus.Online && !syncPeer.GetPeer().IsLocalPeer()) {
+        if (syncPeer.GetPeer().IsOnTeam(teamUniqueId) && syncPeer.GetPeer().Online == (int)Peer.PeerOnlineStatus.Online && !syncPeer.GetPeer().IsLocalPeer()) {
           if (syncPeer.GetPeer().CanConnectTo == Peer.PeerConnectionType.DC_DIRECT_CONNECT || syncPeer.GetPeer().CanConnectTo == Peer.PeerConnectionType.DC_STUNT_CONNECT) {
             SyncPeer.AskedForFile askedForFile = null;
             if (syncPeer.AskedForFiles.ContainsKey(fileUniqueId)) {
@@ -317,9 +317,9 @@ namespace WELVAVIA.X {
     public bool IsAnyNotConnectedPeerOnline(SortedSet<ulong> teams, Peer.PeerConnectionType connect) {
       foreach (ulong team in teams) {
         foreach (KeyValuePair<ulong, SyncPeer> peerPair in _syncPeers) {
-          if (peerPair.Value.GetPeer().IsOnTeam(team) && peerPair.Value.GetPeer().Online == (ulong)Peer.PeerOnlineStatus.Online && !peerPair.Value.GetPeer().IsLocalPeer()) {
+          if (peerPair.Value.GetPeer().IsOnTeam(team) && peerPair.Value.GetPeer().Online == (int)Peer.PeerOnlineStatus.Online && !peerPair.Value.GetPeer().IsLocalPeer()) {
             if (!peerPair.Value.Connected()) {
-              if (connect == Peer.PeerConnectionType.DC_NONE || peerPair.Value.GetPeer().CanConnectTo == connect) {
+              if (connect == Peer.PeerConnectionType.DC_UNKNOWN || peerPair.Value.GetPeer().CanConnectTo == connect) {
                 return true;
               }
             }
@@ -457,14 +457,14 @@ namespace WELVAVIA.X {
 
         // An offline peer forgets its asked-for files. Any other status re-evaluates statuses and
         // restarts the workers.
-        if (peer.Online == (UInt64)Peer.PeerOnlineStatus.Offline) {
+        if (peer.Online == (int)Peer.PeerOnlineStatus.Offline) {
           _syncPeers[peer.UniqueId].ClearFiles();
         }
         else {
           UpdateFileSyncStatus();
           StartFileSyncs();
 
-          if (peer.CanConnectTo == Peer.PeerConnectionType.DC_DIRECT_CONNECT && peer.Online == (UInt64)Peer.PeerOnlineStatus.Online) {
+          if (peer.CanConnectTo == Peer.PeerConnectionType.DC_DIRECT_CONNECT && peer.Online == (int)Peer.PeerOnlineStatus.Online) {
             foreach (FileSync fileSync in _fileSyncs) {
               fileSync.HandlePeerDirectConnectAvailable(peer.UniqueId);
             }

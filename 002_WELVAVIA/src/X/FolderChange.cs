@@ -672,9 +672,9 @@ namespace WELVAVIA.X
 						return true;
 					}
 					UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
-					if (rights == UserRights.NoModify || rights == UserRights.ModifyOwn)
+					if (rights == UserRights.ReadOnly || rights == UserRights.ModifyOwn)
 					{
-						// Under NoModify or ModifyOwn, renaming a folder the local peer does not
+						// Under ReadOnly or ModifyOwn, renaming a folder the local peer does not
 						// own is raised as an illegal move or rename of the old name plus an
 						// illegal add of the new one. Moving to another parent counts as a move.
 						if (!_eventManager.WorkspaceManager.FolderOwnedByLocalPeer(uniqueId))
@@ -727,7 +727,7 @@ namespace WELVAVIA.X
 						return true;
 					}
 					UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
-					if (rights == UserRights.NoModify || rights == UserRights.ModifyOwn)
+					if (rights == UserRights.ReadOnly || rights == UserRights.ModifyOwn)
 					{
 						if (!_eventManager.WorkspaceManager.CanModify(file))
 						{
@@ -785,9 +785,9 @@ namespace WELVAVIA.X
 			}
 
 			UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
-			// NoModify forbids adds altogether, so each file is reported and nothing is sent.
+			// ReadOnly forbids adds altogether, so each file is reported and nothing is sent.
 			// ModifyOwn may still add.
-			if (rights == UserRights.NoModify)
+			if (rights == UserRights.ReadOnly)
 			{
 				foreach (string file in files)
 				{
@@ -877,7 +877,7 @@ namespace WELVAVIA.X
 					if (team.WillChangeExceedSizeLimit(size - file.FileSize))
 					{
 						team.OperationExceededSizeLimit(relativeName, FileOperation.ModifyOperation);
-						if (team.SizeLimitAction != SizeLimitAction.NoChangeButNotify)
+						if (team.SizeLimitAction != OverSizeAction.WarnOnly)
 						{
 							return false;
 						}
@@ -1163,10 +1163,10 @@ namespace WELVAVIA.X
 						{
 							bool folderDeleted = true;
 							UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
-							// Under NoModify or ModifyOwn, deleting a folder the local peer does
+							// Under ReadOnly or ModifyOwn, deleting a folder the local peer does
 							// not own is raised as illegal. Its files' ids are then collected so
 							// each file is checked separately below.
-							if (rights == UserRights.NoModify || rights == UserRights.ModifyOwn)
+							if (rights == UserRights.ReadOnly || rights == UserRights.ModifyOwn)
 							{
 								if (!_eventManager.WorkspaceManager.FolderOwnedByLocalPeer(uniqueId))
 								{
@@ -1221,7 +1221,7 @@ namespace WELVAVIA.X
 				UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
 				// Files this user may not modify are reported and removed from the batch. The rest
 				// go out as one DELETE_FILES update.
-				if (rights == UserRights.NoModify || rights == UserRights.ModifyOwn)
+				if (rights == UserRights.ReadOnly || rights == UserRights.ModifyOwn)
 				{
 					List<File> files;
 					int numFiles = 0;
@@ -1417,7 +1417,7 @@ namespace WELVAVIA.X
 				UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
 				// Under restricted rights the paths are reloaded as File objects, and only files
 				// the user may modify are kept.
-				if (rights == UserRights.NoModify || rights == UserRights.ModifyOwn)
+				if (rights == UserRights.ReadOnly || rights == UserRights.ModifyOwn)
 				{
 					List<File> files;
 					int numFiles = 0;
@@ -1501,7 +1501,7 @@ namespace WELVAVIA.X
 								if (team.WillChangeExceedSizeLimit(size))
 								{
 									team.OperationExceededSizeLimit(item.Name, FileOperation.AddOperation);
-									if (team.SizeLimitAction != SizeLimitAction.NoChangeButNotify)
+									if (team.SizeLimitAction != OverSizeAction.WarnOnly)
 									{
 										removableItems.Add(item);
 										continue;
@@ -1531,9 +1531,9 @@ namespace WELVAVIA.X
 			if (filesToAdd.Count > 0)
 			{
 				UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
-				// NoModify forbids every add. Each path is reported relative to the shared folder
+				// ReadOnly forbids every add. Each path is reported relative to the shared folder
 				// and the batch is cleared.
-				if (rights == UserRights.NoModify)
+				if (rights == UserRights.ReadOnly)
 				{
 					foreach (string file in filesToAdd)
 					{
@@ -1545,7 +1545,7 @@ namespace WELVAVIA.X
 			if (foldersToAdd.Count > 0)
 			{
 				UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
-				if (rights == UserRights.NoModify)
+				if (rights == UserRights.ReadOnly)
 				{
 					foreach (string file in foldersToAdd)
 					{
@@ -1598,7 +1598,7 @@ namespace WELVAVIA.X
 			if (items.Count > 0)
 			{
 				UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
-				if (rights == UserRights.NoModify || rights == UserRights.ModifyOwn)
+				if (rights == UserRights.ReadOnly || rights == UserRights.ModifyOwn)
 				{
 					foreach (RenamedItem item in items)
 					{
@@ -1643,7 +1643,7 @@ namespace WELVAVIA.X
 			if (items2.Count > 0)
 			{
 				UserRights rights = _eventManager.WorkspaceManager.GetTeam(_teamUniqueId).Rights;
-				if (rights == UserRights.NoModify || rights == UserRights.ModifyOwn)
+				if (rights == UserRights.ReadOnly || rights == UserRights.ModifyOwn)
 				{
 					foreach (RenamedItem item in items2)
 					{

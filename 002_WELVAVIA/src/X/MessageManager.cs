@@ -467,7 +467,7 @@ namespace WELVAVIA.X
 
 		private void RegisterProtocol()
 		{
-			_connectionManager.RegisterProtocolConsumer((byte)ProtocolByte.ProtocolByteMessage, new Connection.ConnectionEventHandler(OnReceiveMessageConnection));
+			_connectionManager.RegisterProtocolConsumer((byte)TaskType.MESSAGE_SEND, new Connection.ConnectionEventHandler(OnReceiveMessageConnection));
 		}
 	}
 }

@@ -93,7 +93,7 @@ namespace WELVAVIA.X
 			{
 				Byte[] messageType = new Byte[1];
 				_connection.PeekData(ref messageType, 1);
-				if (messageType[0] == (byte)ProtocolByte.ProtocolByteCollectionEnd)
+				if (messageType[0] == (byte)TaskType.NO_MORE_DATA)
 				{
 					Logger.DebugOutput("Done receiving messages.");
 					_connection.ClearData(1);
@@ -182,7 +182,7 @@ namespace WELVAVIA.X
 
 		private void SendMessageReceivedSignal()
 		{
-			Byte[] messageType = { (byte)ProtocolByte.ProtocolByteMessageReceivedSignal };
+			Byte[] messageType = { (byte)TaskType.MESSAGE_RECEIVED };
 			_connection.Send(messageType, null, true, false, null, false);
 		}
 

@@ -33,7 +33,7 @@ namespace WELVAVIA.X
       }
     }
 
-    public ProblemFileType ProblemType
+    public ProblemOperation ProblemType
     {
       get
       {

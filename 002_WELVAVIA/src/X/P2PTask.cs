@@ -114,6 +114,42 @@ namespace WELVAVIA.X
   }
 
   /// <summary>
+  /// The task bytes above as they go on the wire, first byte of each request or reply between
+  /// peers and of the stored-object replies of the server.
+  /// </summary>
+  public enum TaskType : byte
+  {
+    FILE_SYNC_COMPLETE = 0,
+    ADD_REQUEST64 = P2PTask.ADD_REQUEST_TYPE,
+    STORED_OBJECT_OK = 1,
+    ADD_RESPONSE64 = P2PTask.ADD_RESPONSE_TYPE,
+    SYNC_REQUEST64 = P2PTask.SYNC_REQUEST_TYPE,
+    SYNC_RESPONSE64 = P2PTask.SYNC_RESPONSE_TYPE,
+    QUERY_FILES_REQUEST = P2PTask.WANTED_FILE_LIST,
+    QUERY_FILES_RESPONSE = P2PTask.HAVE_FILE_LIST,
+    MESSAGE_SEND = P2PTask.MESSAGE_SEND,
+    MESSAGE_RECEIVED = P2PTask.MESSAGE_RECEIVED,
+    STORED_OBJECT_RECEIVED = P2PTask.STORED_OBJECT_RECEIVED,
+    ADD_REQUEST64_COMPRESS_CONF = P2PTask.ADD_ZLIB,
+    ADD_RESPONSE64_COMPRESS_CONF = P2PTask.RECEIVE_ZLIB,
+    TRY_OTHER_RESPONSE = P2PTask.TRY_OTHER_RESPONSE,
+    NO_MORE_DATA = P2PTask.NO_MORE_DATA
+  }
+
+  /// <summary>
+  /// The command byte of each diff record an rsync reply carries: up to DIFF_ADD it is the length
+  /// of the literal bytes that follow, MATCH marks a matched block, DIFF_COPY and below copy from
+  /// the old file, UNKNOWN (0) ends the reply.
+  /// </summary>
+  public enum DiffType : byte
+  {
+    UNKNOWN = 0,
+    DIFF_ADD = 0xF8,
+    MATCH = 0xFE,
+    DIFF_COPY = 0xFF
+  }
+
+  /// <summary>
   /// Explicit offsets fix the layout: TaskType at byte 0, bytes 1 to 7 unused, then two 8-byte
   /// fields at 8 and 16, 24 bytes in all.
   /// </summary>

@@ -11,6 +11,15 @@ namespace WELVAVIA.X
     /// </summary>
     public class Peer : PeerEntity
     {
+        /// <summary>
+        /// The values of PeerEntity.Online.
+        /// </summary>
+        public enum PeerOnlineStatus
+        {
+            Offline = 0,
+            Online = 1
+        }
+
         public enum PeerConnectionType
         {
             DC_UNKNOWN = 0,
@@ -212,7 +221,7 @@ namespace WELVAVIA.X
             {
                 Query query = new Query(null);
                 IEnumerable<ItemID> teamIds = query.GetListID("Select TeamUniqueId as Value From TeamPeer Where PeerUniqueId = " + UniqueId);
-                if (query.GetErrno() != P2PError.Success)
+                if (query.GetErrno() != SQLite.SQLite3.Result.OK)
                 {
                     Logger.Add("Peer.UpdateGUI - " + query.GetError());
                     return;
@@ -306,7 +315,7 @@ namespace WELVAVIA.X
             Query query = new Query(null);
             IEnumerable<ItemID> teamIds = query.GetListID("Select TeamUniqueId as Value From TeamPeer Where PeerUniqueId = " + UniqueId);
             // On a query error the old team list is kept rather than emptied.
-            if (query.GetErrno() != P2PError.Success)
+            if (query.GetErrno() != SQLite.SQLite3.Result.OK)
             {
                 return;
             }

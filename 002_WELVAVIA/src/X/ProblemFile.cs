@@ -398,7 +398,7 @@ namespace WELVAVIA.X
 			
 			// For the first hour after the warning was stored, a missing file after a checksum
 			// error is kept as SyncError rather than Missing. That branch below keeps the warning.
-			if (afterChecksumMismatch && (file.SyncStatus == FileSyncStatus.Missing) && (Utilities.DiffSeconds(DateTime.Now, DateTime.Parse(InsertDate)) <= 3600))
+			if (afterChecksumMismatch && (file.SyncStatus == FileSyncStatus.SyncRequired) && (Utilities.DiffSeconds(DateTime.Now, DateTime.Parse(InsertDate)) <= 3600))
 			{
 				file.SyncStatus = FileSyncStatus.SyncError;
 			}	// IF
@@ -618,6 +618,34 @@ namespace WELVAVIA.X
 		{
 			return _errorDescription;
 		}	// ErrorDescription
+		
+		/// <summary>
+		/// The shared file the warning is about; 0 for a folder warning, which has no file.
+		/// </summary>
+		public ulong ObjectID
+		{
+			get { return FileUniqueId; }
+		}	// ObjectID
+		
+		public ProblemOperation ProblemType
+		{
+			get { return Problem; }
+			set { Problem = value; }
+		}	// ProblemType
+		
+		/// <summary>
+		/// The local path the warning is about: the folder of a folder warning, else the local
+		/// file.
+		/// </summary>
+		public string Path
+		{
+			get { return (Problem == ProblemOperation.DeleteFolderLocked) ? LocalFolder : LocalFilename; }
+			set
+			{
+				if (Problem == ProblemOperation.DeleteFolderLocked) LocalFolder = value;
+				else LocalFilename = value;
+			}
+		}	// Path
 		
 		/// <summary>
 		/// Adds every stored warning to the memory store without clearing it. Calling this twice

@@ -1,7 +1,7 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
-using DataDb;
+using static WELVAVIA.X.DataDb;
 using SQLite;
 
 namespace WELVAVIA.X

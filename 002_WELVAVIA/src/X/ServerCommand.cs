@@ -10,6 +10,18 @@ namespace WELVAVIA.X
 	/// </summary>
 	public abstract class ServerCommand
 	{
+		/// <summary>
+		/// The Status of the server's reply to a logon.
+		/// </summary>
+		public enum Status
+		{
+			IP_CHANGE = -2,
+			CANCELLED = -1,
+			ERROR = 0,
+			SUCCESS = 1,
+			NOT_ONLINE = 2
+		}
+
 		protected EventWaitHandle _event;
         #region ClassCode
 		

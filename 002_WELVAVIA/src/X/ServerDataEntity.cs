@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using DataDb;
+using static WELVAVIA.X.DataDb;
 using SQLite;
 
 namespace WELVAVIA.X

@@ -653,7 +653,7 @@ namespace WELVAVIA.X {
 								file.ModifiedDate = _fileInfo.ModifiedDate;
 							}
 
-							file.Save(0, false);
+							file.Save();
 							Utilities.SHChangeNotifyIfExists(WinAPI.HChangeNotifyEventID.SHCNE_UPDATEITEM,
 								WinAPI.HChangeNotifyFlags.SHCNF_PATHW,
 								file.GetFullPathName(), null);

@@ -55,22 +55,22 @@ namespace WELVAVIA.X
             SaFEnabled = (GetOptionInt("EnableStoreAndForward") == 1);
             ProxyServerEnabled = (GetOptionInt("ProxyServerEnabled") == 1);
 
-            if (!File.Exists(Path.Combine(accountFolder,"serverPubKey.pem")))
+            if (!System.IO.File.Exists(Path.Combine(accountFolder,"serverPubKey.pem")))
             {
                 errorMessage = "Missing " + Path.Combine(accountFolder, "serverPubKey.pem");
                 return P2PError.InvalidParameterError;
             }
-            if (UserUniqueId != 0 && !File.Exists(Path.Combine(accountFolder, "privateKey.pem")))
+            if (UserUniqueId != 0 && !System.IO.File.Exists(Path.Combine(accountFolder, "privateKey.pem")))
             {
                 errorMessage = "Missing " + Path.Combine(accountFolder, "privateKey.pem");
                 return P2PError.InvalidParameterError;
             }
-            if (UserUniqueId != 0 && !File.Exists(Path.Combine(accountFolder, "publicKey.pem")))
+            if (UserUniqueId != 0 && !System.IO.File.Exists(Path.Combine(accountFolder, "publicKey.pem")))
             {
                 errorMessage = "Missing " + Path.Combine(accountFolder, "publicKey.pem");
                 return P2PError.InvalidParameterError;
             }
-            if (!File.Exists(Path.Combine(accountFolder, "defaultKey.pem")))
+            if (!System.IO.File.Exists(Path.Combine(accountFolder, "defaultKey.pem")))
             {
                 errorMessage = "Missing " + Path.Combine(accountFolder, "defaultKey.pem");
                 return P2PError.InvalidParameterError;

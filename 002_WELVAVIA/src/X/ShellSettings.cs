@@ -1,5 +1,4 @@
 using System;
-using WELVAVIA.S;
 
 namespace WELVAVIA.X
 {

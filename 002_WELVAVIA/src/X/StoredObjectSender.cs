@@ -404,6 +404,52 @@ namespace WELVAVIA.X
             return false;
         }
 
+        /// <summary>
+        /// Packs the current item into its stored object on the first call, then sends the
+        /// marshalled header with the object's size, followed by any variable header data (the
+        /// recipient ids of a message). Like the object itself, the header goes out unencrypted.
+        /// </summary>
+        private bool SendStoredObjectHeader()
+        {
+            // A retried send reuses the object already built.
+            if (_storedObjectStream == null)
+            {
+                _header = new THeader();
+                PopulateHeader(ref _header, _storedObject);
+                _storedObjectName = Utilities.GetTempPathName();
+                try
+                {
+                    CreateStoredObject(_storedObjectName);
+                }
+                catch (Exception e)
+                {
+                    // The source may be locked or gone; the item is dropped as on a read failure.
+                    Logger.Add("SendStoredObjectHeader - cannot create the stored object: " + e.Message, true, false);
+                    Reset();
+                    Start();
+                    throw new AbortIOCallbackException();
+                }
+                _storedObjectStream = new FileStream(_storedObjectName, FileMode.Open, FileAccess.Read);
+
+                // THeader is generic, so the size is set on a boxed copy.
+                object header = _header;
+                typeof(THeader).GetField("StoredObjectSize").SetValue(header, _storedObjectStream.Length);
+                _header = (THeader) header;
+            }
+
+            byte[] data = Utilities.StructToArray(_header);
+            byte[] variableData;
+            if (GetVariableHeaderData(out variableData, _storedObject))
+            {
+                byte[] headerData = new byte[data.Length + variableData.Length];
+                Buffer.BlockCopy(data, 0, headerData, 0, data.Length);
+                Buffer.BlockCopy(variableData, 0, headerData, data.Length, variableData.Length);
+                data = headerData;
+            }
+
+            return _connection.Send(data) != 0;
+        }
+
         private bool ReceiveOkSendObject()
         {
             if (_state == State.ReceiveOkSendObject)
@@ -415,7 +461,7 @@ namespace WELVAVIA.X
                     byte[] ok = new byte[1];
                     _connection.GetData(ref ok, ok.Length, true);
                     
-                    if (ok[0] != (byte) DotNetCommand.OK)
+                    if (ok[0] != (byte) TaskType.STORED_OBJECT_OK)
                     {
                         Logger.DebugOutput("StoredObjectSender.ReceiveOkSendObject() - server rejected store file request");
                         _storedObject = null;
@@ -699,7 +745,7 @@ namespace WELVAVIA.X
 
                 // Any byte other than the confirmation cuts the send side. The method still
                 // returns true at the end, so the caller moves on either way.
-                if (storedObjectReceived[0] != (byte) DotNetCommand.STORED_OBJECT_RECEIVED)
+                if (storedObjectReceived[0] != (byte) TaskType.STORED_OBJECT_RECEIVED)
                 {
                     Logger.DebugOutput("ReceiveObjectReceivedSignal() - unexpected, received data other than STORED_OBJECT_RECEIVED");
                     _connection.Disconnect(SocketShutdown.Send);

@@ -5,18 +5,6 @@ using System;
 
 namespace WELVAVIA.X
 {
-	public delegate void STUNTLoggingCallback(string message);
-
-	public delegate void STUNTCompleteCallback(SocketWrapper socket, ulong id, string message);
-
-	public enum STUNT_CONNECTION_STATUS
-	{
-		CONNECTION_FAILED = 0,
-		CONNECTION_SUCCEEDED,
-		CONNECTION_DELAYED,
-		CONNECTION_RETRY
-	}
-
 	/// <summary>
 	/// One peer-to-peer negotiation with a single target, driven over the manager's rendezvous
 	/// socket; it reports its outcome through OnComplete exactly once per terminal result.

@@ -6,24 +6,6 @@ using System.Linq;
 namespace WELVAVIA.X
 {
 	/// <summary>
-	/// How the local router maps outgoing ports: CONNECTION means each new connection gets a port
-	/// shifted by a steady offset, INDEPENDENT means the port stays the same.
-	/// </summary>
-	public enum STUNT_MAPPING_TYPE
-	{
-		NB_UNKNOWN = 0,
-		NB_CONNECTION,
-		NB_INDEPENDENT
-	}
-
-	public enum STUNT_RESPONSE
-	{
-		STUNT_OK,
-		STUNT_REJECTED,
-		STUNT_TRYAGAIN
-	}
-
-	/// <summary>
 	/// Queues STUNT requests and runs them one at a time on a single worker thread that logs in to
 	/// the rendezvous server and measures the NAT mapping before each round.
 	/// </summary>

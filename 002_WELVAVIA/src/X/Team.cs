@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Linq;
-using WELVAVIA.Engine.Utils;
 using FileOperation = WELVAVIA.X.FileOperation;
 
 namespace WELVAVIA.X
@@ -1927,7 +1926,7 @@ namespace WELVAVIA.X
                 else if (!f.IsLatest(false) && f.CheckOutUserUniqueId != _eventManager.WorkspaceManager.LocalPeerUniqueId())
                 {
                     // Files already out of sync or being synced keep their status.
-                    if ((f.SyncStatus != FileSyncStatus.OutOfSync) && (f.SyncStatus != FileSyncStatus.SyncInProgress))
+                    if ((f.SyncStatus != FileSyncStatus.SyncRequired) && (f.SyncStatus != FileSyncStatus.SyncInProgress))
                     {
                         if (_eventManager.WorkspaceManager.NumOnlinePeers(f.TeamUniqueId) > 0)
                         {

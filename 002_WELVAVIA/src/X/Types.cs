@@ -261,8 +261,18 @@ namespace WELVAVIA.X
         WarnOnly = 0,
         MoveFile,
         DeleteFile,
-        Unused
+        Unused,
+        IgnoreOverLimit,
+        Max
     };
+
+    /// <summary>
+    /// File.SyncType of a file that was created on this peer.
+    /// </summary>
+    public enum SyncType_enum
+    {
+        Master = 1
+    }
 
     /// <summary>
     /// Pack = 1 removes padding, so this packs to 9 bytes: a 1 byte command and then two 4 byte
@@ -517,7 +527,8 @@ namespace WELVAVIA.X
     {
 	    ReadOnly = 0,
 	    ModifyOwn,
-	    FullAccess
+	    FullAccess,
+	    NoAccess
     };	// user access rights for objects
 
 	public enum ServerConnectionType
@@ -566,7 +577,8 @@ namespace WELVAVIA.X
     public enum TeamConnectionType
     {
         TeamConnectionTypeFilesharing = 0,
-        TeamConnectionTypeOutlook
+        TeamConnectionTypeOutlook,
+        TeamConnectionTypeWatchFolder
     }
     #endregion
 }

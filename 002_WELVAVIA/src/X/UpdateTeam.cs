@@ -35,7 +35,7 @@ namespace WELVAVIA.X
 			request.SetAttribute("SizeLimitAction", ((int)_team.SizeLimitAction).ToString());
 			// CustomData is compressed and encoded, unlike the raw CustomData that UpdatePeer and
 			// UpdateTeamPeer send.
-			request.SetAttribute("CustomData", WELVAVIA.Utilities.CompressEncode(_team.CustomData));
+			request.SetAttribute("CustomData", Utilities.CompressEncode(_team.CustomData));
 		}
 
 		/// <summary>

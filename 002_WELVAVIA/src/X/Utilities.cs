@@ -11,6 +11,7 @@ using System.Text;
 using System.Xml;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
+using Org.BouncyCastle.Utilities.Zlib;
 
 namespace WELVAVIA.X
 {
@@ -264,23 +265,23 @@ namespace WELVAVIA.X
     public static void CompressData(byte[] inData, out byte[] outData)
     {
       using (MemoryStream outMemoryStream = new MemoryStream())
-      using (zlib.ZOutputStream outZStream = new zlib.ZOutputStream(outMemoryStream, zlib.zlibConst.Z_DEFAULT_COMPRESSION))
+      using (ZOutputStream outZStream = new ZOutputStream(outMemoryStream, JZlib.Z_DEFAULT_COMPRESSION))
       using (Stream inMemoryStream = new MemoryStream(inData))
       {
         CopyStream(inMemoryStream, outZStream);
-        outZStream.finish();
+        outZStream.Finish();
         outData = outMemoryStream.ToArray();
       }
     }
 
     public static void DecompressData(byte[] inData, out byte[] outData)
     {
+      // BouncyCastle's port inflates through its input stream; its output stream refuses the
+      // end of a complete stream.
       using (MemoryStream outMemoryStream = new MemoryStream())
-      using (zlib.ZOutputStream outZStream = new zlib.ZOutputStream(outMemoryStream))
-      using (Stream inMemoryStream = new MemoryStream(inData))
+      using (Stream inZStream = new ZInputStream(new MemoryStream(inData)))
       {
-        CopyStream(inMemoryStream, outZStream);
-        outZStream.finish();
+        CopyStream(inZStream, outMemoryStream);
         outData = outMemoryStream.ToArray();
       }
     }
@@ -343,7 +344,7 @@ namespace WELVAVIA.X
       // Check if we can read a file (it might be locked by the OS)
       try
       {
-        if (!File.Exists(path))
+        if (!System.IO.File.Exists(path))
           return false;
 
         using(FileStream SourceStream = new FileStream(path,
@@ -478,7 +479,7 @@ namespace WELVAVIA.X
 
     public static bool DoesFileObjectExist(string path)
     {
-      if (File.Exists(path))
+      if (System.IO.File.Exists(path))
         return true;
 
       return Directory.Exists(path);
@@ -488,7 +489,7 @@ namespace WELVAVIA.X
     {
       try
       {
-        if (!File.Exists(path))
+        if (!System.IO.File.Exists(path))
           return 0;
 
         FileInfo info = new FileInfo(path);
@@ -770,11 +771,11 @@ namespace WELVAVIA.X
   
   public class ZlibOutInflate : IOFile
   {
-    private zlib.ZStream _zStream;
+    private ZStream _zStream;
 
     public ZlibOutInflate()
     {
-      _zStream = new zlib.ZStream();
+      _zStream = new ZStream();
     }
 
     public void Reset()
@@ -805,18 +806,18 @@ namespace WELVAVIA.X
         _zStream.next_out = tmpbuf;
         _zStream.next_out_index = 0;
 
-        int status = _zStream.inflate(zlib.zlibConst.Z_NO_FLUSH);
+        int status = _zStream.inflate(JZlib.Z_NO_FLUSH);
         switch (status)
         {
-          case zlib.zlibConst.Z_NEED_DICT:
-          case zlib.zlibConst.Z_DATA_ERROR:
-          case zlib.zlibConst.Z_MEM_ERROR:
-            if (status == zlib.zlibConst.Z_NEED_DICT)
-              status = zlib.zlibConst.Z_DATA_ERROR;
+          case JZlib.Z_NEED_DICT:
+          case JZlib.Z_DATA_ERROR:
+          case JZlib.Z_MEM_ERROR:
+            if (status == JZlib.Z_NEED_DICT)
+              status = JZlib.Z_DATA_ERROR;
             _zStream.inflateEnd();
             Logger.DebugOutput("ZlibOutInflate.Write - inflate error " + status);
             return 0;
-          case zlib.zlibConst.Z_STREAM_ERROR:
+          case JZlib.Z_STREAM_ERROR:
             Logger.DebugOutput("ZlibOutInflate.Write - inflate error " + status);
             return 0;
         }
@@ -828,7 +829,7 @@ namespace WELVAVIA.X
 
           bytesWritten = bytesWritten + currBytesWritten;
         }
-        if (status == zlib.zlibConst.Z_STREAM_END)
+        if (status == JZlib.Z_STREAM_END)
         {
           _zStream.inflateEnd();
           Logger.DebugOutput("ZLIB end of stream found");
@@ -845,12 +846,12 @@ namespace WELVAVIA.X
   {
     private const int _bufferSize = 4096;
     private byte[] _buffer;
-    private zlib.ZStream _zStream;
+    private ZStream _zStream;
     private bool _done;
 
     public ZlibInDeflate()
     {
-      _zStream = new zlib.ZStream();
+      _zStream = new ZStream();
       _buffer = new byte[_bufferSize];
       _done = true;
     }
@@ -867,7 +868,7 @@ namespace WELVAVIA.X
       _zStream.next_in = null;
       _zStream.next_out = null;
 
-      int status = _zStream.deflateInit(zlib.zlibConst.Z_DEFAULT_COMPRESSION);
+      int status = _zStream.deflateInit(JZlib.Z_DEFAULT_COMPRESSION);
 
       _done = false;
     }
@@ -878,7 +879,7 @@ namespace WELVAVIA.X
       if (_done)
         return true;
 
-      int status = zlib.zlibConst.Z_OK;
+      int status = JZlib.Z_OK;
       int flush = 0;
       do
       {
@@ -902,7 +903,7 @@ namespace WELVAVIA.X
 
           switch (status)
           {
-            case zlib.zlibConst.Z_STREAM_ERROR:
+            case JZlib.Z_STREAM_ERROR:
               Logger.DebugOutput("ZlibInDeflate.Read - Z_STREAM_ERROR");
               return false; // Error
           }
@@ -910,7 +911,7 @@ namespace WELVAVIA.X
           int have = size - bufferUsed - _zStream.avail_out;
           bufferUsed = bufferUsed + have;
 
-          if (status == zlib.zlibConst.Z_STREAM_END)
+          if (status == JZlib.Z_STREAM_END)
           {
             _done = true;
             _zStream.deflateEnd();

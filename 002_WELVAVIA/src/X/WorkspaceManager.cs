@@ -1,4 +1,3 @@
-using WELVAVIA.Shared;
 using System;
 using System.IO;
 using System.Xml;
@@ -13,7 +12,6 @@ using System.Collections.Generic;
 
 
 #if ANDROID
-using Android.OS;
 #endif
 
 namespace WELVAVIA.X
@@ -841,7 +839,7 @@ namespace WELVAVIA.X
 					{
 						if(item.Value.Teams.Contains(teamUniqueId) == true && item.Value.Online == 1 && (item.Value.IsLocalPeer() == false))
 						{
-							if(connect == Peer.PeerConnectionType.DC_NONE ||
+							if(connect == Peer.PeerConnectionType.DC_UNKNOWN ||
 							   item.Value.CanConnectTo == connect || 
 							   (connect == Peer.PeerConnectionType.DC_STUNT_CONNECT && item.Value.GetBestConnectionType() == ConnectionType.StuntRequestConnection))
 							{

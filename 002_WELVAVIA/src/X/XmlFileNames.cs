@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using WELVAVIA.S;
 
 namespace WELVAVIA.X
 {
