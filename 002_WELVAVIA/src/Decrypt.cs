@@ -484,7 +484,9 @@ namespace WELVAVIA
 
 						if(remainingBufferSize > 0)
 						{
-							Buffer.BlockCopy(_buffer, _bytesProcessed + 128 + pad, _buffer, 16, remainingBufferSize + 32);
+							// The valid bytes end at _bufferSize - 16 (the trailer was shifted down by 16), so
+							// only remainingBufferSize bytes are moved: 32 more would read past a full buffer.
+							Buffer.BlockCopy(_buffer, _bytesProcessed + 128 + pad, _buffer, 16, remainingBufferSize);
 						}
 
 						_bytesProcessed = 16;

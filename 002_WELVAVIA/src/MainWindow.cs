@@ -623,7 +623,7 @@ public class MainWindow: Gtk.Window
 
 	protected void OnBuyNowActionActivated (object sender, EventArgs e)
 	{
-		Process.Start(L8n.LocalizedString("Key_URLLicenceInfoButtonBuy"));		
+		Process.Start("xdg-open", L8n.LocalizedString("Key_URLLicenceInfoButtonBuy"));		
 	}
 	
 	protected void OnTransferStatusActionActivated (object sender, EventArgs e)
@@ -667,7 +667,7 @@ public class MainWindow: Gtk.Window
     	// and '?' as they are, so those characters in the text are not escaped.
     	url = Uri.EscapeUriString(url);
 		
-		var p = Process.Start(url);				
+		var p = Process.Start("xdg-open", url);				
 	}
 	
 	public void SaveWindowPosition()

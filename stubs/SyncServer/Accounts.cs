@@ -223,7 +223,8 @@ namespace SyncServer
 		private XElement TeamSummary(string name, Team team)
 		{
 			var members = _server.Members(team.Id);
-			XElement element = new XElement(name, new XAttribute("Name", team.Name ?? string.Empty), new XAttribute("NumPeers", members.Count));
+			// the client reads TEAM@Name but INVITATION@Team (P2PProcessor.GetInfoAboutInvitation)
+			XElement element = new XElement(name, new XAttribute(name == "INVITATION" ? "Team" : "Name", team.Name ?? string.Empty), new XAttribute("NumPeers", members.Count));
 			foreach (string email in members.Select(m => _server.Db.Find<Device>(m.DeviceId).Email).Distinct())
 			{
 				element.Add(new XElement("USER", new XAttribute("Email", email)));

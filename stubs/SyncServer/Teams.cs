@@ -20,7 +20,7 @@ namespace SyncServer
 			server.Register("InviteUser", InviteUser);
 			server.Register("InviteResponse", InviteResponse);
 			server.Register("CancelInvitation", CancelInvitation);
-			server.Register("RemoveUser", CancelInvitation);
+			server.Register("RemoveUser", RemoveUser);
 			server.Register("RemovePeer", RemovePeer);
 			server.Register("LeaveTeam", LeaveTeam);
 			server.Register("DeleteTeam", DeleteTeam);
@@ -130,7 +130,8 @@ namespace SyncServer
 		}
 
 		/// <summary>
-		/// CancelInvitation and RemoveUser: withdraws the invitation of an e-mail.
+		/// CancelInvitation (and RemoveUser of an e-mail that is only invited): withdraws the
+		/// invitation of an e-mail.
 		/// </summary>
 		private void CancelInvitation(Call call)
 		{
@@ -145,6 +146,32 @@ namespace SyncServer
 			foreach (Device device in _server.DevicesOf(invite.Email))
 			{
 				_server.Push(call, device.Id, true, new XElement("INVITE_DELETED", new XAttribute("TeamUniqueId", teamId)));
+			}
+		}
+
+		/// <summary>
+		/// RemoveUser: takes every device of the e-mail out of the folder, each told by
+		/// USER_REMOVED (the caller too, when it leaves this way: the client ignores the reply),
+		/// and drops the e-mail's invitation.
+		/// </summary>
+		private void RemoveUser(Call call)
+		{
+			long teamId = call.Long("TeamUniqueId");
+			_server.RequireMember(teamId, call.DeviceId);
+			var members = _server.DevicesOf(call.Text("Email")).Select(d => _server.Membership(teamId, d.Id)).Where(m => m != null).ToList();
+			if (members.Count == 0)
+			{
+				CancelInvitation(call);
+				return;
+			}
+			Invite invite = _server.FindInvite(teamId, call.Text("Email"));
+			if (invite != null)
+			{
+				_server.Db.Delete(invite);
+			}
+			foreach (Member member in members)
+			{
+				_server.RemoveMember(call, member, true);
 			}
 		}
 

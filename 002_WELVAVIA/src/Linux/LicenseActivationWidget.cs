@@ -86,7 +86,7 @@ namespace WELVAVIA.Linux {
 			protected void OnButtonBuyClicked(object sender, EventArgs e) {
 				// The purchase URL comes from the localized strings, so each language can point to
 				// its own page.
-				System.Diagnostics.Process.Start(L8n.LocalizedString("Key_URLLicenceInfoButtonBuy"));
+				System.Diagnostics.Process.Start("xdg-open", L8n.LocalizedString("Key_URLLicenceInfoButtonBuy"));
 			}
 
     }

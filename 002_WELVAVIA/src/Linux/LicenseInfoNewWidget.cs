@@ -140,7 +140,7 @@ namespace WELVAVIA.Linux {
 		}
 
 			protected void OnButtonBuyNowClicked(object sender, EventArgs e) {
-				System.Diagnostics.Process.Start(L8n.LocalizedString("Key_URLLicenceInfoButtonBuy"));
+				System.Diagnostics.Process.Start("xdg-open", L8n.LocalizedString("Key_URLLicenceInfoButtonBuy"));
 			}
 
   }

@@ -380,6 +380,7 @@ namespace WELVAVIA.Linux
                                 user_set_path = string.Empty;
                             }                            
                         }
+                        selectFolderDialog.Destroy();
                     }
                     else
                     {

@@ -144,7 +144,7 @@ namespace WELVAVIA.Linux
 			this._buttonSyncFolderLink.Show();
 			this._buttonSyncFolderLink.Clicked += delegate(object _s, EventArgs _e) {
 				// Reads _syncFolder when clicked, so a click before SyncFolder is set throws.
-				Process.Start("file://" + _syncFolder.FSPath);
+				Process.Start("xdg-open", "file://" + _syncFolder.FSPath);
 			};
 		}
 

@@ -275,7 +275,7 @@ namespace WELVAVIA.Linux
 					popupMenu.Append (new Gtk.SeparatorMenuItem ());
 					menuItem = new Gtk.MenuItem(L8n.LocalizedString("Key_OpenInExplorer"));
 					menuItem.Activated += ( sender, e ) => {
-						Process.Start (string.Format ("file://{0}", network.FSPath));
+						Process.Start ("xdg-open", string.Format ("file://{0}", network.FSPath));
 					};
 					popupMenu.Append(menuItem);
 
@@ -483,9 +483,9 @@ namespace WELVAVIA.Linux
 					}
 					AppManager.Instance.CacheGeneral.networkCopy.QuotaSize = (long)page2.FolderSizeLimit;
 					AppManager.Instance.CacheGeneral.networkCopy.QuotaWarningLimit = page2.RemainingSizeWarning;
-					// A QuotaExceededAction of 0 selects MoveFile. Any other value selects
-					// WarningOnly.
-					AppManager.Instance.CacheGeneral.networkCopy.QuotaSizeExceededAction = (page2.QuotaExceededAction == 0) ? QuotaSizeLimitExceededAction.MoveFile : QuotaSizeLimitExceededAction.WarningOnly;
+					// The combo lists "warning only" at 0 and "move to recycle bin" at 1
+					// (NewSyncFolder3Widget.SetControlValues).
+					AppManager.Instance.CacheGeneral.networkCopy.QuotaSizeExceededAction = (page2.QuotaExceededAction == 1) ? QuotaSizeLimitExceededAction.MoveFile : QuotaSizeLimitExceededAction.WarningOnly;
 					AppManager.Instance.CacheGeneral.curQuotaTask = QuotaTask.ValidationComplete;
 
 					bool isFolderInDocuments = page1.IsFolderInDocuments;
@@ -718,7 +718,7 @@ namespace WELVAVIA.Linux
 				// FolderPath is the folder chosen in this wizard's Apply, so the folder opened is
 				// the one just joined.
 				if (page2.OpenSyncFolder)
-					Process.Start (string.Format ("file://{0}", this.FolderPath));
+					Process.Start ("xdg-open", string.Format ("file://{0}", this.FolderPath));
 				assistant.Destroy ();
 			};
 			assistant.Prepare += (o, args) => {
@@ -806,13 +806,14 @@ namespace WELVAVIA.Linux
 
 		#region Public Functions
 		/// <summary>
-		/// The network list is refreshed on the calling thread. The store is rebuilt on the GTK
-		/// thread, with Ready folders listed first and invitations after them.
+		/// The network list is refreshed and the store rebuilt together on the GTK thread (a
+		/// refresh from another thread would change the list while it is read), with Ready folders
+		/// listed first and invitations after them.
 		/// </summary>
 		public void UpdateSyncFolderList()
 		{
-			AppManager.Instance.UpdateNetworkList ();
 			Application.Invoke (delegate(object sender, EventArgs e) {
+				AppManager.Instance.UpdateNetworkList ();
 				//iterate through the network list and add the networks
 				this._syncFolderListStore.Clear ();
 				foreach (GuiCacheNetwork network in AppManager.Instance.TeamTableDataSource.Items) {

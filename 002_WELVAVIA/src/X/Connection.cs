@@ -224,10 +224,10 @@ namespace WELVAVIA.X
 
             // A socket already present is replaced. Its send side is shut down first unless a
             // shutdown was already started, and a pending disconnect is completed so its callbacks
-            // still fire.
+            // still fire. A socket whose connect failed is not shut down (Shutdown throws there).
             if (_socket != null)
             {
-                if (!_shutdownInitiated)
+                if (!_shutdownInitiated && _socket.Connected)
                 {
                     _socket.Shutdown(SocketShutdown.Send);
                 }

@@ -1739,7 +1739,7 @@ namespace WELVAVIA.X
 					}
 					// A failed delete, usually because the file is locked, is recorded as a
 					// problem file so it can be retried later.
-					if (!IOFile.Delete (GetFullPathName(), rollToRecycleBin))
+					if (!IOFile.Delete (GetFullPathName(), !rollToRecycleBin))
 					{
 						ProblemFile pf = new ProblemFile(_eventManager, _fileManager);
 						pf.LocalFilename = GetFullPathName();

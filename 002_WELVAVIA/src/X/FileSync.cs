@@ -568,9 +568,11 @@ namespace WELVAVIA.X
                         peer.NeedsDiscovering = true;
                         DiscoverPeer.StartAll();
                     }
-                    // If we are currently stunting, mark the peer as disconnectable
+                    // If we are currently stunting, mark the peer as disconnectable, unless discovery has
+                    // found it directly reachable meanwhile
                     else if (_attemptingConnectionType == ConnectionType.StuntRequestConnection &&
-                             peer.CanConnectTo != Peer.PeerConnectionType.DC_CANT_CONNECT)
+                             peer.CanConnectTo != Peer.PeerConnectionType.DC_CANT_CONNECT &&
+                             peer.CanConnectTo != Peer.PeerConnectionType.DC_DIRECT_CONNECT)
                     {
                         DebugLog("FileSync.OnConnectTimeout. Set Connection type of peer" + peer.UsernameAndDevice() + " to DC_CANT_CONNECT");
                         peer.SetConnectionType(Peer.PeerConnectionType.DC_CANT_CONNECT);
@@ -832,6 +834,10 @@ namespace WELVAVIA.X
 								_syncPeer.SetConnected(true);
 								return true;
 							}
+							if (_state == State.SendRequest && _attemptingConnectionType != connectType)
+							{   // GetConnection failed through OnConnectTimeout, whose Start already connected another way
+								return true;
+							}
 							_state = currentState;
 						}
 					}
@@ -871,7 +877,7 @@ namespace WELVAVIA.X
                     callback.OnReadTimeout = OnReadTimeout;
                     callback.ClassName = ClassName();
 
-                    _attemptingConnectionType = _syncPeer.GetPeer().GetBestConnectionType();
+                    ConnectionType connectType = _attemptingConnectionType = _syncPeer.GetPeer().GetBestConnectionType();
 
                     AddToLog("Try to connect to " + _syncPeer.GetPeer().UsernameAndDevice() + " via " + Connection.ConnectionTypeToString(_attemptingConnectionType), false);
                     State currentState = _state;
@@ -881,6 +887,10 @@ namespace WELVAVIA.X
                     {
                         TeamUniqueId = checkFile.TeamUniqueId;
                         _syncPeer.SetConnected(true);
+                        return true;
+                    }
+                    if (_state == State.SendRequest && _attemptingConnectionType != connectType)
+                    {   // GetConnection failed through OnConnectTimeout, whose Start already connected another way
                         return true;
                     }
                     _state = currentState;
@@ -1036,7 +1046,7 @@ namespace WELVAVIA.X
             byte[] sendData = new byte[data.Length * 8];
             Buffer.BlockCopy(data, 0, sendData, 0, sendData.Length);
 
-            if (!_connection.Send(sendData, _syncPeer.GetPeer().PublicKey))
+            if (!_connection.Send(sendData, _syncPeer.GetPeer().PublicKey, true))
             {
                 AddToLog("Send() failed.");
                 Logger.Add("FileSync.SendSyncRequest Send", true);

@@ -76,6 +76,29 @@ namespace WELVAVIA.X
 			}
 			return false;
 		}
+
+		/// <summary>
+		/// EntityVector&lt;ServerDataEntity&gt; finds this by name (EventManager.ChangeToOtherServer).
+		/// </summary>
+		public static bool RetrieveRecordsWhere(string whereClause, List<ServerDataEntity> list)
+		{
+			IEnumerable<ServerData> result = new Query().GetList<ServerData>(baseServerDataRetrieve + whereClause);
+			if (result == null)
+			{
+				return false;
+			}
+			foreach (ServerData item in result)
+			{
+				ServerDataEntity entity = new ServerDataEntity();
+				entity.UniqueId = (ulong)item.UniqueId;
+				entity.Address = item.Address;
+				entity.Port = item.Port;
+				entity.Primary = item.PrimaryServer;
+				entity._new = false;
+				list.Add(entity);
+			}
+			return true;
+		}
 		
 		public void Copy(ServerDataEntity src)
 		{

@@ -1601,8 +1601,8 @@ namespace WELVAVIA.X
 				else
 					return false;
 				
-				// if the rights are NoAccess then we can't modify
-			} else if (file.GetTeam ().Rights == UserRights.NoAccess) {
+				// if the rights are ReadOnly then we can't modify
+			} else if (file.GetTeam ().Rights == UserRights.ReadOnly) {
 				return false;
 
 				// otherwise are ModifyAny or FullAccess and we can modify
