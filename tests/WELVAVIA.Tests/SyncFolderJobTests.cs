@@ -34,27 +34,10 @@ namespace WELVAVIA.Tests
 
 		public void Dispose()
 		{
-			StopProgram();
 			_home.Dispose();
 			foreach (string folder in _folders.Concat(new[] { ProgramHome.Folder + "." + Alice, ProgramHome.Folder + "." + Bob }).Where(Directory.Exists))
 			{
 				Directory.Delete(folder, true);
-			}
-		}
-
-		/// <summary>
-		/// The fixture's stop (it lets the program's threads go and forgets the program).
-		/// </summary>
-		private static void StopProgram()
-		{
-			try
-			{
-				typeof(ProgramHome).GetMethod("StopProgram", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-			}
-			catch (TargetInvocationException e)
-			{
-				Console.WriteLine("H6DEBUG stop failed: " + e.InnerException);
-				typeof(AppManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			}
 		}
 
@@ -107,7 +90,7 @@ namespace WELVAVIA.Tests
 		/// </summary>
 		private void Become(string email)
 		{
-			StopProgram();
+			ProgramHome.Stop();
 			Directory.Move(ProgramHome.Folder, ProgramHome.Folder + "." + _running);
 			string kept = ProgramHome.Folder + "." + email;
 			if (Directory.Exists(kept))
@@ -115,7 +98,7 @@ namespace WELVAVIA.Tests
 				Directory.Move(kept, ProgramHome.Folder);
 				_home.Restart();
 				// the start's logon (StartSyncAdmin) on a pool thread, as the program's UI timer runs
-				// it: on the test's synchronization context it can stall
+				// it: run on the test thread it was seen to stall
 				System.Threading.Tasks.Task.Run(() => ProgramHome.ProcessUserNotifications());
 			}
 			else
@@ -203,7 +186,7 @@ namespace WELVAVIA.Tests
 		{
 			SyncFoldersWidget list = new SyncFoldersWidget();
 			list.GetType().GetMethod("OnButtonNewSyncFolderClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { null, EventArgs.Empty });
-			Gtk.Assistant assistant = Gtk.Window.ListToplevels().OfType<Gtk.Assistant>().Single();
+			Gtk.Assistant assistant = Gtk.Window.ListToplevels().OfType<Gtk.Assistant>().Single(a => a.Visible);
 			NewSyncFolder1Widget namePage = (NewSyncFolder1Widget)assistant.GetNthPage(0);
 			namePage.SyncFolderName = " ab ";
 			Assert.False(assistant.GetPageComplete(namePage));
