@@ -308,7 +308,7 @@ namespace WELVAVIA.Tests
 			return texts;
 		}
 
-		[Fact(Skip = "Its waits time out at random on a loaded machine (issue 7)")]
+		[Fact]
 		public void AddsChangesMovesAndDeletesInASubFolderAreReportedToTheServer()
 		{
 			string file = Path.Combine(_pair.BobProject, "notes", "new.txt");
@@ -332,7 +332,7 @@ namespace WELVAVIA.Tests
 			Assert.True(ProgramHome.Wait(() => _pair.Item("/sub/new.txt") == null));
 		}
 
-		[Fact(Skip = "Its waits time out at random on a loaded machine (issue 7)")]
+		[Fact]
 		public void TheOtherMemberPullsAddsChangesAsDiffRenamesAndDeletes()
 		{
 			string added = Path.Combine("sub", "added.bin");
@@ -360,7 +360,7 @@ namespace WELVAVIA.Tests
 			Assert.True(FileSyncPair.Wait(() => _pair.Same("a.txt")));
 		}
 
-		[Fact(Skip = "Its waits time out at random on a loaded machine (issue 7)")]
+		[Fact]
 		public void WithoutADirectRouteTheFileComesThroughTheRelay()
 		{
 			// the server now gives a port where nothing listens as Alice's address
@@ -383,7 +383,7 @@ namespace WELVAVIA.Tests
 			}
 		}
 
-		[Fact(Skip = "Its waits time out at random on a loaded machine (issue 7)")]
+		[Fact]
 		public void AFileAddedWhileTheMemberIsOfflineIsStoredAndFetchedFromTheServer()
 		{
 			long bob = _pair.Server.DevicesOf(FileSyncPair.Bob).Single().Id;
@@ -399,7 +399,7 @@ namespace WELVAVIA.Tests
 			Assert.Contains(App.P2PProcessor.ActiveTransfers, t => t.ActiveTransfer.Filename == Path.Combine(_pair.BobProject, "stored.bin") && t.ActiveTransfer.ConnectionType == TransferType.ServerRelayTransfer && t.ActiveTransfer.Finished);
 		}
 
-		[Fact(Skip = "Its waits time out at random on a loaded machine (issue 7)")]
+		[Fact]
 		public void TheTransferStatusShowsTheRunningAndFinishedTransfer()
 		{
 			TransferStatusDialog dialog = new TransferStatusDialog();
@@ -433,7 +433,7 @@ namespace WELVAVIA.Tests
 			}
 		}
 
-		[Fact(Skip = "Its waits time out at random on a loaded machine (issue 7)")]
+		[Fact]
 		public void AGuestsChangeShowsTheUnpermittedDialogAndIsUndone()
 		{
 			string doc = Path.Combine(_pair.BobReadonly, "doc.txt");
@@ -447,7 +447,7 @@ namespace WELVAVIA.Tests
 			Assert.Equal(version, _pair.Item("/doc.txt").Version);
 		}
 
-		[Fact(Skip = "Its waits time out at random on a loaded machine (issue 7)")]
+		[Fact]
 		public void PassingTheSizeLimitWarnsAndMovesTheFileOutWithItsDialogs()
 		{
 			// Bob's own folder of 1 MB, warning with 10 % left, files over the limit are moved out
@@ -462,7 +462,7 @@ namespace WELVAVIA.Tests
 			Assert.True(System.IO.File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".local", "share", "Trash", "files", "x.bin")));
 		}
 
-		[Fact(Skip = "Its waits time out at random on a loaded machine (issue 7)")]
+		[Fact]
 		public void AnInsertedAndCutBigFileIsRebuiltFromItsDiff()
 		{
 			string big = Path.Combine(_pair.AliceProject, "sub", "big.bin");
@@ -474,7 +474,7 @@ namespace WELVAVIA.Tests
 			Assert.Equal(diffs + 1, Diffs(id));
 		}
 
-		[Fact(Skip = "Its waits time out at random on a loaded machine (issue 7)")]
+		[Fact]
 		public void AFileThatDoesNotMatchItsChecksumIsNotTakenAndTheSourceRepairsIt()
 		{
 			// the server announces a checksum that the file Alice sends cannot have

@@ -174,7 +174,8 @@ namespace WELVAVIA.Tests
 			}
 			App.SavePeerInfo(true, name, email);
 			App.RaiseEventAccountDataChanged();
-			return true;
+			// CreateUserAccount logs on; the program is online once the engine reports the connection
+			return Wait(() => App.P2PConnected);
 		}
 
 		/// <summary>
