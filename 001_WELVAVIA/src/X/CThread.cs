@@ -24,8 +24,9 @@ namespace WELVAVIA.X {
         retval = false;
       }
       else {
+        // the stop event is set: wait for Run to end, so that what it frees is free on return
+        retval = _thread == null || !_thread.IsAlive || _thread.Join(timeoutMillis);
         _thread = null;
-        retval = true;
       }
       return retval;
     }
