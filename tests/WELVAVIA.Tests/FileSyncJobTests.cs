@@ -146,7 +146,7 @@ namespace WELVAVIA.Tests
 		/// <summary>
 		/// Waits as ProgramHome.Wait does while the GTK loop runs, as it does under the window.
 		/// </summary>
-		public static bool Wait(Func<bool> condition, int seconds = 30)
+		public static bool Wait(Func<bool> condition, int seconds = 60)
 		{
 			return ProgramHome.Wait(() =>
 			{

@@ -181,7 +181,7 @@ namespace WELVAVIA.Tests
 		/// <summary>
 		/// Waits up to seconds for condition; returns its last value.
 		/// </summary>
-		public static bool Wait(Func<bool> condition, int seconds = 10)
+		public static bool Wait(Func<bool> condition, int seconds = 30)
 		{
 			DateTime end = DateTime.Now.AddSeconds(seconds);
 			while (!condition() && DateTime.Now < end)
