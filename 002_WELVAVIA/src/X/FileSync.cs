@@ -985,7 +985,10 @@ namespace WELVAVIA.X
                 Start();
                 return false;
             }
-            int maxFilesInRequest = 3 + Math.Min(_filesNeedingSync.Count, 500);
+            // The list is also changed on the event thread while this runs on the connection's:
+            // the request is sized and filled from one copy of it.
+            File[] filesNeedingSync = _filesNeedingSync.ToArray();
+            int maxFilesInRequest = 3 + Math.Min(filesNeedingSync.Length, 500);
             ulong[] data = new ulong[maxFilesInRequest];
             if (data == null)
             {
@@ -1013,7 +1016,7 @@ namespace WELVAVIA.X
 
             List<File> finallyRemoveFromNeedingSync = new List<File>();
 
-            foreach (File fileNeedingSync in _filesNeedingSync)
+            foreach (File fileNeedingSync in filesNeedingSync)
             {
                 if (numFilesRequested >= 500)
                 {
