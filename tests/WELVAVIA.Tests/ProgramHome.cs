@@ -191,6 +191,39 @@ namespace WELVAVIA.Tests
 			return condition();
 		}
 
+		/// <summary>
+		/// Runs action while a user answers every dialog the program opens (None: not yet);
+		/// returns the texts of the dialogs answered.
+		/// </summary>
+		public static List<string> Answering(Func<Gtk.Dialog, Gtk.ResponseType> answer, Action action)
+		{
+			List<string> texts = new List<string>();
+			uint timer = GLib.Timeout.Add(100, () =>
+			{
+				foreach (Gtk.Dialog dialog in Gtk.Window.ListToplevels().OfType<Gtk.Dialog>().Where(d => d.Visible))
+				{
+					Gtk.ResponseType response = answer(dialog);
+					if (response != Gtk.ResponseType.None)
+					{
+						Gtk.MessageDialog message = dialog as Gtk.MessageDialog;
+						Gtk.AboutDialog about = dialog as Gtk.AboutDialog;
+						texts.Add(message != null ? message.Text : about != null ? about.ProgramName + " " + about.Version : dialog.Title);
+						dialog.Respond(response);
+					}
+				}
+				return true;
+			});
+			try
+			{
+				action();
+			}
+			finally
+			{
+				GLib.Source.Remove(timer);
+			}
+			return texts;
+		}
+
 		public void Dispose()
 		{
 			Stop();

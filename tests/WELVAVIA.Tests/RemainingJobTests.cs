@@ -71,39 +71,6 @@ namespace WELVAVIA.Tests
 		}
 
 		/// <summary>
-		/// Runs action while a user answers every dialog the program opens (None: not yet);
-		/// returns the texts of the dialogs answered.
-		/// </summary>
-		private static List<string> Answering(Func<Gtk.Dialog, Gtk.ResponseType> answer, Action action)
-		{
-			List<string> texts = new List<string>();
-			uint timer = GLib.Timeout.Add(100, () =>
-			{
-				foreach (Gtk.Dialog dialog in Gtk.Window.ListToplevels().OfType<Gtk.Dialog>().Where(d => d.Visible))
-				{
-					Gtk.ResponseType response = answer(dialog);
-					if (response != Gtk.ResponseType.None)
-					{
-						Gtk.MessageDialog message = dialog as Gtk.MessageDialog;
-						Gtk.AboutDialog about = dialog as Gtk.AboutDialog;
-						texts.Add(message != null ? message.Text : about != null ? about.ProgramName + " " + about.Version : dialog.Title);
-						dialog.Respond(response);
-					}
-				}
-				return true;
-			});
-			try
-			{
-				action();
-			}
-			finally
-			{
-				GLib.Source.Remove(timer);
-			}
-			return texts;
-		}
-
-		/// <summary>
 		/// Runs a link handler with xdg-open standing for the desktop's opener; returns what it got.
 		/// </summary>
 		private string Opened(Action action)
@@ -195,7 +162,7 @@ namespace WELVAVIA.Tests
 			Assert.True(ProgramHome.Wait(() => !App.IsPeerInNetwork(name)));
 			App.GetAccountInfo();
 			Assert.True(App.RemovePeerFromServer(App.GetUniquePeerIDFromName(name)));
-			List<string> shown = Answering(d => Gtk.ResponseType.Close, App.TidyUpAccount);
+			List<string> shown = ProgramHome.Answering(d => Gtk.ResponseType.Close, App.TidyUpAccount);
 			Assert.Equal(new[] { L8n.LocalizedString("Key_ShuttingDown") }, shown);
 			Assert.Contains(Notices(), n => n.Action == UserNotification.ActionType.CloseApp);
 			Assert.Equal(string.Empty, Option("Email"));
@@ -224,7 +191,7 @@ namespace WELVAVIA.Tests
 			try
 			{
 				ErrorIO.ID result = ErrorIO.ID.OK;
-				List<string> shown = Answering(d => Gtk.ResponseType.Close, () => result = App.ActivateLicense("ABCD-EFGH-IJKL-MNOP"));
+				List<string> shown = ProgramHome.Answering(d => Gtk.ResponseType.Close, () => result = App.ActivateLicense("ABCD-EFGH-IJKL-MNOP"));
 				Assert.Equal(ErrorIO.ID.ServerNotConnected, result);
 				Assert.Equal(new[] { L8n.LocalizedString("Key_ServerNotAvailable") }, shown);
 			}
@@ -256,7 +223,7 @@ namespace WELVAVIA.Tests
 		[Fact]
 		public void AboutNamesTheProgramAndItsVersion()
 		{
-			List<string> shown = Answering(d => Gtk.ResponseType.Cancel, () => MenuItem("OnDialogInfoActionActivated"));
+			List<string> shown = ProgramHome.Answering(d => Gtk.ResponseType.Cancel, () => MenuItem("OnDialogInfoActionActivated"));
 			Assert.Equal(new[] { "WELVAVIA.Linux " + typeof(MainWindow).Assembly.GetName().Version }, shown);
 		}
 
@@ -278,7 +245,7 @@ namespace WELVAVIA.Tests
 			string moved = NewFolder();
 			Assert.True(NewSyncFolder("Projects", folder));
 			Directory.Delete(folder);
-			List<string> shown = Answering(d =>
+			List<string> shown = ProgramHome.Answering(d =>
 			{
 				Gtk.FileChooserDialog chooser = d as Gtk.FileChooserDialog;
 				if (chooser == null)

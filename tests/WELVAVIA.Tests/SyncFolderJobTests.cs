@@ -138,25 +138,7 @@ namespace WELVAVIA.Tests
 		/// </summary>
 		private static List<string> Answering(Gtk.ResponseType answer, Action action)
 		{
-			List<string> texts = new List<string>();
-			uint timer = GLib.Timeout.Add(100, () =>
-			{
-				foreach (Gtk.MessageDialog dialog in Gtk.Window.ListToplevels().OfType<Gtk.MessageDialog>().Where(d => d.Visible))
-				{
-					texts.Add(dialog.Text);
-					dialog.Respond(answer);
-				}
-				return true;
-			});
-			try
-			{
-				action();
-			}
-			finally
-			{
-				GLib.Source.Remove(timer);
-			}
-			return texts;
+			return ProgramHome.Answering(d => d is Gtk.MessageDialog ? answer : Gtk.ResponseType.None, action);
 		}
 
 		private static string Text(string key, string network)
