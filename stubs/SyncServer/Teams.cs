@@ -194,12 +194,15 @@ namespace SyncServer
 
 		/// <summary>
 		/// Every other member is told it was removed (its client then drops the folder), and the
-		/// invited e-mails that their invitation is gone.
+		/// invited e-mails that their invitation is gone. Only a member with full access may do it.
 		/// </summary>
 		private void DeleteTeam(Call call)
 		{
 			long teamId = call.Long("TeamUniqueId");
-			_server.RequireMember(teamId, call.DeviceId);
+			if (_server.RequireMember(teamId, call.DeviceId).Rights != FullAccess)
+			{
+				throw new Refusal(Refusal.InvalidTeam);
+			}
 			foreach (Member member in _server.Members(teamId).Where(m => m.DeviceId != call.DeviceId))
 			{
 				_server.Push(call, member.DeviceId, true, new XElement("USER_REMOVED", new XAttribute("TeamUniqueId", teamId), new XAttribute("UserUniqueId", member.DeviceId)));

@@ -356,6 +356,12 @@ namespace WELVAVIA.Tests
 
 			System.IO.File.Delete(Path.Combine(_pair.AliceProject, added));
 			Assert.True(FileSyncPair.Wait(() => !System.IO.File.Exists(Path.Combine(_pair.BobProject, added))));
+			// a deleted folder goes on the other side too, not only its files
+			Directory.CreateDirectory(Path.Combine(_pair.AliceProject, "gone"));
+			System.IO.File.WriteAllText(Path.Combine(_pair.AliceProject, "gone", "f.txt"), "f");
+			Assert.True(FileSyncPair.Wait(() => _pair.Same(Path.Combine("gone", "f.txt"))));
+			Directory.Delete(Path.Combine(_pair.AliceProject, "gone"), true);
+			Assert.True(FileSyncPair.Wait(() => !Directory.Exists(Path.Combine(_pair.BobProject, "gone"))));
 			System.IO.File.Move(Path.Combine(_pair.AliceProject, "b.txt"), Path.Combine(_pair.AliceProject, "a.txt"));
 			Assert.True(FileSyncPair.Wait(() => _pair.Same("a.txt")));
 		}

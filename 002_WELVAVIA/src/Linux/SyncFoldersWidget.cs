@@ -506,7 +506,7 @@ namespace WELVAVIA.Linux
 					if (!Utilities.IsEmailAddress(page3.InviteeEmail)) {
 						string errorMessage = L8n.LocalizedString("Key_InvalidEmailAddress");
 						AppManager.Instance.ShowMessage(errorMessage, "WELVAVIA", false, assistant.Toplevel as Gtk.Window);
-						assistant.CurrentPage = (int) NewSyncFolderAssistantPages.AssistantPageSelectFolder;
+						assistant.CurrentPage = (int) (page1.LimitSize ? NewSyncFolderAssistantPages.AssistantPageSelectLimitSize : NewSyncFolderAssistantPages.AssistantPageSelectFolder);
 						return;
 					}
 					AppManager.Instance.CacheGeneral.usersToInvite.Clear();
@@ -617,7 +617,7 @@ namespace WELVAVIA.Linux
 					// Any limit or invite error keeps the user in the wizard by stepping back a
 					// page.
 					if (maximumOLPeersReached || inviteError) {
-						assistant.CurrentPage = (int)NewSyncFolderAssistantPages.AssistantPageSelectFolder;
+						assistant.CurrentPage = (int)(page1.LimitSize ? NewSyncFolderAssistantPages.AssistantPageSelectLimitSize : NewSyncFolderAssistantPages.AssistantPageSelectFolder);
 						return;
 					}
 				}

@@ -714,7 +714,7 @@ namespace WELVAVIA.X
       {
         // Linux does not have a direct function for this like in Windows (Read: No reference platform function), we need process to start a process instead..
         string quotedPath = (path ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
-        Process.Start("gio", "trash \""+ quotedPath + "\"");
+        Process.Start("gio", "trash \""+ quotedPath + "\"").WaitForExit();
       }
       catch (Exception e)
       {
