@@ -268,6 +268,29 @@ namespace WELVAVIA.Tests
 		}
 
 		[Fact]
+		public void AMissingSyncFolderTheServerWillNotDeleteStaysOnItsTemporaryFolder()
+		{
+			string folder = NewFolder();
+			Assert.True(NewSyncFolder("Projects", folder));
+			Directory.Delete(folder);
+			// a member without full access may not delete the sync folder for everyone
+			lock (_home.Server.Server.Lock)
+			{
+				_home.Server.Server.Db.Execute("update Member set Rights = 0");
+			}
+			List<string> shown = ProgramHome.Answering(d => Gtk.ResponseType.DeleteEvent, _home.Restart);
+			string temporary;
+			using (SQLiteConnection db = new SQLiteConnection(Config("data.db")))
+			{
+				temporary = db.ExecuteScalar<string>("select SharePath from Team");
+			}
+			_folders.Add(temporary);
+			Assert.Contains(L8n.LocalizedString("Key_LeaveTeamFailed").Replace("#folder#", temporary), shown);
+			Assert.True(Directory.Exists(temporary));
+			Assert.Single(_home.Server.Server.Db.Table<SyncServer.Team>());
+		}
+
+		[Fact]
 		public void LicenceCheckStartsTheTrialAndStopsSyncingOverTheEditionLimit()
 		{
 			App.LicenseLogic.CheckLicense();

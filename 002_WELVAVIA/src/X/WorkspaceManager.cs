@@ -1675,7 +1675,11 @@ namespace WELVAVIA.X
 		{
 			Team team = new Team(_eventManager, _fileManager);
 			team.UniqueId = teamUniqueId;
-			team.DeleteFromServer();
+			// The callers keep the team and its temporary folder when the server refuses.
+			if (!team.DeleteFromServer())
+			{
+				throw new CError("WorkspaceManager.DeleteOtherTeam()", _eventManager.GetLastErrorDescription());
+			}
 		}
 
 		public bool SetAdditionalEmails(string emailAddresses)
