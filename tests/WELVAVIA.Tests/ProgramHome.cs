@@ -12,6 +12,7 @@ using SQLite;
 using SyncServer;
 using WELVAVIA.Linux;
 using WELVAVIA.X;
+using Xunit;
 
 namespace WELVAVIA.Tests
 {
@@ -222,6 +223,29 @@ namespace WELVAVIA.Tests
 				GLib.Source.Remove(timer);
 			}
 			return texts;
+		}
+
+		/// <summary>
+		/// Runs a link handler with an xdg-open in bin standing for the desktop's opener; returns
+		/// what it got.
+		/// </summary>
+		public static string Opened(string bin, Action action)
+		{
+			string log = Path.Combine(bin, "opened");
+			System.IO.File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nprintf '%s' \"$1\" > " + log + ".tmp && mv " + log + ".tmp " + log + "\n");
+			System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+			string path = Environment.GetEnvironmentVariable("PATH");
+			Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+			try
+			{
+				action();
+				Assert.True(Wait(() => System.IO.File.Exists(log)));
+				return System.IO.File.ReadAllText(log);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+			}
 		}
 
 		public void Dispose()

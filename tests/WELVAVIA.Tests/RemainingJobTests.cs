@@ -71,29 +71,6 @@ namespace WELVAVIA.Tests
 		}
 
 		/// <summary>
-		/// Runs a link handler with xdg-open standing for the desktop's opener; returns what it got.
-		/// </summary>
-		private string Opened(Action action)
-		{
-			string bin = NewFolder();
-			string log = Path.Combine(bin, "opened");
-			System.IO.File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nprintf '%s' \"$1\" > " + log + ".tmp && mv " + log + ".tmp " + log + "\n");
-			System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
-			string path = Environment.GetEnvironmentVariable("PATH");
-			Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-			try
-			{
-				action();
-				Assert.True(ProgramHome.Wait(() => System.IO.File.Exists(log)));
-				return System.IO.File.ReadAllText(log);
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("PATH", path);
-			}
-		}
-
-		/// <summary>
 		/// Takes the notifications queued for the program's UI timer.
 		/// </summary>
 		private static List<UserNotification> Notices()
@@ -208,14 +185,14 @@ namespace WELVAVIA.Tests
 		public void BuyOpensTheShopPageOfTheLanguageFile()
 		{
 			LicenseActivationWidget widget = new LicenseActivationWidget();
-			Assert.Equal(L8n.LocalizedString("Key_URLLicenceInfoButtonBuy"), Opened(() => Handle(widget, "OnButtonBuyClicked")));
+			Assert.Equal(L8n.LocalizedString("Key_URLLicenceInfoButtonBuy"), ProgramHome.Opened(NewFolder(), () => Handle(widget, "OnButtonBuyClicked")));
 			widget.Destroy();
 		}
 
 		[Fact]
 		public void ReportAProblemWritesAMailToSupport()
 		{
-			string mail = Uri.UnescapeDataString(Opened(() => MenuItem("OnReportAProblemActionActivated")));
+			string mail = Uri.UnescapeDataString(ProgramHome.Opened(NewFolder(), () => MenuItem("OnReportAProblemActionActivated")));
 			Assert.StartsWith("mailto:support@vendor.example?subject=WELVAVIA.Linux Problem Report - " + App.ThisPeer.PeerName, mail);
 			Assert.Contains("Account: pia@test.example", mail);
 		}

@@ -317,24 +317,9 @@ namespace WELVAVIA.Tests
 		public void OpenFolderHandsTheFolderToTheDesktopOpener()
 		{
 			GuiCacheNetwork network = Create("Opened");
-			string bin = NewFolder();
-			string log = Path.Combine(bin, "opened");
-			System.IO.File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nprintf '%s' \"$1\" > " + log + ".tmp && mv " + log + ".tmp " + log + "\n");
-			System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
-			string path = Environment.GetEnvironmentVariable("PATH");
-			Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-			try
-			{
-				SyncFolderDetailsWidget details = new SyncFolderDetailsWidget();
-				details.SyncFolder = network;
-				Field<Gtk.LinkButton>(details, "_buttonSyncFolderLink").Click();
-				Assert.True(ProgramHome.Wait(() => System.IO.File.Exists(log)));
-				Assert.Equal("file://" + network.FSPath, System.IO.File.ReadAllText(log));
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("PATH", path);
-			}
+			SyncFolderDetailsWidget details = new SyncFolderDetailsWidget();
+			details.SyncFolder = network;
+			Assert.Equal("file://" + network.FSPath, ProgramHome.Opened(NewFolder(), () => Field<Gtk.LinkButton>(details, "_buttonSyncFolderLink").Click()));
 		}
 
 		[Fact]
