@@ -492,6 +492,8 @@ namespace WELVAVIA.Mac
             // plain, not interlocked, so two timer callbacks landing together can both pass it.
             if (_processUnpermittedFSActions) return;
             _processUnpermittedFSActions = true;
+            try
+            {
             UnpermittedFileOperation unpermittedOperation;
             // Drains every pending operation in one pass; the loop ends only when the queue
             // returns null, so a steady stream of new operations keeps this call running.
@@ -770,9 +772,13 @@ namespace WELVAVIA.Mac
                     }
                 }
             }
-            // Not in a finally block: if the body throws, the flag stays true and later calls
-            // return at once. The caller's catch only logs the error.
+            }
+            finally
+            {
+            // Cleared in a finally block, so the flag is reset even if the body throws. The
+            // caller's catch only logs the error.
             _processUnpermittedFSActions = false;
+            }
         }
 
         void ReleaseDesignerOutlets ()
