@@ -74,6 +74,11 @@ namespace WELVAVIA.Mac
             }
 
             AppSyncStatusChanged();
+
+            if (_statusBarTimer == null)
+            {
+                _statusBarTimer = new Timer(UITimerCallback, null, 0, 1000);
+            }
         }
 
         public override void ViewDidAppear()
@@ -81,6 +86,13 @@ namespace WELVAVIA.Mac
             base.ViewDidAppear();
             if (!ParentFrame.IsEmpty)
                 View.Window.SetFrame(ParentFrame, true);
+        }
+
+        public override void ViewDidDisappear()
+        {
+            base.ViewDidDisappear();
+            _statusBarTimer?.Dispose();
+            _statusBarTimer = null;
         }
 
         public override void PrepareForSegue(NSStoryboardSegue segue, NSObject sender)
