@@ -146,7 +146,20 @@ namespace WELVAVIA.Mac
 
         public static void DecryptBinaryData(String inPath, String outPath, Boolean validateMsg)
         {
-            DecryptBinaryData(inPath, outPath, key, initializationVector);
+            try
+            {
+                DecryptBinaryData(inPath, outPath, key, initializationVector);
+            }
+            catch (CryptographicException)
+            {
+                if(!validateMsg)
+                {
+                    throw;
+                }
+                FileIO.DeleteFileComplete(outPath);
+                DecryptBinaryData(inPath, outPath, oldKey, initializationVector);
+                return;
+            }
             if(validateMsg)
             {
                 Stream stream = new FileStream(outPath, FileMode.Open);
