@@ -156,9 +156,8 @@ namespace WELVAVIA.Mac
 
             // Set the available disk space amount
 
-            var directoryRoot = System.IO.Directory.GetDirectoryRoot(path);
-            // The free space is measured on the root of the folder's volume, not on the folder
-            // path itself.
+            // The free space is read for the volume that holds the folder, once it exists.
+            var directoryRoot = System.IO.Directory.Exists(path) ? path : System.IO.Directory.GetDirectoryRoot(path);
             _availableDiskSpace = DiskData.GetFreeDiskSpace(directoryRoot);
 
             if (_availableDiskSpace < (long)Math.Pow(1024, 3))
