@@ -323,12 +323,15 @@ namespace WELVAVIA.Mac
 			{
 				WriteLine(defaultLogName+" -------LogBufferBegin-----------------------",errorLogName,false);
 
+				string[] bufferLines;
 				lock (logBuffer.SyncRoot)
 				{
-					foreach (String item in logBuffer)
-					{
-						WriteLine(item, errorLogName, false);
-					}
+					bufferLines = new string[logBuffer.Count];
+					logBuffer.CopyTo(bufferLines, 0);
+				}
+				foreach (String item in bufferLines)
+				{
+					WriteLine(item, errorLogName, false);
 				}
 				WriteLine(defaultLogName+" -------LogBufferEnd-----------------------",errorLogName,false);
 
