@@ -367,7 +367,7 @@ namespace WELVAVIA.Mac
 			// before being added, since an NSMenuItem can belong to only one menu.
 			menu.RemoveAllItems();
 			var iTeamRowNumber = (int)TeamTable.SelectedRow;
-			if (iTeamRowNumber > -1) {
+			if (iTeamRowNumber > -1 && iTeamRowNumber < AppManager.Instance.TeamTableDataSource.Items.Count) {
 				var contextMenu = ConstructContextMenu(AppManager.Instance.TeamTableDataSource.Items[iTeamRowNumber]);
 				foreach (var item in contextMenu.ItemArray()) {
 					contextMenu.RemoveItem(item);
