@@ -1221,7 +1221,7 @@ namespace WELVAVIA.Mac
 		
 		public bool InvitationsAvailable()
 		{
-			return _p2p.ReceivedInvitations != null && _p2p.ReceivedMessages.Count > 0;
+			return _p2p.ReceivedInvitations != null && GetReceivedInvitations().Count > 0;
 		}
 
 		public List<P2PInvitation> GetReceivedInvitations()
