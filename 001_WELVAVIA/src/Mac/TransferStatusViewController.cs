@@ -3,6 +3,7 @@ using AppKit;
 using CoreGraphics;
 using Foundation;
 using System.Threading;
+using System.Collections.Generic;
 
 namespace WELVAVIA.Mac
 {
@@ -174,15 +175,31 @@ namespace WELVAVIA.Mac
 				}
 				catch
 				{
-					// Any failure removes an arbitrary item from the bag, not necessarily t, while
-					// the bag is being iterated.
-					ActiveTransferWrapper old;
-					AppManager.Instance.P2PProcessor.ActiveTransfers.TryTake(out old);
+					// Any failure removes t from the bag; other items taken on the way are put back.
+					RemoveTransfer(t);
 				}
 			}
 			if (_transferDelegate == null)
 			{
 				_transferDelegate = new TransferStatusDelegate(_transferDataSource);
+			}
+		}
+		private static void RemoveTransfer(ActiveTransferWrapper target)
+		{
+			var bag = AppManager.Instance.P2PProcessor.ActiveTransfers;
+			var kept = new List<ActiveTransferWrapper>();
+			ActiveTransferWrapper item;
+			while (bag.TryTake(out item))
+			{
+				if (object.Equals(item, target))
+				{
+					break;
+				}
+				kept.Add(item);
+			}
+			foreach (var k in kept)
+			{
+				bag.Add(k);
 			}
 		}
 		/// <summary>
