@@ -753,7 +753,7 @@ namespace WELVAVIA
 				return new ProblemFileEntity()
 				{
 					UniqueId = (ulong)src.UniqueId,
-					FileUniqueId = (ulong)src.UniqueId,
+					FileUniqueId = (ulong)src.FileUniqueId,
 					Problem = (ProblemOperation)src.Problem,
 					Filename = src.Filename,
 					LocalFilename = src.LocalFilename,
