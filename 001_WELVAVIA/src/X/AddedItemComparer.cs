@@ -17,9 +17,10 @@ namespace WELVAVIA.X
 
         public bool Equals(AddedItem elem1, AddedItem elem2)
         {
-            // Substring throws when elem2.Name is no longer than elem1.Name. For example, "a"
+            // No match when elem2.Name is no longer than elem1.Name. For example, "a"
             // matches "a/b" but not "ab".
-            return elem1.Name + Utilities.DirectorySeparator == elem2.Name.Substring(0, elem1.Name.Length + 1) &&
+            return elem2.Name.Length > elem1.Name.Length &&
+                    elem1.Name + Utilities.DirectorySeparator == elem2.Name.Substring(0, elem1.Name.Length + 1) &&
                     elem1.ActionTime < _now &&
                     elem2.ActionTime < _now;
         }
