@@ -120,7 +120,7 @@ namespace WELVAVIA.X
 			}
 			if ( New )
 			{
-				query = "Insert Into ProblemFile (TeamUniqueId, Filename, Problem, LocalFilename, LocalFolder, InsertDate) Values (" + TeamUniqueId + ", '" + Utilities.SqlFix(Filename) + "', " + (int)this.Problem + ", '" + Utilities.SqlFix(LocalFilename) + "', '" + Utilities.SqlFix(LocalFolder) + "', '" + Utilities.SqlFix(InsertDate) + "')";
+				query = "Insert Into ProblemFile (FileUniqueId, TeamUniqueId, Filename, Problem, LocalFilename, LocalFolder, InsertDate) Values (" + FileUniqueId + ", " + TeamUniqueId + ", '" + Utilities.SqlFix(Filename) + "', " + (int)this.Problem + ", '" + Utilities.SqlFix(LocalFilename) + "', '" + Utilities.SqlFix(LocalFolder) + "', '" + Utilities.SqlFix(InsertDate) + "')";
 			}
 			else
 			{
