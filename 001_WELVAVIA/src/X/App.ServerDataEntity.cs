@@ -163,7 +163,8 @@ namespace WELVAVIA.X
 				UniqueId = (ulong)serverData.UniqueId,
 				Address = serverData.Address,
 				Port = serverData.Port,
-				Primary = serverData.PrimaryServer
+				Primary = serverData.PrimaryServer,
+				_new = false
 			};
 		}
 
