@@ -29,6 +29,7 @@ namespace WELVAVIA.X
 		private Events _events;
 		private Queue<Work> _workQueue;
 		private Boolean _running;
+		private readonly object _calculateLock = new object ();
 
 		public ChecksumThread ()
 		{
@@ -37,6 +38,7 @@ namespace WELVAVIA.X
 			_events.StopEvent = new EventWaitHandle (false, EventResetMode.ManualReset);
 
 			_checksumThread = new Thread (new ThreadStart (this.Start));
+			_checksumThread.IsBackground = true;
 			_checksumThread.Start ();
 		}
 
@@ -63,8 +65,10 @@ namespace WELVAVIA.X
 			work.Files = files;
 			work.Callback = callback;
 
-			// The queue is shared with the worker thread without a lock.
-			_workQueue.Enqueue (work);
+			// The queue is shared with the worker thread, so access is locked.
+			lock (_workQueue) {
+				_workQueue.Enqueue (work);
+			}
 
 			Logger.DebugOutput ("Checksums were requested for " + files.Count + " files");
 
@@ -116,16 +120,23 @@ namespace WELVAVIA.X
 		{
 			// One signal may cover several queued requests, so the loop drains the queue
 			// completely.
-			while (_workQueue.Count != 0) {
-				Work work = _workQueue.Dequeue ();
+			lock (_calculateLock) {
+				while (true) {
+					Work work;
+					lock (_workQueue) {
+						if (_workQueue.Count == 0)
+							break;
+						work = _workQueue.Dequeue ();
+					}
 
-				List<string> checksums = new List<string> ();
+					List<string> checksums = new List<string> ();
 
-				foreach (File file in work.Files) {
-					checksums.Add (IOFile.GetMd5CheckSumOverlapped (file.GetFullPathName(), true));
+					foreach (File file in work.Files) {
+						checksums.Add (IOFile.GetMd5CheckSumOverlapped (file.GetFullPathName(), true));
+					}
+
+					work.Callback (work.Files, checksums);
 				}
-
-				work.Callback (work.Files, checksums);
 			}
 		}
 	}
