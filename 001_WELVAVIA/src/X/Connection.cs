@@ -1067,8 +1067,8 @@ namespace WELVAVIA.X
         }
         
         /// <summary>
-        /// This sends everything from _fragmentSent up to _completeSendSize. The size charged to
-        /// the bandwidth manager is that remaining length, not the size of a single fragment.
+        /// This sends from _fragmentSent up to _completeSendSize, or at most one upload allowance
+        /// while a fragmented send is under way. The size charged is the length actually sent.
         /// </summary>
         private bool RealOverlapSend( bool finish )
         {
@@ -1078,6 +1078,9 @@ namespace WELVAVIA.X
                 _prepareNewMessageAfterSent = true;
                 
             Int64 fragmentSize = _completeSendSize - _fragmentSent;
+
+            if ( _isFragmentedSend && fragmentSize > ConnectionManager.Instance.BandwidthManager.GetMaxUpload() )
+                fragmentSize = ConnectionManager.Instance.BandwidthManager.GetMaxUpload();
 
 			_socket.BeginSend( _ioBuffer, (Int32)_fragmentSent, (Int32)(fragmentSize), 0, new AsyncCallback( WriteCallback ), _socket );
 
@@ -1746,8 +1749,8 @@ namespace WELVAVIA.X
 		        Logger.DebugOutput( "Server connection attempt failed, there's nothing to fall back on" );
 		        _callback = new Callback();
 
-			    if ( _callback.OnConnectTimeout != null )
-			        _callback.OnConnectTimeout( connection );
+			    if ( callback != null && callback.OnConnectTimeout != null )
+			        callback.OnConnectTimeout( connection );
 			        
 		        return;
 		    }
