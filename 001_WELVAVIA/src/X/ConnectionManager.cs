@@ -150,6 +150,7 @@ namespace WELVAVIA.X
 					// conn is replaced by ref with the link GetStuntConnection creates. The
 					// lambdas capture the variable, so they see that new link, not the one added
 					// just above.
+					RemoveConnection(conn);
 					return GetStuntConnection(peer, clb, ref conn);
 				}
 			}
@@ -528,7 +529,9 @@ namespace WELVAVIA.X
 		{
 			Logger.DebugOutput("ConnectionManager.StuntCallbackConnect. Set Connection type of peer"+ peer.UsernameAndDevice() + " to DC_STUNT_CONNECT");
 			peer.SetConnectionType(Peer.PeerConnectionType.DC_STUNT_CONNECT);
-			// The link may already be in the list from GetStuntConnection, so it can appear twice.
+			// The link may already be in the list from GetStuntConnection, so any existing entry is
+			// dropped before adding it.
+			RemoveConnection(connection);
 			AddConnection(connection);
 			connection.State = ConnectionState.Connected;
 			connection.SetCallback(callback);
