@@ -327,9 +327,9 @@ namespace WELVAVIA.X {
     [Table("TeamPeer")]
     public class TeamPeer {
       /// <summary>
-      /// With the team id as sole primary key, each team can hold only one peer row.
+      /// The team id is indexed rather than the key, so a team can hold several peer rows.
       /// </summary>
-      [PrimaryKey]
+      [Indexed]
       public long TeamUniqueId { get; set; }
       [Indexed]
       public long PeerUniqueId { get; set; }
