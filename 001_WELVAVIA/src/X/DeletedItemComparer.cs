@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace WELVAVIA.X
@@ -17,8 +18,8 @@ namespace WELVAVIA.X
 
         public bool Equals(DeletedItem elem1, DeletedItem elem2)
         {
-            // Substring throws when elem2.Name is no longer than elem1.Name.
-            return elem1.Name + Utilities.DirectorySeparator == elem2.Name.Substring(0, elem1.Name.Length + 1) &&
+            // elem2.Name must start with elem1.Name followed by the directory separator.
+            return elem2.Name.StartsWith(elem1.Name + Utilities.DirectorySeparator, StringComparison.Ordinal) &&
                     elem1.ActionTime < _now &&
                     elem2.ActionTime < _now;
         }
