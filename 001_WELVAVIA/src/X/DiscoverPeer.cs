@@ -97,7 +97,12 @@ namespace WELVAVIA.X
 				// The connect callback also arrives here, so the first event in CONNECTING sends
 				// the hello.
 				case State.CONNECTING: {
+					UInt64 helloPeerId = _peerUniqueId;
 					SendHello();
+					// SendHello resets and moves on to another peer when this peer has gone.
+					if(_state != State.CONNECTING || _peerUniqueId != helloPeerId) {
+						break;
+					}
 					_state = State.SENT_HELLO;
 					// Allows 3 minutes for the response once the hello is sent.
 					_connection.SetReadTimeout(180000);
@@ -136,6 +141,9 @@ namespace WELVAVIA.X
 			if(conn != null) {
 				conn.SetComplete(true);
 				_connectionManager.OnFinishedWithConnection(conn);
+				if(conn == _connection) {
+					_connection = null;
+				}
 			}
 
 			Continue(peer);
