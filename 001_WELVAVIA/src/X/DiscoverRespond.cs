@@ -51,7 +51,7 @@ public class DiscoverRespond {
                 peer.CanConnectFrom = Peer.PeerConnectionType.DC_IN_PROGRESS;
                 peer.Save( true );
             }
-            Logger.DebugOutput( "Received hello from " + peer.Username );
+            Logger.DebugOutput( "Received hello from " + ( peer != null ? peer.Username : "unknown peer" ) );
             SendResponse();
         } else {
             Logger.DebugOutput( "Not enough data, have " + _connection.GetDataSize() );
