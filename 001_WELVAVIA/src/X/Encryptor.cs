@@ -323,8 +323,8 @@ public class Encryptor : IPasswordFinder {
         bool decryptFirstMessageOnly,
         out int firstMessageSize
     ) {
-        if( _bufferSize + dataSize > 4096 )
-            throw new ArgumentOutOfRangeException( "dataSize" );
+        if( _bufferSize + dataSize > _buffer.Length )
+            Array.Resize( ref _buffer, _bufferSize + dataSize );
 
         //Append the data to _buffer
         Buffer.BlockCopy( data, 0, _buffer, _bufferSize, dataSize );
@@ -355,6 +355,7 @@ public class Encryptor : IPasswordFinder {
                 _bufferSize = 0;
             }
         } catch {
+            _bufferSize = 0;
         }
     }
 
@@ -523,7 +524,10 @@ public class Encryptor : IPasswordFinder {
     /// <returns>The private key from string.</returns>
     /// <param name="pemString">PEM string.</param>
     public static AsymmetricKeyParameter GetPrivateKeyFromString( string pemString ) {
-        object obj = new PemReader(new StreamReader(GenerateStreamFromString(pemString)), new Encryptor()).ReadObject();
+        string password = _privatePassword;
+        Encryptor finder = new Encryptor();
+        _privatePassword = password;
+        object obj = new PemReader(new StreamReader(GenerateStreamFromString(pemString)), finder).ReadObject();
         if (obj is AsymmetricCipherKeyPair) {
             return ((AsymmetricCipherKeyPair) obj).Private;
         }
