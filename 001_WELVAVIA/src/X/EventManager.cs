@@ -83,10 +83,9 @@ namespace WELVAVIA.X
                     {
                         WaitObjectArray[num] = WaitObjectArray[num - 1];
                     }
-                    // The event is appended to _events while its handle goes to index 0, so from
-                    // here on _events[i] and WaitObjectArray[i] refer to different events; the
-                    // Remove and HandleEvent calls that index both lists assume they match.
-                    _events.Add(pEvent);
+                    // The event is inserted at index 0 of _events, matching its handle, so
+                    // _events[i] and WaitObjectArray[i] keep referring to the same event.
+                    _events.Insert(0, pEvent);
                     WaitObjectArray[0] = pEvent.GetWaitObject();
                     WaitObjectCount++;
                 }
@@ -106,9 +105,8 @@ namespace WELVAVIA.X
         {
             Event item = _events[index];
             _events.Remove(item);
-            // Shifts later handles down over the removed slot. When the array is full (count 64),
-            // i + 1 reaches 64 on the last pass, one past the end of the array.
-            for (int i = index; i < WaitObjectCount; i++)
+            // Shifts later handles down over the removed slot.
+            for (int i = index; i < WaitObjectCount - 1; i++)
             {
                 WaitObjectArray[i] = WaitObjectArray[i + 1];
             }
@@ -636,13 +634,18 @@ namespace WELVAVIA.X
                         case CompletionPacketType.CrossThreadCall:
                             if (completionPacket.MethodBase != null)
                             {
-                                // When the invoked method throws, CompleteEvent is never set, so a
-                                // caller blocked in the untimed CallInThread waits on it
-                                // indefinitely.
-                                completionPacket.RetValue = completionPacket.MethodBase.Invoke(completionPacket.Object, completionPacket.Parameters);
-                                if (completionPacket.CompleteEvent != null)
+                                // CompleteEvent is set even when the invoked method throws, so a
+                                // caller blocked in the untimed CallInThread is released.
+                                try
                                 {
-                                    ((EventWaitHandle)completionPacket.CompleteEvent).Set();
+                                    completionPacket.RetValue = completionPacket.MethodBase.Invoke(completionPacket.Object, completionPacket.Parameters);
+                                }
+                                finally
+                                {
+                                    if (completionPacket.CompleteEvent != null)
+                                    {
+                                        ((EventWaitHandle)completionPacket.CompleteEvent).Set();
+                                    }
                                 }
                             }
                             break;
@@ -1404,9 +1407,9 @@ namespace WELVAVIA.X
 
         private void RemoveAllComplete()
         {
-            // Removing at i moves the next event into slot i, and i then advances past it, so two
-            // adjacent complete events need more than one pass to clear.
-            for (int i = 0; i < WaitObjectCount; i++)
+            // Walks backwards, so removing at i shifts down only events that were already checked
+            // and adjacent complete events are all cleared in one pass.
+            for (int i = WaitObjectCount - 1; i >= 0; i--)
             {
                 if (_events[i].Complete)
                 {
