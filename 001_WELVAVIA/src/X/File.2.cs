@@ -84,7 +84,7 @@ namespace WELVAVIA.X {
     /// The comparison ignores case because both sides are upper-cased.
     /// </summary>
     public bool Retrieve(string relativeName, UInt64 teamUniqueId) {
-      return RetrieveWhere("Where Upper(F.Filename) = '" + Utilities.SqlFix(relativeName).ToUpper() + "' And F.TeamUniqueId = " + teamUniqueId.ToString());
+      return RetrieveWhere("Where Upper(F.Filename) = Upper('" + Utilities.SqlFix(relativeName) + "') And F.TeamUniqueId = " + teamUniqueId.ToString());
     }
 
     public bool Retrieve(UInt64 uniqueId) {
