@@ -351,7 +351,7 @@ namespace WELVAVIA.X
 
             LocalModifiedDate = ModifiedDate;
 
-            if ((readOnly == true) || Team.Rights == UserRights.ReadOnly || ((Team.Rights == UserRights.ModifyOwn) && (_workspaceManager.CanModify(this) == false)))
+            if ((readOnly == true) || (Team != null && (Team.Rights == UserRights.ReadOnly || ((Team.Rights == UserRights.ModifyOwn) && (_workspaceManager.CanModify(this) == false)))))
             {
                 Utilities.SetReadOnly(GetFullPathName(), true);
             }
@@ -610,7 +610,10 @@ namespace WELVAVIA.X
             {
                 IOFile localFile = new IOFile();
                 if (localFile.Create(GetFullPathName(), FileAccess.ReadWrite, FileShare.Read, null, FileMode.Open, FileAttributes.Normal, null, false))
+                {
                     localFile.SetTime(LocalModifiedDate);
+                    localFile.Close();
+                }
             }
 
             return fileNew;
@@ -647,7 +650,7 @@ namespace WELVAVIA.X
                 return false;
             
             DateTime uploadedModDateAsUTCDateTime = DateTime.Parse(ModifiedDate);
-            if ((fileInfo.LastWriteTimeUtc - uploadedModDateAsUTCDateTime).TotalSeconds <= 2)
+            if (Utilities.DiffSeconds(fileInfo.LastWriteTimeUtc, uploadedModDateAsUTCDateTime) <= 2)
                 return true;
 
             if (IOFile.GetMd5CheckSumOverlapped(synFile, true) == CheckSum)
@@ -820,6 +823,7 @@ namespace WELVAVIA.X
                 if (localFile.Create(GetFullPathName(), FileAccess.ReadWrite, FileShare.Read, null, FileMode.Open, FileAttributes.Normal, null, true))
                 {
                     localFile.SetTime(LocalModifiedDate);
+                    localFile.Close();
                     Logger.DebugOutput("Ignoring update for " + Filename + ", was probably changed by Search Protocol Host");
                 }
 
@@ -1194,9 +1198,10 @@ namespace WELVAVIA.X
                 _fileSignals.FileStored.Invoke(this);
 
             Save();
-            if (Team.Rights == UserRights.ReadOnly)
+            Team team = Team ?? _workspaceManager.GetTeam(TeamUniqueId);
+            if (team != null && team.Rights == UserRights.ReadOnly)
                 Utilities.SetReadOnly(GetFullPathName(), true);
-            else if (Team.Rights == UserRights.ModifyOwn && !_workspaceManager.CanModify(this))
+            else if (team != null && team.Rights == UserRights.ModifyOwn && !_workspaceManager.CanModify(this))
                 Utilities.SetReadOnly(GetFullPathName(), true);
 
             ModifiedItem modItem = new ModifiedItem{
