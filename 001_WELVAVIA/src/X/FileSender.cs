@@ -284,6 +284,8 @@ namespace WELVAVIA.X
                 if (!file.Read(_buffer, BufferSize, ref _bytesRead, 0))
                 {
                     Logger.Add("Error reading file " + _fileName, false, true);
+                    Disconnect(System.Net.Sockets.SocketShutdown.Both);
+                    return;
                 }
 
                 if (_bytesRead < BufferSize)
@@ -934,7 +936,7 @@ namespace WELVAVIA.X
                 needMore = true;
             }
             // get the max amount of full values
-            int bytesToRead = _connection.GetDataSize();
+            int bytesToRead = (int)Math.Min(_connection.GetDataSize(), (_totalBlocks - _blocksReceived) * 20);
             // Rounds down to whole records, so a partly received record stays in the connection
             // for the next read. For example, 130 buffered bytes reads 120, which is 6 records.
             bytesToRead = bytesToRead / 20 * 20;
@@ -1098,6 +1100,7 @@ namespace WELVAVIA.X
             if (!file.Create(_fileName, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, null, FileMode.Open, FileAttributes.Normal, null, true))
             {
                 Logger.Add("Unable to open file " + _fileName, false, true);
+                Disconnect(System.Net.Sockets.SocketShutdown.Send);
                 return;
             }
             // The compressor is reset for every file, so no state carries over from the previous
