@@ -1048,7 +1048,7 @@ namespace WELVAVIA.X
 				}
 				if ( !waitingForMore )
 				{
-					_numFilesReceived += (ulong)(_connection.GetDataSize () / sizeof(ulong));
+					_numFilesReceived = (ulong)(_connection.GetDataSize () / sizeof(ulong));
 					if ( _numFilesReceived < NumPeerAvailableFiles )
 						waitingForMore = true;
 					else
@@ -1058,7 +1058,7 @@ namespace WELVAVIA.X
 						
 						List<ulong> uidsUnsorted = new List<ulong>();
 						
-						for(ulong i = 0; i < _numFilesReceived; i++)
+						for(ulong i = 0; i < NumPeerAvailableFiles; i++)
 						{
 							_connection.GetData (ref temp, sizeof(ulong), true);
 							fileUniqueId = BitConverter.ToUInt64 (temp, 0);
@@ -1160,6 +1160,7 @@ namespace WELVAVIA.X
 						else
 						{
 							waitingForMore = true;
+							break;
 						}
 						else
 							if (temp[0] == (byte)(CommandClass.CreateFileRequest))
@@ -1296,7 +1297,7 @@ namespace WELVAVIA.X
 				_requestedFiles.Dequeue ();
 			}
 
-			bool isXlsFile = true;
+			bool isXlsFile = false;
 			bool mixedChecksums = false;
 			String checksum;
 
