@@ -92,7 +92,7 @@ namespace WELVAVIA.X
                             pf.Save();
                         }
 
-                        if (String.IsNullOrEmpty(failedFile.Item2) == false)
+                        if (String.IsNullOrEmpty(failedFile.Item2) == false && failedMovedFile != null)
                         {
                             // failedMovedFile is only assigned when GetFile succeeds above.
                             failedMovedFile.OnSyncError();
@@ -167,6 +167,7 @@ namespace WELVAVIA.X
                 {
                     Database.Connection.Rollback();
                 }
+                throw;
             }
         }
         
