@@ -484,7 +484,7 @@ namespace WELVAVIA.X
                                                 _fileManager.UpdateFileIndex(file);
                                             }
                                         }
-                                        else if (_fileManager.GetFile(out file, newName, _teamUniqueId, false))
+                                        else if (_fileManager.GetFile(out file, oldName, _teamUniqueId, false))
                                         {
                                             File tmpFile;
                                             // check if we've already updated it because it's renamed
@@ -505,6 +505,11 @@ namespace WELVAVIA.X
                 {
                     Logger.Add(error.GetMessage(), true, false);
                     Logger.Add(error.GetWhere(), true, false);
+
+                    if (beganTransaction)
+                    {
+                        Database.Connection.Commit();
+                    }
 
                     throw;
                 }
@@ -538,7 +543,10 @@ namespace WELVAVIA.X
             if (result)
             {
                 File file;
-                _fileManager.GetFile(out file, relativeName, _teamUniqueId, false);
+                if (!_fileManager.GetLocalFile(out file, relativeName, _teamUniqueId))
+                {
+                    _fileManager.GetFile(out file, relativeName, _teamUniqueId, false);
+                }
 
                 // NotifyServerModify returned true, so the file was found in the database above
                 // and is not null here.
