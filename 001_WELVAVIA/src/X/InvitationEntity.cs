@@ -65,10 +65,10 @@ namespace WELVAVIA.X
             return baseInvitationRetrieve;
         }
         /// <summary>
-        /// Rights is not in this select list, so loaded invitations keep Rights at the enum's
-        /// default value even though Save writes it.
+        /// Rights is in this select list, so loaded invitations carry the stored Rights value
+        /// that Save writes.
         /// </summary>
-        const string baseInvitationRetrieve = "Select I.TeamUniqueId, I.TeamName, I.HostName, I.RecipientEmail, I.Type, I.TeamCustomData, I.InviteId, I.CustomData, I.SizeLimit, I.SizeUsed, I.SizeWarningPercent, I.SizeLimitAction From Invitation I ";
+        const string baseInvitationRetrieve = "Select I.TeamUniqueId, I.TeamName, I.HostName, I.RecipientEmail, I.Type, I.TeamCustomData, I.InviteId, I.CustomData, I.SizeLimit, I.SizeUsed, I.SizeWarningPercent, I.SizeLimitAction, I.Rights From Invitation I ";
         /// <summary>
         /// Loads the first invitation for the team and recipient; returns false and leaves fields
         /// untouched when none matches.
@@ -98,12 +98,12 @@ namespace WELVAVIA.X
         }
 
         /// <summary>
-        /// Returns false without writing whenever a row with this team id and recipient email
-        /// already exists, so the Update branch only runs when no row matches.
+        /// Returns false without writing when a new invitation would duplicate a row with this
+        /// team id and recipient email; otherwise inserts or updates.
         /// </summary>
         public virtual Boolean Save()
         {
-            if (Exists())
+            if (New && Exists())
                 return false;
 
             String Sql;
