@@ -74,7 +74,7 @@ namespace WELVAVIA.X {
     }
 
     public static void DebugOutput(string message) {
-      if (LogLevel != LogLevel.NoLogging) {
+      if (LogLevel != LogLevel.NoLogging && LogLevel != LogLevel.ErrorLogging) {
         Add(message, false);
       }
     }
