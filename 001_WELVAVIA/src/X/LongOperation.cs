@@ -344,9 +344,19 @@ namespace WELVAVIA.X
                     break;
             }
 
-            // _syncEvent exists only while PerformSyncOperation is waiting, so this method must
-            // run only for packets queued there.
-            _syncEvent.Set();
+            // _syncEvent exists only while PerformSyncOperation is waiting, so after a timeout
+            // there may be no handle left to set.
+            System.Threading.EventWaitHandle syncEvent = _syncEvent;
+            if (syncEvent != null)
+            {
+                try
+                {
+                    syncEvent.Set();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }
         }
 
         public override bool IsComplete()
