@@ -46,6 +46,7 @@ namespace WELVAVIA.X
         public MessageEntity(MessageEntity messageEntity)
             : base()
         {
+            _recipients = new List<MessageRecipientEntity>();
             Copy(messageEntity);
 
             _new = true;
@@ -233,7 +234,8 @@ namespace WELVAVIA.X
                 SenderUniqueId = (ulong)src.SenderUniqueId,
                 CreateDate = src.CreateDate,
                 ReceivedDate = src.ReceivedDate,
-                Stored = src.Stored
+                Stored = src.Stored,
+                _new = false
             };
         }
     }
