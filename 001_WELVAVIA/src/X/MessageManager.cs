@@ -243,10 +243,11 @@ namespace WELVAVIA.X
 			if (_pendingSendLists.Count > 0)
 			{
 				Dictionary<ulong, List<MessageEntity>>.Enumerator enumer = _pendingSendLists.GetEnumerator();
-				enumer.MoveNext();
+				while (enumer.MoveNext())
+				{
 				KeyValuePair<ulong, List<MessageEntity>> pair = enumer.Current;
-				// Only the first entry is tried; if that peer cannot be found the entry stays and
-				// the call returns false even when other peers are pending.
+				// Entries whose peer cannot be found are skipped and left in place, so other
+				// pending peers are still tried.
 				sendList = pair.Value;
 				
 				// The online flag is not checked as the peer may be online in DB but not actually online (that changes pretty rapidly)
@@ -256,6 +257,7 @@ namespace WELVAVIA.X
 					// to two senders.
 					_pendingSendLists.Remove(pair.Key);
 					return true;
+				}
 				}
 			}
 			return false;
@@ -358,7 +360,10 @@ namespace WELVAVIA.X
 					{						
 						if (peer.Online == 1)
 						{							
-							AddPendingSend(newM, recipient.PeerUniqueId);							
+							if (recipient.SentFlag == false)
+							{
+								AddPendingSend(newM, recipient.PeerUniqueId);
+							}
 						}
 						else
 						{
