@@ -18,11 +18,11 @@ namespace WELVAVIA.X
 
         public static bool operator == (ModifiedItem item1, ModifiedItem item2) 
         {
-            // A null left operand gives false for both == and !=, so "x == null" is false when x
+            // A null left operand equals only a null right operand, so "x == null" is true when x
             // is null.
             if ((Object)item1 == null)
             {
-                return false;
+                return (Object)item2 == null;
             }
             return item1.Equals(item2);
         }
