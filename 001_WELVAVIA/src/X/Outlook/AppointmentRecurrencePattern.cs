@@ -301,7 +301,7 @@ namespace WELVAVIA.X.Outlook
 				}
 			else
 				{
-				if (_recurrencePattern.OccurrenceCount != 0)
+				if (_recurrencePattern.EndType != 8225u && _recurrencePattern.OccurrenceCount != 0)
 					{
 					EndMethod = EndBy.OccurencesCount;
 					Count = (int)_recurrencePattern.OccurrenceCount;
@@ -366,7 +366,7 @@ namespace WELVAVIA.X.Outlook
 			// before each day, so 2 gives "2MO".
 			string byDay = DayOfWeekMask != 0 ? string.Format("BYDAY={0};", Regex.Replace(DayOfWeekMask.ToString(), @"((\w{2})\w+)", prefix + "$2").ToUpper().Replace(" ", "")) : "";
 			string byMonthDay = DayOfMonth != 0 ? string.Format("BYMONTHDAY={0};", DayOfMonth) : "";
-			string count = (EndMethod == EndBy.OccurencesCount && _recurrencePattern.OccurrenceCount != 0) ? string.Format("COUNT={0};", _recurrencePattern.OccurrenceCount) : "";
+			string count = (EndMethod == EndBy.OccurencesCount && Count != 0) ? string.Format("COUNT={0};", Count) : "";
 			string freq = string.Format("FREQ={0};", (Frequency == RecurrenceFrequency.MonthlyNth ? RecurrenceFrequency.Monthly.ToString().ToUpper() : Frequency.ToString().ToUpper()));
 			// An interval of 1 is left out because it is the default in the rule text.
 			string interval = Interval > 1 ? string.Format("INTERVAL={0};", Interval) : "";
@@ -685,7 +685,7 @@ namespace WELVAVIA.X.Outlook
 		uint DateTimeToRTime(DateTime time)
 			{
 			//Converts a DateTime into an RTime
-			return (uint)(time.ToFileTime() / 600000000L);
+			return (uint)(DateTime.SpecifyKind(time, DateTimeKind.Utc).ToFileTimeUtc() / 600000000L);
 			}
 
 		/// <summary>
