@@ -56,7 +56,9 @@ namespace WELVAVIA.X.Outlook
 				throw new Exception("Duration.parse(str='" + str + "') expected 'P' at index=" + i);
 				}
 			++i;
-			// "P" with nothing after it throws here.
+			// "P" with nothing after it gives a zero duration.
+			if (i >= strLen)
+				return;
 			c = str[i];
 			if (c == 'T')
 				++i;
@@ -119,7 +121,7 @@ namespace WELVAVIA.X.Outlook
 		/// </summary>
 		public string AsString()
 			{
-			long t = GetMillis() / 1000;
+			long t = Math.Abs(GetMillis() / 1000);
 			long m = t / 60;
 			long h = m / 60;
 			long d = h / 24;
