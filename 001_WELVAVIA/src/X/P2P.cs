@@ -643,13 +643,14 @@ namespace WELVAVIA.X
         }
 
         /// <summary>
-        /// This wraps whatever GetMessage leaves in the out value, even when the lookup fails. No
-        /// null check is made here.
+        /// Returns null when no message has this id. Otherwise it wraps the message that
+        /// GetMessage returns.
         /// </summary>
         public P2PMessage GetMessage(UInt64 messageUniqueId)
         {
             MessageEntity messageEntity;
-            _messageManager.GetMessage(messageUniqueId, out messageEntity);
+            if (!_messageManager.GetMessage(messageUniqueId, out messageEntity) || messageEntity == null)
+                return null;
 
             P2PMessage p2pMessage = new P2PMessage();
             p2pMessage.Attach(messageEntity, this);
