@@ -166,7 +166,7 @@ namespace WELVAVIA.X
         public static Boolean RetrieveRecordsWhere(String whereClause, List<PeerEntity> list)
         {
             var query = new Query();
-            var peerDataDbs = query.GetList<DataDb.Peer>(basePeerRetrieve + whereClause);
+            var peerDataDbs = query.GetList<DataDb.Peer>(basePeerRetrieve + " " + whereClause);
             foreach (DataDb.Peer peer in peerDataDbs)
             {
                 var peerEnt = Convert(peer);
