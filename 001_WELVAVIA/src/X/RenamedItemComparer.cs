@@ -17,10 +17,10 @@ namespace WELVAVIA.X
 
         public bool Equals(RenamedItem elem1, RenamedItem elem2)
         {
-            // For example, elem1 "a"→"b" matches elem2 "a/x"→"b/x". Either Substring throws if
-            // elem2's name is not longer than elem1's.
-            return elem1.Name + Utilities.DirectorySeparator == elem2.Name.Substring(0, elem1.Name.Length + 1) &&
-                    elem1.NewName + Utilities.DirectorySeparator == elem2.NewName.Substring(0, elem1.NewName.Length + 1) &&
+            // For example, elem1 "a"→"b" matches elem2 "a/x"→"b/x". A name of elem2 that is not
+            // longer than elem1's does not match.
+            return elem2.Name.StartsWith(elem1.Name + Utilities.DirectorySeparator, System.StringComparison.Ordinal) &&
+                    elem2.NewName.StartsWith(elem1.NewName + Utilities.DirectorySeparator, System.StringComparison.Ordinal) &&
                     elem1.ActionTime < _now &&
                     elem2.ActionTime < _now;
         }
