@@ -148,12 +148,14 @@ namespace WELVAVIA.X
         {
             if(!_db.IsOpen())
                 _db.Open(_dbFile);
-            // The same prefix match as in TranslationTableExists decides which tables get dropped,
-            // so the wildcard and prefix rules apply here too.
+            // The same prefix match as in TranslationTableExists selects candidate tables, and only
+            // names that start with the network ID followed by "_" get dropped.
             var dbSELECT = string.Format("SELECT name as Value FROM sqlite_master WHERE type='table' and name LIKE '{0}%'", EscapeValue(networkID));
             var tables = _db.GetList<ItemString>(dbSELECT);
             foreach(var table in tables)
             {
+                if (!table.Value.StartsWith(networkID + "_", StringComparison.OrdinalIgnoreCase))
+                    continue;
                 // Brackets quote the table name and EscapeName doubles any "]", so IDs containing
                 // spaces or dashes still form a valid identifier.
                 dbSELECT = string.Format("DROP TABLE IF EXISTS [{0}]", EscapeName(table.Value));
@@ -570,10 +572,11 @@ namespace WELVAVIA.X
             var table = _db.GetList<ItemString>(dbSELECT);
             foreach (var folderTable in table)
             {
-                // Substring keeps the text from the first underscore onward, underscore included.
-                // For example, "N1_F9" yields "_F9". An underscore inside the network ID moves the
-                // cut point earlier.
-                var folderid = folderTable.Value.Substring(folderTable.Value.IndexOf("_"));
+                if (!folderTable.Value.StartsWith(NetworkID + "_", StringComparison.OrdinalIgnoreCase))
+                    continue;
+                // Substring keeps the text after the network ID and its underscore.
+                // For example, "N1_F9" yields "F9".
+                var folderid = folderTable.Value.Substring(NetworkID.Length + 1);
                 dbSELECT = string.Format("SELECT EntryID, RecordID FROM [{0}]", EscapeName(folderTable.Value));
 
                 var table2 = _db.GetList<TranslationDb.NetworkFolder>(dbSELECT);
