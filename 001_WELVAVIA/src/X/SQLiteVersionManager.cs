@@ -485,6 +485,7 @@ namespace WELVAVIA.X
             catch (Exception ex)
             {
                 Logger.Add("Cannot update record: " + ex.Message, true, false);
+                success = false;
             }
 
             return success;
