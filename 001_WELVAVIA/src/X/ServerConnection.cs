@@ -312,8 +312,9 @@ namespace WELVAVIA.X
 					// lock database
 					try
 					{
-						// One transaction covers every complete message in this chunk. If any
-						// message throws out of ProcessData, all of them are rolled back.
+						// One transaction covers every complete message in this chunk. A message
+						// whose processing throws is logged and skipped, and the rest are
+						// committed. Only if the transaction itself fails is the chunk rolled back.
 						if (!Database.Connection.IsInTransaction)
 						{
 							Database.Connection.BeginTransaction();
@@ -328,13 +329,21 @@ namespace WELVAVIA.X
 							offset += "</XML>".Length;
 							var str = _data.Substring(lastOffset, offset - lastOffset);
 							lastOffset = offset;
-							ProcessData(str);
+							try
+							{
+								ProcessData(str);
+							}
+							catch (Exception pe)
+							{
+								Logger.Add("Unable to process message from server: " + str + " ERROR: " + pe.Message, true);
+							}
 						}
 
 						if (newTrans) Database.Connection.Commit();
 					}
-					catch (Exception)
+					catch (Exception e)
 					{
+						Logger.Add("Error processing data from server: " + e.Message, true);
 						if (newTrans) Database.Connection.Rollback();
 					}
 
