@@ -1288,12 +1288,12 @@ namespace WELVAVIA.X
             return false;
         }
         /// <summary>
-        /// During a sync operation a disconnect only marks this object as complete.
+        /// Outside a sync operation a disconnect only marks this object as complete.
         /// </summary>
         public override void OnDisconnect()
         {
             // check if cancel is requested
-            if (_inSyncOperation) // sendUpdate session never started
+            if (!_inSyncOperation) // sendUpdate session never started
             {
                 Complete = true;
             }
@@ -1845,6 +1845,7 @@ namespace WELVAVIA.X
 
             var stringBuilder = new StringBuilder();
             UInt64 count = 0;
+            _processedObjects.Clear();
             foreach(ulong fileUniqueId in FileUniqueIds)
             {
                 _processedObjects.Add(fileUniqueId);
@@ -1855,9 +1856,10 @@ namespace WELVAVIA.X
                 if (count >= 90)
                     break;
             }
-            // The whole queue is cleared, even if it held more than 90 ids. Ids past the 90th are
-            // dropped here and are never sent by a later Start().
-            FileUniqueIds.Clear();
+            // Only the ids sent here are removed. Ids past the 90th stay queued and are sent by a
+            // later Start().
+            for (UInt64 i = 0; i < count; i++)
+                FileUniqueIds.RemoveFirst();
 
             var files = stringBuilder.ToString();
 
