@@ -186,8 +186,8 @@ namespace WELVAVIA.X
 			pos += _domain.Length;
 
 			// PORT
-			Buffer.BlockCopy (BitConverter.GetBytes (_port), 0, _buffer, pos, 2);
-			pos += 2;
+			_buffer [pos++] = (byte)(_port >> 8);
+			_buffer [pos++] = (byte)(_port & 0xFF);
 
 			_state = State.SentConnectionRequest;
 			_connection.OverlapSend (Utilities.SubArray(_buffer, 0, pos));
@@ -210,7 +210,7 @@ namespace WELVAVIA.X
 		/// </summary>
 		private void SendAuthentication()
 		{
-			if (_username.Length > 125 || _password.Length > 125) {
+			if (Encoding.UTF8.GetByteCount (_username) > 125 || Encoding.UTF8.GetByteCount (_password) > 125) {
 				Logger.DebugOutput("SOCKS5 username or password must not exceed 125 characters.");
 				Finish (false);
 				return;
@@ -222,14 +222,16 @@ namespace WELVAVIA.X
 			_buffer [pos++] = 0x01;
 
 			// USERNAME
-			_buffer [pos++] = (byte)_username.Length;
-			Buffer.BlockCopy (Encoding.UTF8.GetBytes (_username), 0, _buffer, pos, _username.Length);
-			pos += (byte)_username.Length;
+			byte[] username = Encoding.UTF8.GetBytes (_username);
+			_buffer [pos++] = (byte)username.Length;
+			Buffer.BlockCopy (username, 0, _buffer, pos, username.Length);
+			pos += (byte)username.Length;
 
 			// PASSWORD
-			_buffer [pos++] = (byte)_password.Length;
-			Buffer.BlockCopy (Encoding.UTF8.GetBytes (_password), 0, _buffer, pos, _password.Length);
-			pos += (byte)_password.Length;
+			byte[] password = Encoding.UTF8.GetBytes (_password);
+			_buffer [pos++] = (byte)password.Length;
+			Buffer.BlockCopy (password, 0, _buffer, pos, password.Length);
+			pos += (byte)password.Length;
 
 			_state = State.SentAuthentication;
 			_connection.OverlapSend (Utilities.SubArray (_buffer, 0, pos));
@@ -315,11 +317,13 @@ namespace WELVAVIA.X
 			_addressResponeType = data [3];
 
 			// For IPv4 this is 4 address bytes plus 2 port bytes. For a domain it is the length
-			// byte's value plus 2, so a 9-byte name gives 11.
+			// byte, plus its value, plus 2, so a 9-byte name gives 12.
 			if (_addressResponeType == 0x01) {
 				_destinationResponseSize = 6;	// 4 for ipv4 address, 2 for port
 			} else if (_addressResponeType == 0x03) {
-				_destinationResponseSize = data [4] + 2;	// first byte is length, +2 for port number
+				_destinationResponseSize = 1 + data [4] + 2;	// first byte is length, +2 for port number
+			} else if (_addressResponeType == 0x04) {
+				_destinationResponseSize = 18;	// 16 for ipv6 address, 2 for port
 			}
 
 			_state = State.WaitingForConnectionDestination;
