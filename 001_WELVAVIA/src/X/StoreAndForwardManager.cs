@@ -353,6 +353,7 @@ namespace WELVAVIA.X
                     serverUpdate.FileUniqueIds.AddLast(file.UniqueId);
                 }
                 serverUpdate.Start(null, null);
+                _directSyncedStoredFiles.Clear();
                 _eventManager.TimerCallback.CancelCallback(ref _syncFilesTimerToken);
             }
         }
