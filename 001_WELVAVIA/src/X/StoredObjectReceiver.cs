@@ -142,6 +142,7 @@ namespace WELVAVIA.X
 	{
 		if( _downloadObjects.Count == 0 )
 		{
+			_currentObject = null;
 			Reset();
 			return false;
 		}
