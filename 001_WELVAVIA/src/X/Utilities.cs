@@ -110,7 +110,7 @@ namespace WELVAVIA.X
             return NetworkInterface.GetAllNetworkInterfaces()
             .Where(nic => nic.OperationalStatus == OperationalStatus.Up && nic.Id.StartsWith("en"))
                .Select(nic => nic.GetPhysicalAddress().ToString())
-               .FirstOrDefault().ToLower();
+               .FirstOrDefault()?.ToLower();
         }
 
         public static string GetGuiLanguage()
@@ -135,7 +135,7 @@ namespace WELVAVIA.X
             int rawSize = Marshal.SizeOf(typeof(T));
             byte[] rawData = new byte[rawSize];
             IntPtr handle = Marshal.AllocHGlobal(rawSize);
-            Marshal.StructureToPtr(data, handle, true);
+            Marshal.StructureToPtr(data, handle, false);
             Marshal.Copy(handle, rawData, 0, rawSize);
             Marshal.FreeHGlobal(handle);
             return rawData;
