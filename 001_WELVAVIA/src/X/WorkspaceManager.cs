@@ -237,8 +237,9 @@ namespace WELVAVIA.X
             {
                 object[] args = { null, teamName };
                 CompletionPacket packet = new CompletionPacket(CompletionPacketType.CrossThreadCall, MethodBase.GetCurrentMethod(), this, args);
-                _eventManager.CallInThread(packet);
+                bool found = (bool)_eventManager.CallInThread(packet);
                 team = (Team)args[0];
+                return found;
             }
             team = new Team(_eventManager, _fileManager);
             return team.Retrieve(teamName);
@@ -257,8 +258,9 @@ namespace WELVAVIA.X
             {
                 object[] args = { null, teamUniqueId, recipientName };
                 CompletionPacket packet = new CompletionPacket(CompletionPacketType.CrossThreadCall, MethodBase.GetCurrentMethod(), this, args);
-                _eventManager.CallInThread(packet);
+                bool found = (bool)_eventManager.CallInThread(packet);
                 invitation = (Invitation)args[0];
+                return found;
             }
             invitation = new Invitation(_eventManager);
             return invitation.Retrieve(teamUniqueId, recipientName);
@@ -273,6 +275,7 @@ namespace WELVAVIA.X
         {
             peer = null;
             lock (_discoverPeerLock)
+            lock (_peerLock)
             {
                 foreach (KeyValuePair<ulong, Peer> kvp in _peers)
                 {
@@ -1593,9 +1596,10 @@ namespace WELVAVIA.X
 
             if (teamPeer.PeerUniqueId == LocalPeerUniqueId())
             {
-                // GetTeam returns null for an unknown team, and the code below dereferences the
-                // result directly.
+                // GetTeam returns null for an unknown team, in which case no team is updated.
                 Team team = GetTeam(teamPeer.TeamUniqueId);
+                if (team != null)
+                {
                 bool readOnlyChange = false;
                 if (team.Rights != rights)
                 {
@@ -1608,6 +1612,7 @@ namespace WELVAVIA.X
                     team.UpdateReadOnlyFiles(); // Make all files read-only if user is read only
                 }
                 team.Save();
+                }
             }
             Peer peer;
             if (GetPeer(out peer, teamPeer.PeerUniqueId))
