@@ -56,7 +56,7 @@ namespace WELVAVIA
 				_blockCipher = new CbcBlockCipher(new AesEngine());
 				_cipher = new BufferedBlockCipher(_blockCipher);
 				_sha256 = new Org.BouncyCastle.Crypto.Digests.Sha256Digest();
-				Reset(null, 0);
+				Reset(symmetricKey, messageSize);
 			}
 
 			~Encrypt() {}
