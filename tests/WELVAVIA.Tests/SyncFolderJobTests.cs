@@ -300,6 +300,9 @@ namespace WELVAVIA.Tests
 		{
 			Join(InvitedBob());
 			GuiCacheNetwork network = Row("Team folder");
+			// closing the question (Escape) answers No
+			Answering(Gtk.ResponseType.DeleteEvent, () => App.RemoveNetwork(network.Name, network.ID, network.Type, false));
+			Assert.Equal(2, Server(_home).Db.Table<SyncServer.Member>().Count());
 			List<string> shown = Answering(Gtk.ResponseType.Yes, () => App.RemoveNetwork(network.Name, network.ID, network.Type, false));
 			Assert.Equal(new[] { Text("Key_LeaveSFolder", network.Name) }, shown);
 			Assert.True(ProgramHome.Wait(() => Row("Team folder") == null));
@@ -307,6 +310,8 @@ namespace WELVAVIA.Tests
 
 			Become(Alice);
 			network = Row("Team folder");
+			Answering(Gtk.ResponseType.DeleteEvent, () => App.RemoveNetwork(network.Name, network.ID, network.Type, false));
+			Assert.Single(Server(_home).Db.Table<SyncServer.Team>());
 			shown = Answering(Gtk.ResponseType.Yes, () => App.RemoveNetwork(network.Name, network.ID, network.Type, false));
 			Assert.Equal(new[] { Text("Key_DeleteSFolderConfirm", network.Name) }, shown);
 			Assert.True(ProgramHome.Wait(() => Row("Team folder") == null));

@@ -1573,6 +1573,10 @@ namespace WELVAVIA.Linux
                             question = question.Replace("#NetworkName#", networkFS.NetworkName);
                             question = question.Replace("#quot#", "\"");
                             dialogAnswer = this.ShowQuestion(question, L8n.LocalizedString("Key_SFolderDelete"));
+                            if (dialogAnswer != Gtk.ResponseType.Yes)
+                            {
+                                dialogAnswer = Gtk.ResponseType.No;
+                            }
                             bDelete = true;
                         }
                         else
@@ -1597,6 +1601,10 @@ namespace WELVAVIA.Linux
                         question = question.Replace("#NetworkName#", networkFS.NetworkName);
                         question = question.Replace("#quot#", "\"");
                         dialogAnswer = ShowQuestion(question);
+                        if (dialogAnswer != Gtk.ResponseType.Yes)
+                        {
+                            dialogAnswer = Gtk.ResponseType.No;
+                        }
                     }
 
                     bDelete = false;
@@ -2376,7 +2384,7 @@ namespace WELVAVIA.Linux
                 returnSuccesValue = 1;
             }
 
-            if (returnSuccesValue >= 0)
+            if (returnSuccesValue > 0)
             {
                 CacheGeneral.networkCopy.ID = returnNetID;
             }
@@ -2394,7 +2402,7 @@ namespace WELVAVIA.Linux
                     this.InfoLog.Write("LeaveTeam cannot be executed.", true);
                 }
             }
-            return (returnSuccesValue >= 0);
+            return (returnSuccesValue > 0);
         }
 
         public bool JoinNetwork(string folderPath, bool useFolderInDocuments, bool useExistingFolder)
@@ -2480,7 +2488,7 @@ namespace WELVAVIA.Linux
                 blnSuccess = true;
             }
 
-            if (!blnSuccess)
+            if (!blnSuccess && returnedNetID != "-1")
             {
                 if (this.LeaveTeam(this.CacheGeneral.networkCopy.Name))
                 {
