@@ -125,7 +125,7 @@ namespace WELVAVIA.Linux
 
                         while (myReader.Read())
                         {
-                            if (myReader[0] != null)
+                            if (myReader[0] != null && !myReader.IsDBNull(0))
                                 filesSizeAll += long.Parse(myReader[0].ToString());
                         }
                     }
