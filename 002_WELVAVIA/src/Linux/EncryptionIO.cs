@@ -115,17 +115,22 @@ namespace WELVAVIA.Linux
 			}
 			finally
 			{
-				if (cs != null)
-					cs.Close();
+				try
+				{
+					if (cs != null)
+						cs.Close();
+				}
+				finally
+				{
+					if (fileOutput != null)
+						fileOutput.Close();
 
-				if (fileOutput != null)
-					fileOutput.Close();
+					if (fileInput != null)
+						fileInput.Close();
 
-				if (fileInput != null)
-					fileInput.Close();
-
-				if (sa != null)
-					sa.Clear();
+					if (sa != null)
+						sa.Clear();
+				}
 			}
 		}
 		
@@ -191,10 +196,19 @@ namespace WELVAVIA.Linux
                                              string outPath,
                                              bool validateMsg)
         {
-            DecryptBinaryData(inPath,
-                              outPath,
-                              key,
-                              initializationVector);
+            try
+            {
+                DecryptBinaryData(inPath,
+                                  outPath,
+                                  key,
+                                  initializationVector);
+            }
+            catch (CryptographicException)
+            {
+                // A bad final block is handled by the header check below
+                if (!validateMsg)
+                    throw;
+            }
 
             // Check if decrypted message contains header
             // else use the obsolte 64-bit key
@@ -209,7 +223,8 @@ namespace WELVAVIA.Linux
                 file.Close();
 
                 // Check if file corresponds with our header
-                if (header[0] != 0xD0 || header[1] != 0xCF ||
+                if (header.Length < 8 ||
+                    header[0] != 0xD0 || header[1] != 0xCF ||
                     header[2] != 0x11 || header[3] != 0xE0 ||
                     header[4] != 0xA1 || header[5] != 0xB1 ||
                     header[6] != 0x1A || header[7] != 0xE1    )
