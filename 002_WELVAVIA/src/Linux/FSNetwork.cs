@@ -532,11 +532,19 @@ namespace WELVAVIA.Linux
 				if(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaSizeExceededAction']") != null)
 				{
 					string actionNetworkQuotaSizeExceededAction = oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaSizeExceededAction']").Attributes.GetNamedItem("value").Value.ToString();
-					// Only the exact text "WarningOnly" is kept as is; any other stored action,
-					// including DeleteFile and Unused, is read back as MoveFile.
+					// The texts "WarningOnly", "DeleteFile" and "Unused" are kept as is; any other
+					// stored action is read back as MoveFile.
 					if (actionNetworkQuotaSizeExceededAction == "WarningOnly")
 					{
 						this.currQuotaSizeExceededAction = QuotaSizeLimitExceededAction.WarningOnly;
+					}
+					else if (actionNetworkQuotaSizeExceededAction == "DeleteFile")
+					{
+						this.currQuotaSizeExceededAction = QuotaSizeLimitExceededAction.DeleteFile;
+					}
+					else if (actionNetworkQuotaSizeExceededAction == "Unused")
+					{
+						this.currQuotaSizeExceededAction = QuotaSizeLimitExceededAction.Unused;
 					}
 					else
 					{
@@ -1103,7 +1111,16 @@ namespace WELVAVIA.Linux
 			if (Directory.Exists(folderPath) == false)
 			{
 				// Create the folder -> P2P library jointeam need an existing folder.
-				Directory.CreateDirectory(folderPath);
+				try
+				{
+					Directory.CreateDirectory(folderPath);
+				}
+				catch
+				{
+					this.status = NetworkStatus.Invited;
+					this.strFileSharingPath = string.Empty;
+					throw;
+				}
 			}
 			this.strFileSharingPath = folderPath;
 			
