@@ -348,16 +348,19 @@ namespace WELVAVIA.Linux
         public void WriteBufferToLog()
         {
             // The count is read outside the lock. Lines added in between are still written,
-            // because the loop itself runs under the lock.
+            // because the snapshot is taken under the lock.
             if (logBuffer.Count > 0)
             {
                 WriteLine(defaultLogName + " -------LogBufferBegin-----------------------", errorLogName, false);
+                string[] lines;
                 lock (logBuffer.SyncRoot)
                 {
-                    foreach (string line in logBuffer)
-                    {
-                        WriteLine(line, errorLogName, false);
-                    }
+                    lines = new string[logBuffer.Count];
+                    logBuffer.CopyTo(lines, 0);
+                }
+                foreach (string line in lines)
+                {
+                    WriteLine(line, errorLogName, false);
                 }
                 WriteLine(defaultLogName + " -------LogBufferEnd-----------------------", errorLogName, false);
             }
