@@ -1238,12 +1238,11 @@ namespace WELVAVIA.Linux
         #region Customized methods
 
         /// <summary>
-        /// The null check is on the received invitations, but the count comes from the received
-        /// messages.
+        /// The null check and the count are both on the received invitations.
         /// </summary>
         public bool InvitationsAvailable() // Needed
         {
-            return _p2p.ReceivedInvitations != null && _p2p.ReceivedMessages.Count > 0;
+            return GetReceivedInvitations().Count > 0;
         }
 
         public List<P2PInvitation> GetReceivedInvitations() // Needed
