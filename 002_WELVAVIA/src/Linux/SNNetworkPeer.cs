@@ -569,6 +569,8 @@ namespace WELVAVIA.Linux
 			AppManager.Instance.InfoLog.WriteTrace("WritePeerCustomData for NetworkPeer: " + ToString(), false );
 
 			string xmlForPeerInfo = ToXml();
+			if( xmlForPeerInfo == String.Empty )
+				return;
 			// The XML is cached before the connection check, so LastCustomData reflects the latest
 			// state even while offline.
 			lastCustomData = xmlForPeerInfo;
