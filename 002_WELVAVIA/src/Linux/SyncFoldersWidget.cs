@@ -233,8 +233,11 @@ namespace WELVAVIA.Linux
 			}
 
 
+			if (path == null)
+				return;
 			TreeIter iter;
-			this._syncFolderListStore.GetIter (out iter, path);
+			if (!this._syncFolderListStore.GetIter (out iter, path))
+				return;
 			network = (GuiCacheNetwork) this._syncFolderListStore.GetValue (iter, 0);
 			if (network == null)
 				return;
