@@ -13,6 +13,7 @@ namespace WELVAVIA.Linux
 
         private Gtk.ListStore _transferStatusListStore;
         private TransferStatusDataSource _transferDataSource;
+        private System.Threading.Timer _uiTimer;
 
         public bool _updating = false;
 
@@ -35,7 +36,7 @@ namespace WELVAVIA.Linux
 
             // The timer fires at once and then every 1000 ms on a thread-pool thread, not the GTK
             // thread; the callback does nothing while the dialog is hidden.
-            System.Threading.Timer timer = new System.Threading.Timer(UITimerCallback, null, 0, 1000);
+            _uiTimer = new System.Threading.Timer(UITimerCallback, null, 0, 1000);
         }
 
         #endregion
@@ -386,10 +387,7 @@ namespace WELVAVIA.Linux
                 }
                 catch
                 {
-                    // On any failure this transfer gets no row and TryTake removes an entry from
-                    // ActiveTransfers.
-                    ActiveTransferWrapper tmp;
-                    AppManager.Instance.P2PProcessor.ActiveTransfers.TryTake(out tmp);
+                    // On any failure this transfer gets no row.
                 }
             }
         }
