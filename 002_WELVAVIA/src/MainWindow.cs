@@ -39,6 +39,7 @@ public class MainWindow: Gtk.Window
 	private Gtk.Statusbar statusbar;
 	private Gtk.Label labelDeviceName;
 	private Gtk.Label labelTransferSpeed;
+	private System.Threading.Timer uiTimer;
 	
 	public MainWindow (): base (Gtk.WindowType.Toplevel)
 	{			
@@ -120,8 +121,8 @@ public class MainWindow: Gtk.Window
 		System.Threading.TimerCallback callback = new System.Threading.TimerCallback(UITimerCallback);
 		// The timer fires at once and then every 1000 ms on a thread-pool thread, so
 		// UITimerCallback must not touch GTK widgets directly; RefreshStatusBar hands the label
-		// update to Application.Invoke. The timer is held only in a local variable.
-		var timer = new System.Threading.Timer(callback, null, 0, 1000);
+		// update to Application.Invoke. The timer is held in a field so it stays alive.
+		uiTimer = new System.Threading.Timer(callback, null, 0, 1000);
 	}
 	
 	private void Translate()
