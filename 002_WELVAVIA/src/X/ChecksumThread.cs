@@ -102,6 +102,7 @@ namespace WELVAVIA.X
 			_events.WaitEvent = new EventWaitHandle( false, EventResetMode.AutoReset );
 			_events.StopEvent = new EventWaitHandle( false, EventResetMode.ManualReset );
 			_checksumThread = new Thread( Start );
+			_checksumThread.IsBackground = true;
 			_checksumThread.Start();
 		}
 
@@ -125,7 +126,8 @@ namespace WELVAVIA.X
 			Work work;
 			work.Files = files;
 			work.Callback = callback;
-			_workQueue.Enqueue( work );
+			lock ( _workQueue )
+				_workQueue.Enqueue( work );
 
 			Logger.DebugOutput( "Checksums were requested for " + files.Count + " files" );
 
@@ -174,9 +176,15 @@ namespace WELVAVIA.X
 
 		protected void CalculateChecksums()
 		{
-			while ( _workQueue.Count != 0 )
+			while ( true )
 			{
-				Work work = _workQueue.Dequeue();
+				Work work;
+				lock ( _workQueue )
+				{
+					if ( _workQueue.Count == 0 )
+						break;
+					work = _workQueue.Dequeue();
+				}
 				List<string> checksums = new List<string>();
 				foreach ( File file in work.Files )
 				{
