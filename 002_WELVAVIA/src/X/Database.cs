@@ -33,8 +33,11 @@ namespace WELVAVIA.X
 
 		~Database()
 		{
-			if (_connection != null)
+			if (ReferenceEquals(this, _database) && _connection != null)
+			{
 				_connection.Close();
+				_connection = null;
+			}
 		}
 			
 		/// <summary>
