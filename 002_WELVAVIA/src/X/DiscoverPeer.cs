@@ -103,7 +103,12 @@ namespace WELVAVIA.X
             switch (_state)
             {
                 case State.CONNECTING:
+                    ulong helloPeerUniqueId = _peerUniqueId;
                     SendHello();
+                    if (_state != State.CONNECTING || _peerUniqueId != helloPeerUniqueId)
+                    {
+                        break;
+                    }
                     _state = State.SENT_HELLO;
                     // After the hello, the peer gets up to 180000 ms to answer.
                     _connection.SetReadTimeout(180000); // 3 minutes
@@ -145,6 +150,10 @@ namespace WELVAVIA.X
             {
                 conn.SetComplete(true);
                 _connectionManager.OnFinishedWithConnection(conn);
+                if (conn == _connection)
+                {
+                    _connection = null;
+                }
             }
             Continue(peer);
         }
@@ -304,6 +313,7 @@ namespace WELVAVIA.X
             {
                 Reset();
                 Start();
+                return;
             }
             // TaskType 13 is the protocol id the receiving side registers for discovery hellos,
             // and its first byte selects the handler there.
