@@ -81,7 +81,7 @@ namespace WELVAVIA.X
 					peer.Save(true);
 				}
 				
-				Logger.DebugOutput("Received hello from " + peer.Username);
+				Logger.DebugOutput("Received hello from " + (isPeer && peer != null ? peer.Username : "unknown peer"));
 				SendResponse();
 			}
 			else 
