@@ -413,9 +413,9 @@ namespace WELVAVIA.X
 
 		public void Push(byte[] data, int dataSize, bool decryptFirstMessageOnly, out int firstMessageSize)
 		{
-			if (_bufferSize + dataSize > 4096) 
+			if (_bufferSize + dataSize > _buffer.Length) 
 			{
-				throw new ArgumentOutOfRangeException("dataSize");
+				Array.Resize(ref _buffer, _bufferSize + dataSize);
 			}
 			Buffer.BlockCopy(data, 0, _buffer, _bufferSize, dataSize);
 			_bufferSize += dataSize;
@@ -448,10 +448,12 @@ namespace WELVAVIA.X
 				}
 				else if (e.Reason == EncryptorException.ExceptionReason.InvalidHmac)
 				{
+					_bufferSize = 0;
 				}
 			}
 			catch (Exception)
 			{
+				_bufferSize = 0;
 			}
 		}
 		
@@ -492,7 +494,7 @@ namespace WELVAVIA.X
 				bytesProcessed += 16;
 			}
 			
-			if (bufSize - bytesProcessed >= 16 + 16 * 10) 
+			if (bufSize - bytesProcessed >= 16 + 16) 
 			{
 				Buffer.BlockCopy(data, bytesProcessed + 16, buffer2, 0, 16);
 				digest.BlockUpdate(buffer2, 0, 16); // HMAC data
