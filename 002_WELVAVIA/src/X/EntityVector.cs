@@ -98,7 +98,7 @@ namespace WELVAVIA.X {
 
 		public bool Retrieve(string relativeName, ulong teamUniqueId) {
 			// Matching on Upper() of both sides makes the filename comparison case-insensitive.
-			return RetrieveWhere("Where Upper(F.Filename) = '" + Utilities.SqlFix(relativeName).ToUpper() + "' And F.TeamUniqueId = " + teamUniqueId);
+			return RetrieveWhere("Where Upper(F.Filename) = Upper('" + Utilities.SqlFix(relativeName) + "') And F.TeamUniqueId = " + teamUniqueId);
 		}
 
 		public bool Retrieve(ulong uniqueId) {
@@ -111,7 +111,7 @@ namespace WELVAVIA.X {
 		/// </summary>
 		private bool RetrieveWhere(string whereClause) {
 			List<FileEntity> list = new List<FileEntity>();
-			if (RetrieveRecordsWhere(whereClause, list)) {
+			if (RetrieveRecordsWhere(whereClause, list) && list.Count > 0) {
 				Copy(list[0]);
 				ReadOnlyCopy = false;
 				return true;
@@ -378,7 +378,7 @@ namespace WELVAVIA.X {
 
 		public bool RetrieveWhere(string whereClause) {
 			List<FolderEntity> list = new List<FolderEntity>();
-			if (RetrieveRecordsWhere(whereClause, list)) {
+			if (RetrieveRecordsWhere(whereClause, list) && list.Count > 0) {
 				Copy(list[0]);
 				// Folders loaded from the database stay read-only, unlike files.
 				ReadOnlyCopy = true;
