@@ -148,7 +148,7 @@ namespace WELVAVIA.X
             _events.Remove(_events[index]);
 			// Shifts the later handles down one slot to close the gap, then clears the freed last
 			// slot.
-			for (int i = index; i < WaitObjectCount; i++) {
+			for (int i = index; i < WaitObjectCount - 1; i++) {
 				WaitObjectArray[i] = WaitObjectArray[i + 1];
 			}
 			WaitObjectCount--;
@@ -664,11 +664,18 @@ namespace WELVAVIA.X
                                 if (cp.MethodBase != null)
                                 {
                                     // The return value is stored before CompleteEvent is set, so
-                                    // CallInThread reads a finished RetValue.
-                                    cp.RetValue = cp.MethodBase.Invoke(cp.Object, cp.Parameters);
-                                    if (cp.CompleteEvent != null)
+                                    // CallInThread reads a finished RetValue; a method that throws
+                                    // still sets it.
+                                    try
                                     {
-                                        cp.CompleteEvent.Set();
+                                        cp.RetValue = cp.MethodBase.Invoke(cp.Object, cp.Parameters);
+                                    }
+                                    finally
+                                    {
+                                        if (cp.CompleteEvent != null)
+                                        {
+                                            cp.CompleteEvent.Set();
+                                        }
                                     }
                                 }
                         }
@@ -752,8 +759,8 @@ namespace WELVAVIA.X
 			var evnt = new ManualResetEvent(false);
 			cp.CompleteEvent = evnt;
 			_completionQueue.Add(cp);
-			// Waits with no timeout. CompleteEvent is set only after the invoked method returns,
-			// so this blocks until the IOCP loop has taken and run the packet.
+			// Waits with no timeout. CompleteEvent is set once the invoked method has returned or
+			// thrown, so this blocks until the IOCP loop has taken and run the packet.
 			cp.CompleteEvent.WaitOne();
 			return cp.RetValue;
 		}
@@ -954,7 +961,7 @@ namespace WELVAVIA.X
 				}
                 if (name == "ProxyServerForced")
                 {
-                  Server.DoProxyConnect = (value == "1") ? false : true;
+                  Server.DoProxyConnect = (value == "1") ? true : false;
                 }
 			}
 			return true;
@@ -1373,7 +1380,7 @@ namespace WELVAVIA.X
 
 		private void RemoveAllComplete()
 		{
-			for (int i = 0; i < WaitObjectCount; i++) {
+			for (int i = WaitObjectCount - 1; i >= 0; i--) {
 				if (_events[i].Complete) {
 					Remove(i);
 				}
