@@ -17,6 +17,7 @@ namespace WELVAVIA.X
 
 		int _checksumMismatchCount;
 		string _lastChecksum;
+		bool _renameLocked;
 
 		public bool NewlyAddedFileDoesNotExist; // Used to differentiate a new file that doesn't exist from a file that has changed locally and doesn't exist
 		public bool RenameDestinationDontDelete; // A flag by which a peer learns that a file delete should be ignored due to a local rename
@@ -427,7 +428,7 @@ namespace WELVAVIA.X
 			LocalModifiedDate = ModifiedDate;
 
 			// set the read only flag back to original state
-			if(queueBackupIfReadOnly || Team.Rights == UserRights.ReadOnly || ((Team.Rights == UserRights.ModifyOwn) && !_workspaceManager.CanModify(this)))
+			if(queueBackupIfReadOnly || (Team != null && (Team.Rights == UserRights.ReadOnly || ((Team.Rights == UserRights.ModifyOwn) && !_workspaceManager.CanModify(this)))))
 			{
 				Utilities.SetReadOnly (GetFullPathName(), true);
 			}
@@ -815,7 +816,7 @@ namespace WELVAVIA.X
 			// The could be ignored as the checksum will normally be checked, but check added 
 			// to prevent md5 checksum calculations when not required.
 			// If stamps are different do checksum, as timestamps can be alter in normal processing.
-			if ((fi.LastWriteTimeUtc - DateTime.Parse(ModifiedDate)).TotalSeconds <= 2 )
+			if (Math.Abs((fi.LastWriteTimeUtc - DateTime.Parse(ModifiedDate)).TotalSeconds) <= 2 )
 			{
 				return true;
 			}
@@ -1562,6 +1563,7 @@ namespace WELVAVIA.X
 						SyncStatus = FileSyncStatus.SyncError;
 						Save();
 						checkIfExists = false;
+						_renameLocked = true;
 					}
 				}
 				else
@@ -1701,9 +1703,10 @@ namespace WELVAVIA.X
 				}
 			}
 			
-			// checkIfExists is passed by value, so when HandleRename clears it after a failed
-			// rename, ProcessUpdate still receives true.
+			// checkIfExists is cleared after a failed rename, so ProcessUpdate keeps the
+			// SyncError set by HandleRename.
 			bool checkIfExists = true;
+			_renameLocked = false;
 			// The rename runs before ProcessUpdate because ProcessUpdate overwrites Filename from
 			// the element; after that the two names would already match and the rename would be
 			// lost.
@@ -1712,6 +1715,7 @@ namespace WELVAVIA.X
 				// HandleRename only moves the file on disk when Filename and LocalFilename agree
 				// ignoring case; otherwise it only sends the GUI rename notice.
 				HandleRename (element, checkIfExists);
+				checkIfExists = !_renameLocked;
 			}
 			ProcessUpdate (element, checkIfExists);
 		}
