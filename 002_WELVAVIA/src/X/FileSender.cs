@@ -261,6 +261,8 @@ namespace WELVAVIA.X
 				if (!file.Read(_buffer, BufferSize, ref _bytesRead, 0))
 				{
 					Logger.Add("Error reading file " + _fileName, false, true);
+					Disconnect(System.Net.Sockets.SocketShutdown.Both);
+					return;
 				}
 
 				if (_bytesRead < BufferSize)
@@ -542,7 +544,7 @@ namespace WELVAVIA.X
 							DebugLog("There are currently too many large file transfers via Proxy, do not send file " + _fileName);
 							if (_peer != null)
 							{
-								if (_peer.Version.CompareTo("3.3.000.000") < 0)
+								if (StoredFileReceiver.CompareVersions(_peer.Version, "3.3.000.000") < 0)
 								{
 									ResetForNextFile();
 								}
@@ -872,7 +874,7 @@ namespace WELVAVIA.X
 
 		bool DoRSync()
 		{
-			if (_peer.Version.CompareTo("1.0.0.6") < 0)
+			if (StoredFileReceiver.CompareVersions(_peer.Version, "1.0.0.6") < 0)
 			{
 				return false;
 			}
@@ -994,6 +996,7 @@ namespace WELVAVIA.X
 			                 true))
 			{
 				Logger.Add("Unable to open file " + _fileName, false, true);
+				Disconnect(System.Net.Sockets.SocketShutdown.Send);
 				return;
 			}
 			
@@ -1263,7 +1266,7 @@ namespace WELVAVIA.X
 					DebugLog("There are currently too many large file transfers via Proxy, do not send file " + _fileName);
 					if (_peer != null)
 					{
-						if (_peer.Version.CompareTo("3.3.000.000") < 0)
+						if (StoredFileReceiver.CompareVersions(_peer.Version, "3.3.000.000") < 0)
 						{
 							ResetForNextFile();
 						}
