@@ -1101,7 +1101,7 @@ namespace WELVAVIA.X
                 }
                 if (!done)
                 {
-                    _numFilesReceived += (ulong)(_connection.GetDataSize() / 8);
+                    _numFilesReceived = (ulong)(_connection.GetDataSize() / 8);
                     if (_numFilesReceived < NumPeerAvailableFiles)
                     {
                         done = true;
@@ -1112,7 +1112,7 @@ namespace WELVAVIA.X
                         ulong uniqueFileIdFromPeer = 0;
                         byte[] fileDataBuffer = new byte[8];
                         List<ulong> filesPeerHas = new List<ulong>();
-                        for (ulong j = 0; j < _numFilesReceived; j++)
+                        for (ulong j = 0; j < NumPeerAvailableFiles; j++)
                         {
                             _connection.GetData(ref fileDataBuffer, 8);
                             uniqueFileIdFromPeer = BitConverter.ToUInt64(fileDataBuffer, 0);
@@ -1219,6 +1219,7 @@ namespace WELVAVIA.X
 						else
 						{
 							finalizeCurrentReceive = true;
+							break;
 						}
 					}
 					// If ADD_RESPONSE64 (PeerSync)
@@ -1244,6 +1245,7 @@ namespace WELVAVIA.X
 					{
 						// Unknown response, restart
 						Reset();
+						return true;
 					}
 	                _gotFileDiffHeader = true;
 	                _numCommands = 0;
@@ -1370,7 +1372,7 @@ namespace WELVAVIA.X
                 _requestedFiles.Dequeue();
             }
 
-            bool useWindowsChecksum = true;
+            bool useWindowsChecksum = false;
             bool checksumIteGError = false;
             String recalculatedFileCheckSum;
             if (IOFile.GetExtension(_file.Filename) == "xls")
@@ -1379,7 +1381,7 @@ namespace WELVAVIA.X
                 Peer peer;
                 if (_eventManager.WorkspaceManager.GetPeer(out peer, _file.SourcePeerUniqueId))
                 {
-                    if (peer.Version.CompareTo("3.0.0.000.000") < 0)
+                    if (StoredFileReceiver.CompareVersions(peer.Version, "3.0.0.000.000") < 0)
                     {
                         DebugLog("Updating peer doesn't have xls checksum fix");
                         recalculatedFileCheckSum = IOFile.GetMd5CheckSumOverlapped(_file.GetFullPathName() + ".syn");
