@@ -65,7 +65,7 @@ namespace WELVAVIA.X {
               rowToAdd.Save();
             }
 
-            if(!String.IsNullOrEmpty(problemFile.Item2)) {
+            if(file != null && !String.IsNullOrEmpty(problemFile.Item2)) {
               file.OnSyncError();
               file.Save();
             }
