@@ -132,9 +132,8 @@ namespace WELVAVIA.X
 				_newModifiedItems = new ConcurrentQueue<ModifiedItem>();
 				return;
 			}
-			// Each item is peeked, handled and only then dequeued at the bottom of the loop. A
-			// CError is rethrown before that point, so the failing item stays at the head of the
-			// queue.
+			// Each item is peeked, handled and only then dequeued at the bottom of the loop. On a
+			// CError the failing item is dequeued before the error is rethrown.
 			while (_newModifiedItems.Count > 0)
 			{
 				try
@@ -421,7 +420,7 @@ namespace WELVAVIA.X
 											_fileManager.UpdateFileIndex(file);
 										}
 									}
-									else if (_fileManager.GetFile(out file, newName, _teamUniqueId, false))
+									else if (_fileManager.GetFile(out file, oldName, _teamUniqueId, false))
 									{
 										File existingFile;
 										bool existing = _fileManager.GetFile(out existingFile, newName, _teamUniqueId, false);
@@ -441,6 +440,8 @@ namespace WELVAVIA.X
 				{
 					Logger.Add(e.GetMessage(), true, false);
 					Logger.Add(e.GetWhere(), true, false);
+					ModifiedItem failedItem;
+					_newModifiedItems.TryDequeue(out failedItem);
 					throw e;
 				}
 				ModifiedItem modifiedItemDequeue;
@@ -465,7 +466,10 @@ namespace WELVAVIA.X
 			if (NotifyServerModify(relativeName))
 			{
 				File file;
-				_fileManager.GetFile(out file, relativeName, _teamUniqueId, false);
+				if (!_fileManager.GetLocalFile(out file, relativeName, _teamUniqueId))
+				{
+					_fileManager.GetFile(out file, relativeName, _teamUniqueId, false);
+				}
 				// A user without modify rights gets an illegal-change event, and nothing is sent
 				// to the server.
 				if (!_eventManager.WorkspaceManager.CanModify(file))
