@@ -35,13 +35,16 @@ namespace WELVAVIA.X
 		{			
 			// Only one watcher per path across all instances, so a second thread for the same
 			// folder returns at once and delivers no events.
-			if (_watchedFolders.Contains(_folder))
+			lock (_watchedFolders)
 			{
-				Logger.Add("Folder is already watched. Ignore watching path: " + _folder, false);
-				return 0;
+				if (_watchedFolders.Contains(_folder))
+				{
+					Logger.Add("Folder is already watched. Ignore watching path: " + _folder, false);
+					return 0;
+				}
+				
+				_watchedFolders.Add(_folder);
 			}
-			
-			_watchedFolders.Add(_folder);
 			if (_useExternalFileEvents && _eventManager != null)
 			{
 			}
@@ -63,7 +66,8 @@ namespace WELVAVIA.X
 				fsw.EnableRaisingEvents = false;
 				// The path is freed only after events are disabled, so a new thread for the same
 				// folder can start watching once this one stops.
-				_watchedFolders.Remove(_folder);
+				lock (_watchedFolders)
+					_watchedFolders.Remove(_folder);
 				Logger.Add(string.Format("Removed FileSystemWatcher: path={0}", _folder), false);
 			}
 			
@@ -83,7 +87,7 @@ namespace WELVAVIA.X
 		}	// OnRenamed
 
 		/// <summary>
-		/// Shared by every instance but accessed without a lock. Comparison is exact and
+		/// Shared by every instance and accessed under a lock on itself. Comparison is exact and
 		/// case-sensitive.
 		/// </summary>
 		private static List<string> _watchedFolders = new List<string>();
