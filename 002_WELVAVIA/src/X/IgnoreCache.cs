@@ -27,11 +27,11 @@ namespace WELVAVIA.X {
     public UInt64 ActionTime { get; set; }
 
     /// <summary>
-    /// A null left operand always gives false, even for null == null, and null != x is also false.
+    /// A null left operand is equal only to a null right operand.
     /// </summary>
     public static bool operator ==(ModifiedItem item1, ModifiedItem item2) {
       if((object) item1 == null) {
-        return false;
+        return (object) item2 == null;
       }
 
       return item1.Equals(item2);
@@ -39,7 +39,7 @@ namespace WELVAVIA.X {
 
     public static bool operator !=(ModifiedItem item1, ModifiedItem item2) {
       if((object) item1 == null) {
-        return false;
+        return (object) item2 != null;
       }
 
       return !item1.Equals(item2);
@@ -169,13 +169,13 @@ namespace WELVAVIA.X {
     }
 
     /// <summary>
-    /// Substring throws when elem2.Name is not longer than elem1.Name. This relation is not
+    /// No match when elem2.Name is not longer than elem1.Name. This relation is not
     /// symmetric and does not match GetHashCode, so it cannot be used for hashed lookups.
     /// </summary>
     public bool Equals(AddedItem elem1, AddedItem elem2) {
       // Added item 1 is equal to item2 if item2 is a child of item1 and if the time between the two events isn't too high
       // and if the two events have completed
-      return elem1.Name + Utilities.DirectorySeparator == elem2.Name.Substring(0, elem1.Name.Length + 1) && elem1.ActionTime < _now && elem2.ActionTime < _now;
+      return elem2.Name.Length > elem1.Name.Length && elem1.Name + Utilities.DirectorySeparator == elem2.Name.Substring(0, elem1.Name.Length + 1) && elem1.ActionTime < _now && elem2.ActionTime < _now;
     }
 
     public int GetHashCode(AddedItem elem) {
@@ -203,13 +203,12 @@ namespace WELVAVIA.X {
     }
 
     /// <summary>
-    /// Both Name and NewName of elem2 must lie under elem1's, and each Substring needs the longer
-    /// string to avoid throwing.
+    /// Both Name and NewName of elem2 must lie under elem1's.
     /// </summary>
     public bool Equals(RenamedItem elem1, RenamedItem elem2) {
       // Renamed item 1 is equal to item2 if item2 is a child of item1 and and if the time between the two events isn't too high
       // and if the two events have completed
-      return elem1.Name + Utilities.DirectorySeparator == elem2.Name.Substring(0, elem1.Name.Length + 1) && elem1.NewName + Utilities.DirectorySeparator == elem2.NewName.Substring(0, elem1.NewName.Length + 1) && elem1.ActionTime < _now && elem2.ActionTime < _now;
+      return elem2.Name.StartsWith(elem1.Name + Utilities.DirectorySeparator, StringComparison.Ordinal) && elem2.NewName.StartsWith(elem1.NewName + Utilities.DirectorySeparator, StringComparison.Ordinal) && elem1.ActionTime < _now && elem2.ActionTime < _now;
     }
 
     public int GetHashCode(RenamedItem elem) {
@@ -225,8 +224,8 @@ namespace WELVAVIA.X {
       //Get hash code for the ActionTime field.
       int hashActionTime = elem.ActionTime.GetHashCode();
 
-      //Combine the hash codes.
-      return hashName ^ hashNewName ^ hashActionTime;
+      //A parent and its child must share a hash, so the same value is returned for all items.
+      return 0;
     }
 
     UInt64 _now;
@@ -240,7 +239,7 @@ namespace WELVAVIA.X {
     public bool Equals(DeletedItem elem1, DeletedItem elem2) {
       // Deleted item 1 is equal to item2 if item2 is a child of item1 and and if the time between the two events isn't too high
       // and if the two events have completed
-      return elem1.Name + Utilities.DirectorySeparator == elem2.Name.Substring(0, elem1.Name.Length + 1) && elem1.ActionTime < _now && elem2.ActionTime < _now;
+      return elem2.Name.StartsWith(elem1.Name + Utilities.DirectorySeparator, StringComparison.Ordinal) && elem1.ActionTime < _now && elem2.ActionTime < _now;
     }
 
     public int GetHashCode(DeletedItem elem) {
@@ -254,8 +253,8 @@ namespace WELVAVIA.X {
       //Get hash code for the ActionTime field.
       int hashActionTime = elem.ActionTime.GetHashCode();
 
-      //Combine the hash codes.
-      return hashName ^ hashActionTime;
+      //A parent and its child must share a hash, so the same value is returned for all items.
+      return 0;
     }
 
     UInt64 _now;
