@@ -29,7 +29,7 @@ namespace WELVAVIA.X
         /// The static BaseSqlRetrieve and RetrieveRecordsWhere repeat this column list inline, so a
         /// column change must be made in all three places.
         /// </summary>
-        private const string baseInvitationRetrieve = "Select I.TeamUniqueId, I.TeamName, I.HostName, I.RecipientEmail, I.Type, I.TeamCustomData, I.InviteId, I.CustomData, I.SizeLimit, I.SizeUsed, I.SizeWarningPercent, I.SizeLimitAction From Invitation I ";
+        private const string baseInvitationRetrieve = "Select I.TeamUniqueId, I.TeamName, I.HostName, I.RecipientEmail, I.Type, I.TeamCustomData, I.InviteId, I.CustomData, I.SizeLimit, I.SizeUsed, I.SizeWarningPercent, I.SizeLimitAction, I.Rights From Invitation I ";
 
         public InvitationEntity()
         {
@@ -69,7 +69,7 @@ namespace WELVAVIA.X
 
         public static string BaseSqlRetrieve()
         {
-            return "Select I.TeamUniqueId, I.TeamName, I.HostName, I.RecipientEmail, I.Type, I.TeamCustomData, I.InviteId, I.CustomData, I.SizeLimit, I.SizeUsed, I.SizeWarningPercent, I.SizeLimitAction From Invitation I ";
+            return "Select I.TeamUniqueId, I.TeamName, I.HostName, I.RecipientEmail, I.Type, I.TeamCustomData, I.InviteId, I.CustomData, I.SizeLimit, I.SizeUsed, I.SizeWarningPercent, I.SizeLimitAction, I.Rights From Invitation I ";
         }
 
         /// <summary>
@@ -105,20 +105,20 @@ namespace WELVAVIA.X
         }
 
         /// <summary>
-        /// Returns false without writing when a row for this team and recipient already exists, so
-        /// the Update branch below is reached only when New is false and no such row exists.
+        /// Returns false without writing when New is set and a row for this team and recipient
+        /// already exists; an entity that is not New takes the Update branch below.
         /// </summary>
         public virtual bool Save()
         {
-            if (this.Exists())
+            if (this.New && this.Exists())
             {
                 return false;
             }
             string cmd = null;
             if (this.New)
             {
-                // Rights is written but the retrieve column list does not select it, so an entity
-                // read back through Convert gets the value of column 0 cast to UserRights.
+                // Rights is written here and selected by the retrieve column list, so an entity
+                // read back through Convert gets the stored rights.
                 cmd = "Insert Into Invitation (TeamUniqueId, TeamName, HostName, RecipientEmail, Type, TeamCustomData, InviteId, CustomData, SizeLimit, SizeUsed, SizeWarningPercent, SizeLimitAction, Rights) Values (" + this.TeamUniqueId + ", '" + Utilities.SqlFix(this.TeamName) + "', '" + Utilities.SqlFix(this.HostName) + "', '" + Utilities.SqlFix(this.RecipientEmail) + "', " + ((int) this.Type) + ", '" + Utilities.SqlFix(this.TeamCustomData) + "', '" + Utilities.SqlFix(this.InviteId) + "', '" + Utilities.SqlFix(this.CustomData) + "', " + this.SizeLimit + ", " + this.SizeUsed + ", " + this.SizeWarningPercent + ", " + ((int) this.SizeLimitAction) + ", " + ((int) this.Rights) + ")";
             }
             else
@@ -197,7 +197,7 @@ namespace WELVAVIA.X
             // The error state is checked after the rows have been enumerated, so a failure midway
             // still leaves the earlier rows added.
             Query q = new Query();
-            var entities = q.GetList<DataDb.Invitation>("Select I.TeamUniqueId, I.TeamName, I.HostName, I.RecipientEmail, I.Type, I.TeamCustomData, I.InviteId, I.CustomData, I.SizeLimit, I.SizeUsed, I.SizeWarningPercent, I.SizeLimitAction From Invitation I " + whereClause);
+            var entities = q.GetList<DataDb.Invitation>("Select I.TeamUniqueId, I.TeamName, I.HostName, I.RecipientEmail, I.Type, I.TeamCustomData, I.InviteId, I.CustomData, I.SizeLimit, I.SizeUsed, I.SizeWarningPercent, I.SizeLimitAction, I.Rights From Invitation I " + whereClause);
 
             foreach(var e in entities)
             {
@@ -212,8 +212,8 @@ namespace WELVAVIA.X
         }
 
         /// <summary>
-        /// New stays true from the constructor, and Copy passes that value on, so a retrieved
-        /// invitation saved again tries the Insert path. Exists blocks that Insert.
+        /// New is set to false here, and Copy passes that value on, so a retrieved
+        /// invitation saved again takes the Update path.
         /// </summary>
         private static InvitationEntity Convert(DataDb.Invitation src)
         {
@@ -231,7 +231,8 @@ namespace WELVAVIA.X
                 SizeLimit = src.SizeLimit,
                 SizeUsed = src.SizeUsed,
                 SizeWarningPercent = src.SizeWarningPercent,
-                SizeLimitAction = (OverSizeAction)src.SizeLimitAction
+                SizeLimitAction = (OverSizeAction)src.SizeLimitAction,
+                New = false
             };
         }
     }
