@@ -483,13 +483,13 @@ namespace WELVAVIA.X
                 if (string.Compare(this.IPAddress1, element.GetAttribute("IP1")) != 0 ||
                     string.Compare(this.IPAddress2, element.GetAttribute("IP2")) != 0 ||
                     string.Compare(this.IPAddress3, element.GetAttribute("IP3")) != 0 ||
-                    this.Port != uint.Parse(element.GetAttribute("Port")))
+                    (!string.IsNullOrEmpty(element.GetAttribute("Port")) && this.Port != uint.Parse(element.GetAttribute("Port"))))
                 {
                     discover = true;
                 }
                 // A peer coming back online must be rediscovered, as its addresses may no longer
                 // hold.
-                if (this.Online == 0 && Int32.Parse(element.GetAttribute("Online")) == 1)
+                if (this.Online == 0 && !string.IsNullOrEmpty(element.GetAttribute("Online")) && Int32.Parse(element.GetAttribute("Online")) == 1)
                     NeedsDiscovering = true;
 
                 // Empty attributes are skipped, so missing fields in a partial update keep their
