@@ -697,7 +697,7 @@ namespace WELVAVIA.X
 			return new ProblemFileEntity()
 			{
 				UniqueId = (ulong)src.UniqueId,
-				FileUniqueId = (ulong)src.UniqueId,
+				FileUniqueId = (ulong)src.FileUniqueId,
 				Problem = (ProblemOperation)src.Problem,
 				Filename = src.Filename,
 				LocalFilename = src.LocalFilename,
