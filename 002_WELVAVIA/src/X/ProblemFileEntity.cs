@@ -131,11 +131,11 @@ namespace WELVAVIA.X
 			
 			if (this.New)
 			{
-				// The insert leaves FileUniqueId out, so the stored value stays at the column
-				// default until a later update writes it.
+				// The insert writes every stored column, FileUniqueId included.
 				sql = "Insert Into ProblemFile " +
-					"(TeamUniqueId, Filename, Problem, LocalFilename, LocalFolder, InsertDate) " +
+					"(FileUniqueId, TeamUniqueId, Filename, Problem, LocalFilename, LocalFolder, InsertDate) " +
 					"Values (" + 
+					this.FileUniqueId + ", " +
 					this.TeamUniqueId + ", " +
 					"'" + Utilities.SqlFix(this.Filename) + "', " +
 					((Int32)this.Problem) + ", " +

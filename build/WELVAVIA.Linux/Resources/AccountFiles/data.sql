@@ -3,7 +3,7 @@
 -- Tables and columns follow the sqlite-net row classes in 002_WELVAVIA/src/X/DataDb.cs (rows are
 -- mapped by column name) and the SQL the core writes by hand. Integer columns get DEFAULT 0 where
 -- an insert leaves them out (Folder.ParentUniqueId, Ignore.TeamUniqueId with 0 for the global
--- patterns, ProblemFile.FileUniqueId, TeamPeer.DiskAvailable).
+-- patterns, TeamPeer.DiskAvailable).
 -- SentLogs (X/EventManager.cs) and UserMessages (Linux/DatabaseIO.cs) are created by the code on
 -- demand.
 
