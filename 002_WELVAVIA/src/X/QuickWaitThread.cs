@@ -116,9 +116,9 @@ namespace WELVAVIA.X
 
         private void AcceptCallback(IAsyncResult ar) 
         {
+            Socket s = (Socket)ar.AsyncState;
             try
             {
-                Socket s = (Socket)ar.AsyncState;
                 Socket h = s.EndAccept(ar);
                 HandleSocketEvent(h);
                 // Accept is re-armed only after the previous connection has been handed off, so
@@ -135,6 +135,14 @@ namespace WELVAVIA.X
                 if (_stopEvent != null && !_stopEvent.WaitOne(0))
                 {
                     Logger.Add(e.Message, true);
+                    try
+                    {
+                        s.BeginAccept(new AsyncCallback(AcceptCallback), s);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Add(ex.Message, true);
+                    }
                 }
             }
         }
