@@ -53,7 +53,7 @@ namespace WELVAVIA.X
 			List<Tuple<string, string, string>> stats)
 		: base(baseParameter)
 		{
-			_baseObject._userUniqueId = 0;
+			_baseObject._userUniqueId = userUniqueId;
 			// The list is read when the request is built, so later changes by the caller are
 			// included.
 			_baseObject._stats = stats;
