@@ -1032,7 +1032,7 @@ namespace WELVAVIA.X {
 		public override void OnDisconnect() {
 			// WaitOne(0) tests the event without blocking. The disconnect error is set only when
 			// no result has yet signalled the waiter.
-			if (_inSyncOperation) {
+			if (!_inSyncOperation) {
 				this.Complete = true;
 			} else if (_syncEvent != null && !_syncEvent.WaitOne(0)) {
 				_eventManager.SetLastError(P2PError.ServerTransactionDisconnected);
@@ -1479,12 +1479,13 @@ namespace WELVAVIA.X {
 
 				// HandlePreServerUpdate returning false means this file should not be sent now, so
 				// the queue head is dropped.
-				while (!_file.HandlePreServerUpdate()) {
+				while (_file == null || !_file.HandlePreServerUpdate()) {
 					Files.RemoveFirst();
 					if (Files.Count == 0) {
 						this.Complete = true;
 						return false;
 					}
+					_fileManager.GetFile(out _file, Files.First.Value);
 				}
 
 				if (Files.Count > 0) {
@@ -1620,6 +1621,7 @@ namespace WELVAVIA.X {
 
 			StringBuilder fileList = new StringBuilder();
 			uint count = 0;
+			_processedObjects.Clear();
 			foreach (ulong id in FileUniqueIds) {
 				// These ids are remembered so that the reply can clear each file's Stored flag.
 				_processedObjects.Add(id);
@@ -1631,7 +1633,9 @@ namespace WELVAVIA.X {
 				}
 			}
 
-			FileUniqueIds.Clear();
+			for (uint i = 0; i < count; i++) {
+				FileUniqueIds.RemoveFirst();
+			}
 
 			string files = fileList.ToString();
 			request.SetAttribute("Files", files);
@@ -1897,7 +1901,7 @@ namespace WELVAVIA.X {
 		private void SendXmlRequest(string request) {
 			// Only the logged copy has the password removed. The bytes sent are built from the
 			// original string.
-			if (Interface != eInterface.ADD_USER_ACCOUNT && Interface != eInterface.CHECK_USER_ACCOUNT) {
+			if (Interface != eInterface.ADD_USER_ACCOUNT && Interface != eInterface.CHECK_USER_ACCOUNT && Interface != eInterface.GET_TEAMS_AND_DEVICES) {
 				Logger.DebugOutput(request);
 			} else {
 				try {
