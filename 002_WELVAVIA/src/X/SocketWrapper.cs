@@ -123,7 +123,11 @@ namespace WELVAVIA.X
             IAsyncResult result = _socket.BeginReceive(buffer, 0, length, SocketFlags.None, null, null);
 
             // this is how you block for an asychronous receive
-            result.AsyncWaitHandle.WaitOne(5000);
+            if (!result.AsyncWaitHandle.WaitOne(5000))
+            {
+                Close();
+                return 0;
+            }
 
             int numBytesRead = _socket.EndReceive(result);
 
