@@ -105,13 +105,14 @@ namespace WELVAVIA.X
 
 		private void OnRead( Connection connection, byte [] buf, int size )
 		{
-			// Data arriving in Idle or WaitingForConnectionDestination is ignored.
+			// Data arriving in Idle is ignored.
 			switch ( _state )
 			{
 			case State.Connecting:				SendGreeting(); break;
 			case State.SentGreeting:			HandleGreeting( buf, size ); break;
 			case State.SentAuthentication:		HandleAuthenticationResponse( buf, size ); break;
 			case State.SentConnectionRequest:	HandleConnectionResponse( buf, size ); break;
+			case State.WaitingForConnectionDestination:	HandleConnectionDestination( buf, size ); break;
 			}
 		}
 
@@ -155,10 +156,10 @@ namespace WELVAVIA.X
 			_buffer[bytesWritten++] = (byte)_domain.Length;
 			Buffer.BlockCopy( System.Text.Encoding.UTF8.GetBytes( _domain ), 0, _buffer, bytesWritten, _domain.Length );
 			bytesWritten += _domain.Length;
-			// BitConverter uses host byte order; on a little-endian machine port 8080 (0x1F90)
-			// goes out as 90 1F.
-			Buffer.BlockCopy( BitConverter.GetBytes( _port ), 0, _buffer, bytesWritten, 2 );
-			bytesWritten += 2;
+			// The port goes out in network byte order; port 8080 (0x1F90)
+			// goes out as 1F 90.
+			_buffer[bytesWritten++] = (byte)( _port >> 8 );
+			_buffer[bytesWritten++] = (byte)( _port & 0xFF );
 
 			// The state is set before sending so that a reply arriving during the send is matched
 			// to this request.
@@ -182,7 +183,9 @@ namespace WELVAVIA.X
 		private void SendAuthentication()
 		{
 			// this check als gets done in Socks5.BeginHandshake() but we do it here again just to be safe
-			if ( _username.Length > 125 || _password.Length > 125 )
+			byte[] username = System.Text.Encoding.UTF8.GetBytes( _username );
+			byte[] password = System.Text.Encoding.UTF8.GetBytes( _password );
+			if ( username.Length > 125 || password.Length > 125 )
 			{
 				Logger.DebugOutput( "SOCKS5 username or password must not exceed 125 characters." );
 				Finish( false );
@@ -192,12 +195,12 @@ namespace WELVAVIA.X
 			int bytesWritten = 0;
 			// Username/password sub-negotiation uses version 1, not the SOCKS version 5.
 			_buffer[bytesWritten++] = 1;				//	authentication protocol version
-			_buffer[bytesWritten++] = (byte)_username.Length;
-			Buffer.BlockCopy( System.Text.Encoding.UTF8.GetBytes( _username ), 0, _buffer, bytesWritten, _username.Length );
-			bytesWritten += (byte)_username.Length;
-			_buffer[bytesWritten++] = (byte)_password.Length;
-			Buffer.BlockCopy( System.Text.Encoding.UTF8.GetBytes( _password ), 0, _buffer, bytesWritten, _password.Length );
-			bytesWritten += (byte)_password.Length;
+			_buffer[bytesWritten++] = (byte)username.Length;
+			Buffer.BlockCopy( username, 0, _buffer, bytesWritten, username.Length );
+			bytesWritten += (byte)username.Length;
+			_buffer[bytesWritten++] = (byte)password.Length;
+			Buffer.BlockCopy( password, 0, _buffer, bytesWritten, password.Length );
+			bytesWritten += (byte)password.Length;
 
 			_state = State.SentAuthentication;
 			_connection.OverlapSend( Utilities.SubArray( _buffer, 0, bytesWritten ), null, false, false, null, 60000, false );
@@ -277,13 +280,18 @@ namespace WELVAVIA.X
 
 				if ( _addressResponeType == 1 )
 				{
-					// Type 1 is IPv4: four address bytes and two port bytes.
-					_destinationResponseSize = 6;
+					// Type 1 is IPv4: four header bytes, four address bytes and two port bytes.
+					_destinationResponseSize = 4 + 4 + 2;
 				}
 				else if ( _addressResponeType == 3 )
 				{
-					// Type 3 is a domain: the name bytes plus two port bytes, e.g. 11 + 2 = 13.
-					_destinationResponseSize = data[4] + 2;
+					// Type 3 is a domain: four header bytes, the length byte, the name bytes plus two port bytes.
+					_destinationResponseSize = 5 + data[4] + 2;
+				}
+				else if ( _addressResponeType == 4 )
+				{
+					// Type 4 is IPv6: four header bytes, sixteen address bytes and two port bytes.
+					_destinationResponseSize = 4 + 16 + 2;
 				}
 
 				_state = State.WaitingForConnectionDestination;
@@ -293,13 +301,11 @@ namespace WELVAVIA.X
 
 		private void HandleConnectionDestination( byte [] data, int size )
 		{
-			// Removes the bound address from the connection's buffer so that later readers see
-			// only tunnelled data.
-			if ( size >= _destinationResponseSize )
-			{
-				byte[] buf = new byte[255];
-				_connection.GetData( ref buf, _destinationResponseSize, true );
-			}
+			// The reply reaches only this read filter, never the decrypted stream: its bytes are
+			// counted across reads until the whole reply (header, bound address, port) is in.
+			_destinationResponseSize -= size;
+			if ( _destinationResponseSize > 0 )
+				return;
 			Finish( true );
 		}
 
