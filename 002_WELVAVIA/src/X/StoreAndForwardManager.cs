@@ -330,6 +330,7 @@ namespace WELVAVIA.X
           update.FileUniqueIds.AddLast(file.UniqueId);
         }
         update.Start(null, null);
+        _directSyncedStoredFiles.Clear();
         _eventManager.TimerCallback.CancelCallback(ref _syncFilesTimerToken);
       }
     }
