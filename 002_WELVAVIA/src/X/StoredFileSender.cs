@@ -29,8 +29,8 @@ namespace WELVAVIA.X
         // sent to the server
         public override void GetSourceStream(out FileStream fileStream, StoredFile storedFile)
         {
-            // Opened with default share mode. Another writer holding the file makes this throw.
-            fileStream = new FileStream(storedFile.File.GetFullPathName(), System.IO.FileMode.Open);
+            // Opened read-only and shared, so another application may keep the file open while it is sent.
+            fileStream = new FileStream(storedFile.File.GetFullPathName(), System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
         }
 
         // called by the stored object sender implementations to populate the stored object header sent to the server
