@@ -34,6 +34,7 @@ namespace WELVAVIA.X
         private long _resumePos = 0;
         private ulong _localPeerUniqueId = 0;
         private string _privateKey = null;
+        private byte[] _headerBuf = null;
 
         //these are objects requested from the server
         //they should be queued and provided in the order they are needed since they are likely to depend on eachother
@@ -157,6 +158,7 @@ namespace WELVAVIA.X
             // if we hit the end of the list, set state and bail out
             if (_downloadObjects.Count == 0)
             {
+                _currentObject = null;
                 Reset();
                 return false;
             }
@@ -168,6 +170,7 @@ namespace WELVAVIA.X
             }
 
             _currentObject = _downloadObjects.First.Value;
+            _downloadObjects.RemoveFirst();
 
             while (!ShouldDownload(_currentObject))
             {
@@ -369,6 +372,11 @@ namespace WELVAVIA.X
             {
                 Logger.Add("Cannot get storedObject from server, server response: " + responseElement.GetAttribute("Message"), true, false);
 
+                // set up read filter
+                Connection.Callback callback = new Connection.Callback();
+                callback.OnReadFilter = new Connection.ConnectionFilterEventHandler(OnReadFilter);
+                _connection.UpdateCallback(callback);
+
                 // if neither then try the next one
                 GetNextObject();
             }
@@ -456,6 +464,15 @@ namespace WELVAVIA.X
         {
             int headerSize = Utilities.SizeOfStruct<StoredObjectReceiveHeader>();
 
+            if (_headerBuf != null)
+            {
+                byte[] joined = new byte[_headerBuf.Length + buf.Length];
+                Buffer.BlockCopy(_headerBuf, 0, joined, 0, _headerBuf.Length);
+                Buffer.BlockCopy(buf, 0, joined, _headerBuf.Length, buf.Length);
+                buf = joined;
+                _headerBuf = null;
+            }
+
             if (buf.Length >= headerSize)
             {
                 _header = Utilities.ArrayToStruct<StoredObjectReceiveHeader>(Utilities.SubArray(buf, 0, headerSize), 0);
@@ -465,6 +482,7 @@ namespace WELVAVIA.X
 
                 return true;
             }
+            _headerBuf = buf;
             return false;
         }
 
@@ -741,6 +759,7 @@ namespace WELVAVIA.X
 
             _totalBytesReceived = 0;
             _resumePos = 0;
+            _headerBuf = null;
         }
     }
 }
