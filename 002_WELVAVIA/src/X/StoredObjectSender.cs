@@ -396,9 +396,9 @@ namespace WELVAVIA.X
                 }
                 
                 Logger.Add("Cannot store object on server, server response: " + reply.GetAttribute("Message"), true, false);
-                // On refusal SendNextObject moves the state to the header step, so OnWrite's
-                // fall-through sends the next item's header without another handshake.
-                SendNextObject();
+                // On refusal the connection is released and the queued items wait for a later
+                // Start.
+                Reset();
             }
 
             return false;
@@ -603,7 +603,7 @@ namespace WELVAVIA.X
                 Logger.Add("SendStoredObject - _storedObjectStream.Read failed", true, false);
                 Reset();
                 Start();
-                return false;
+                throw new AbortIOCallbackException();
             }
 
             byte[] chunkBuffer = Utilities.SubArray(buffer, 0, numBytesRead);
@@ -743,8 +743,8 @@ namespace WELVAVIA.X
                 byte[] storedObjectReceived = new byte[1];
                 _connection.GetData(ref storedObjectReceived, storedObjectReceived.Length, true);
 
-                // Any byte other than the confirmation cuts the send side. The method still
-                // returns true at the end, so the caller moves on either way.
+                // Any byte other than the confirmation cuts the send side. The method then
+                // returns false, so the caller does not move on.
                 if (storedObjectReceived[0] != (byte) TaskType.STORED_OBJECT_RECEIVED)
                 {
                     Logger.DebugOutput("ReceiveObjectReceivedSignal() - unexpected, received data other than STORED_OBJECT_RECEIVED");
@@ -761,7 +761,7 @@ namespace WELVAVIA.X
                 Logger.DebugOutput("ReceiveObjectReceivedSignal() - received read completion before write completion");
             }
 
-            return true;
+            return false;
         }
 
         // called when the connection is disconnected for any reason
