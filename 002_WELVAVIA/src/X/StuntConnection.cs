@@ -75,6 +75,8 @@ namespace WELVAVIA.X
 								throw new System.Exception("STUNT connection: Bad lexical cast");
 							}
 							STUNT_CONNECTION_STATUS status = ProcessConnectionResponse(response);
+							if (status == STUNT_CONNECTION_STATUS.CONNECTION_FAILED)
+								Fail();
 							if (status != STUNT_CONNECTION_STATUS.CONNECTION_SUCCEEDED)
 								return status;
 						}
