@@ -211,12 +211,18 @@ namespace WELVAVIA.X
 			}
 			// Clearing the thread reference lets the next request spawn a new worker.
 			_currentConnection = null;
-			_stuntThread = null;
 			if (_serverSocket.IsOpen())
 			{
 				_serverSocket.Close();
 				Log("Run, server socket closed");
 			}
+			lock (_listLock)
+			{
+				_stuntThread = null;
+				if (_connectionList.Count == 0)
+					return;
+			}
+			SpawnThread();
 		}
 
 		private bool Connect(int attempts = 0)
@@ -341,6 +347,8 @@ namespace WELVAVIA.X
 
 		private void SpawnThread()
 		{
+			lock (_listLock)
+			{
 			// Skips the spawn if the worker is already running or this is the worker itself.
 			if (_stuntThread != null && (Thread.CurrentThread.ManagedThreadId == _stuntThread.ManagedThreadId || _stuntThread.IsAlive))
 				return;
@@ -353,6 +361,7 @@ namespace WELVAVIA.X
 			
 			_stuntThread = new Thread(Run);
 			_stuntThread.Start();
+			}
 		}
 
 		/// <summary>
