@@ -106,7 +106,7 @@ namespace WELVAVIA.X
 		public bool RetrieveByFile(String fileName)
 		{
 			// The file name is compared case-insensitively by upper-casing both sides.
-			return RetrieveWhere("Join File F On F.TeamUniqueId = T.UniqueId Where Upper(F.Filename) = '" + Utilities.SqlFix(fileName).ToUpper() + "'");
+			return RetrieveWhere("Join File F On F.TeamUniqueId = T.UniqueId Where Upper(F.Filename) = Upper('" + Utilities.SqlFix(fileName) + "')");
 		}
 
 		public bool RetrieveIfInPath(String fileName)
@@ -116,7 +116,7 @@ namespace WELVAVIA.X
 			// file name is upper-cased here, so the match holds only where the stored path
 			// compares equal after Upper.
 			return RetrieveWhere("Where Upper(T.SharePath) || '" + Utilities.DirectorySeparator
-            + "' = substr('" + Utilities.SqlFix(fileName).ToUpper() + "', 1, (Length(T.SharePath)+1))");
+            + "' = substr(Upper('" + Utilities.SqlFix(fileName) + "'), 1, (Length(T.SharePath)+1))");
 		}
 
 		public string BaseSqlRetrieve()
@@ -319,6 +319,8 @@ namespace WELVAVIA.X
             // ConnectionType is not a stored column; it is rebuilt from WatchFolder on every load,
             // so setting it alone is lost after a save and reload.
             retVal.ConnectionType = retVal.WatchFolder ? TeamConnectionType.TeamConnectionTypeWatchFolder : TeamConnectionType.TeamConnectionTypeFilesharing;
+            // A loaded row already exists, so a later Save updates it instead of inserting.
+            retVal.New = false;
 
             return retVal;
 		}
