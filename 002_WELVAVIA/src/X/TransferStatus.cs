@@ -59,14 +59,18 @@ namespace WELVAVIA.X
     }
 
     /// <summary>
-    /// Each read refreshes the status first; the getter returns the queue object without
-    /// initialising it with the refreshed status.
+    /// Each read refreshes the status first; the getter initialises the queue object with the
+    /// refreshed status before returning it.
     /// </summary>
     public TransferQueue FromPeer
     {
       get
       {
         UpdateStatus();
+        if (null != _comFromPeer)
+        {
+          _comFromPeer.Init(_fromPeer);
+        }
         return _comFromPeer;
       }
     }
@@ -76,6 +80,10 @@ namespace WELVAVIA.X
       get
       {
         UpdateStatus();
+        if (null != _comFromServer)
+        {
+          _comFromServer.Init(_fromServer);
+        }
         return _comFromServer;
       }
     }
@@ -85,6 +93,10 @@ namespace WELVAVIA.X
       get
       {
         UpdateStatus();
+        if (null != _comToServer)
+        {
+          _comToServer.Init(_toServer);
+        }
         return _comToServer;
       }
     }
