@@ -132,7 +132,7 @@ namespace WELVAVIA.X
       byte[] additionalPayloadBytes = new byte[size];
 
       IntPtr p = Marshal.AllocHGlobal(size);
-      Marshal.StructureToPtr(data, p, true);
+      Marshal.StructureToPtr(data, p, false);
       Marshal.Copy(p, additionalPayloadBytes, 0, size);
       Marshal.FreeHGlobal(p);
 
@@ -348,7 +348,7 @@ namespace WELVAVIA.X
           return false;
 
         using(FileStream SourceStream = new FileStream(path,
-          FileMode.Open, FileAccess.ReadWrite,
+          FileMode.Open, FileAccess.Read,
           FileShare.ReadWrite))
         {
           return true;
