@@ -364,6 +364,7 @@ namespace WELVAVIA.X
 			peer = null;
 
 			lock(_discoverPeerLock)
+			lock(_peerLock)
 			{
 				foreach(KeyValuePair<ulong, Peer> item in _peers)
 				{
@@ -474,7 +475,7 @@ namespace WELVAVIA.X
 					Team team = new Team(_eventManager, _fileManager);
 					team.Copy(item.Value);
 					
-					teams[item.Key] = item.Value;
+					teams[item.Key] = team;
 				}
 			}
 		}
@@ -1035,21 +1036,25 @@ namespace WELVAVIA.X
 		{
 			List<ulong> removePeers = new List<ulong>();
 
-			foreach(KeyValuePair<ulong, Peer> item in _peers)
+			lock(_peerLock)
 			{
-				item.Value.Teams.Remove(uniqueId);
+				foreach(KeyValuePair<ulong, Peer> item in _peers)
+				{
+					item.Value.Teams.Remove(uniqueId);
 
-				// Find any peers that need to be deleted as well because they are no longer part
-				// of a team and aren't the local machine
-				if(item.Value.Teams.Count == 0 &&
-				   item.Value.UniqueId != LocalPeerUniqueId())
-					removePeers.Add(item.Key);
+					// Find any peers that need to be deleted as well because they are no longer part
+					// of a team and aren't the local machine
+					if(item.Value.Teams.Count == 0 &&
+					   item.Value.UniqueId != LocalPeerUniqueId())
+						removePeers.Add(item.Key);
+				}
+
+				foreach(ulong item in removePeers)
+					_peers.Remove(item);
 			}
-
-			foreach(ulong item in removePeers)
-				_peers.Remove(item);
 			
-			_teams.Remove(uniqueId);
+			lock(_teamLock)
+				_teams.Remove(uniqueId);
 			Team.UpdateRegistry();
 		}
 
@@ -1741,17 +1746,20 @@ namespace WELVAVIA.X
 			{
 				Team team = GetTeam(teamPeer.TeamUniqueId);
 
-				bool updateReadOnlyFiles = false;
-				if (team.Rights != rights)
-					updateReadOnlyFiles = true;
+				if(team != null)
+				{
+					bool updateReadOnlyFiles = false;
+					if (team.Rights != rights)
+						updateReadOnlyFiles = true;
 
-				team.Rights = rights;
+					team.Rights = rights;
 
-				// Update read-only files appropriately
-				if (updateReadOnlyFiles)
-					team.UpdateReadOnlyFiles ();
+					// Update read-only files appropriately
+					if (updateReadOnlyFiles)
+						team.UpdateReadOnlyFiles ();
 
-				team.Save();
+					team.Save();
+				}
 			}
 
 			Peer peer;
