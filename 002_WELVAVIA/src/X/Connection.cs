@@ -1049,8 +1049,11 @@ namespace WELVAVIA.X
                 // reset while the buffer is still being written.
                 _prepareNewMessageAfterSent = true;
             }
-            // The write starts at the offset already sent and covers the rest of _ioBuffer.
+            // The write starts at the offset already sent and covers the rest of _ioBuffer, or at
+            // most one upload allowance while a fragmented send is under way.
             long length = _completeSendSize - _fragmentSent;
+            if (_isFragmentedSend && length > ConnectionManager.Instance.BandwidthManager.GetMaxUpload())
+                length = ConnectionManager.Instance.BandwidthManager.GetMaxUpload();
             _socket.BeginSend(_ioBuffer, (int)_fragmentSent, (int)length, SocketFlags.None, new AsyncCallback(WriteCallback), _socket);
 
             if(!IsDirectConnectionToLANPeer())
