@@ -148,6 +148,7 @@ namespace WELVAVIA.X
                     // GetStuntConnection replaces stuntConnection through ref. Both delegates
                     // capture the variable rather than its value, so when they run later they see
                     // the replacement connection.
+                    _activeConnections.Remove(stuntConnection);
                     return GetStuntConnection(peer, stuntCallback, ref stuntConnection);
             }
             return false;
@@ -537,6 +538,7 @@ namespace WELVAVIA.X
         {
             Logger.DebugOutput("ConnectionManager.StuntCallbackConnect. Set Connection type of peer" + peer.UsernameAndDevice() + " to DC_STUNT_CONNECT");
             peer.SetConnectionType(Peer.PeerConnectionType.DC_STUNT_CONNECT);
+            _activeConnections.Remove(connection);
             _activeConnections.Add(connection);
             connection.State = ConnectionState.Connected;
             connection.SetCallback(callback);
