@@ -334,10 +334,9 @@ namespace WELVAVIA.X {
 		{
 			public TeamPeer() {}
 			/// <summary>
-			/// TeamUniqueId alone is the key, so the table holds one peer row per team;
-			/// PeerUniqueId is only indexed.
+			/// TeamUniqueId is indexed rather than the key, so a team can hold several peer rows.
 			/// </summary>
-			[PrimaryKey]
+			[Indexed]
 			public Int64 TeamUniqueId { get; set; }
 			[Indexed]
 			public Int64 PeerUniqueId { get; set; }
