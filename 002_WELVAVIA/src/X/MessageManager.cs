@@ -249,21 +249,22 @@ namespace WELVAVIA.X
 		}
 
 		/// <summary>
-		/// Takes whichever queue the dictionary yields first; if that peer is unknown the queue
-		/// stays and false is returned, so the same entry comes up again on the next call.
+		/// Takes the first queue whose peer is known; queues of unknown peers are skipped and stay.
 		/// </summary>
 		public bool PopPendingSendList(ref List<MessageEntity> sendList, ref Peer peer)
 		{
 			if (_pendingSendLists.Count > 0)
 			{
 				Dictionary<ulong, List<MessageEntity>>.Enumerator e = _pendingSendLists.GetEnumerator();
-				e.MoveNext();
+				while (e.MoveNext())
+				{
 				KeyValuePair<ulong, List<MessageEntity>> pair = e.Current;
 				sendList = pair.Value;
 				if (_workspaceManager.GetPeer(out peer, pair.Key))
 				{
 					_pendingSendLists.Remove(pair.Key);
 					return true;
+				}
 				}
 			}
 			return false;
@@ -341,7 +342,10 @@ namespace WELVAVIA.X
 					{
 						if (peer.Online == 1)
 						{
-							AddPendingSend(message, recipient.PeerUniqueId);
+							if (recipient.SentFlag == false)
+							{
+								AddPendingSend(message, recipient.PeerUniqueId);
+							}
 						}
 						else
 						if (!entity.Stored && !recipient.SentFlag)
