@@ -948,9 +948,9 @@ namespace WELVAVIA.X
         public P2PMessage GetMessage(ulong messageUniqueId)
         {
             MessageEntity message;
-            // As with GetPeer, a wrapper is returned even when the id is unknown, and then holds
-            // whatever GetMessage produced.
-            _messageManager.GetMessage(messageUniqueId, out message);
+            // An unknown id gives null.
+            if (!_messageManager.GetMessage(messageUniqueId, out message) || message == null)
+                return null;
             P2PMessage msg = new P2PMessage();
             msg.Attach(message, this);
             return msg;
