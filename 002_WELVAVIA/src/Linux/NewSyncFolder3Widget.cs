@@ -275,7 +275,8 @@ namespace WELVAVIA.Linux
 			// Assigning through the spin button lets its 5..95 adjustment clamp the value again.
 			RemainingWarning = remainingPercent;
 
-			string folderRoot = Directory.GetDirectoryRoot(folderPath);
+			// The free space is read for the volume that holds the folder, once it exists.
+			string folderRoot = Directory.Exists(folderPath) ? folderPath : Directory.GetDirectoryRoot(folderPath);
 			_availableDiskSpace = DiskData.GetFreeDiskSpace(folderRoot);
 
 			if (_availableDiskSpace < 1024 * 1024 * 1024)
