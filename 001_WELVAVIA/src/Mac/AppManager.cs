@@ -2456,7 +2456,7 @@ namespace WELVAVIA.Mac
                 result = 1;
             }
 
-            if (result >= 0)
+            if (result > 0)
             {
                 CacheGeneral.networkCopy.ID = newNetworkID;
             }
@@ -2476,7 +2476,7 @@ namespace WELVAVIA.Mac
                     InfoLog.Write("LeaveTeam cannot be executed.", true);
                 }
             }
-            return result >= 0;
+            return result > 0;
 
         }
 
@@ -2581,7 +2581,7 @@ namespace WELVAVIA.Mac
                 result = true;
             }
 
-            if (result == false)
+            if (result == false && joinNetworkID != "-1")
             {
                 //rollback group
                 if (LeaveTeam(CacheGeneral.networkCopy.Name))
