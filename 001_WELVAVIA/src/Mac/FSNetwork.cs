@@ -549,11 +549,19 @@ namespace WELVAVIA.Mac
 				}
 				if (oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaSizeExceededAction']") != null)
 				{
-					// Only the exact text "WarningOnly" is kept; any other value, including
-					// DeleteFile or Unused, is read back as MoveFile.
+					// The texts "WarningOnly", "DeleteFile" and "Unused" are kept; any other value is
+					// read back as MoveFile.
 					if (oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaSizeExceededAction']").Attributes.GetNamedItem("value").Value.ToString() == "WarningOnly")
 					{
 						currQuotaSizeExceededAction = QuotaSizeLimitExceededAction.WarningOnly;
+					}
+					else if (oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaSizeExceededAction']").Attributes.GetNamedItem("value").Value.ToString() == "DeleteFile")
+					{
+						currQuotaSizeExceededAction = QuotaSizeLimitExceededAction.DeleteFile;
+					}
+					else if (oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaSizeExceededAction']").Attributes.GetNamedItem("value").Value.ToString() == "Unused")
+					{
+						currQuotaSizeExceededAction = QuotaSizeLimitExceededAction.Unused;
 					}
 					else
 					{
@@ -1102,7 +1110,16 @@ namespace WELVAVIA.Mac
 			status = NetworkStatus.Ready;
 			if (Directory.Exists(folderPath) == false)
 			{
-				Directory.CreateDirectory(folderPath);
+				try
+				{
+					Directory.CreateDirectory(folderPath);
+				}
+				catch
+				{
+					status = NetworkStatus.Invited;
+					strFileSharingPath = string.Empty;
+					throw;
+				}
 			}
 			strFileSharingPath			= folderPath;
 
