@@ -35,8 +35,7 @@ namespace WELVAVIA.X {
 		SaveStatisticBase _baseObject = new SaveStatisticBase();
 
 		public SaveStatisticNew (string baseParameter, ulong userUniqueId, List<Tuple<String, String, String>> stats) : base (baseParameter){
-			// The New variant always sends PeerUniqueId 0 and ignores the userUniqueId argument.
-			_baseObject._userUniqueId = 0;
+			_baseObject._userUniqueId = userUniqueId;
 			_baseObject._stats = stats;
 		}
 		
