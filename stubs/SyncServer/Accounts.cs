@@ -1,5 +1,4 @@
-// Part of the stand-in for the sync server: accounts, devices and the logon of the main session
-// (protocol.md §2.1).
+// Part of the stand-in for the sync server: accounts, devices and the logon of the main session.
 using System.Linq;
 using System.Xml.Linq;
 

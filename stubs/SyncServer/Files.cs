@@ -1,5 +1,5 @@
-// Part of the stand-in for the sync server: the file and folder records of the sync folders
-// (protocol.md §2.3). Ids and versions are assigned here, and every change goes to the other
+// Part of the stand-in for the sync server: the file and folder records of the sync folders.
+// Ids and versions are assigned here, and every change goes to the other
 // members as a FILE push, kept for the offline ones.
 using System.Collections.Generic;
 using System.Linq;

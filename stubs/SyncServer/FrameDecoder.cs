@@ -1,5 +1,5 @@
-// Part of the stand-in for the sync server: reads messages in the client's AES framing
-// (protocol.md §1.2 b), checks the trailer's HMAC and follows the CBC chain across messages.
+// Part of the stand-in for the sync server: reads messages in the client's AES framing,
+// checks the trailer's HMAC and follows the CBC chain across messages.
 using System;
 using System.IO;
 using System.Security.Cryptography;

@@ -1,5 +1,5 @@
-// Part of the stand-in for the sync server: writes messages in the client's AES framing
-// (protocol.md §1.2 b): clear IV before the first message, AES-256-CBC with PKCS#7 padding, a
+// Part of the stand-in for the sync server: writes messages in the client's AES framing:
+// clear IV before the first message, AES-256-CBC with PKCS#7 padding, a
 // clear zero block before the last cipher block, and a 128-byte trailer holding 4 zero bytes and
 // the HMAC-SHA256 of the cipher blocks. Later messages chain on the previous last block.
 using System;

@@ -1,5 +1,5 @@
 // Part of the stand-in for the sync server: opens the 128-byte RSA block that starts every
-// connection the client makes to the server (protocol.md §1.2 a), with the server's private key.
+// connection the client makes to the server, with the server's private key.
 using System;
 using System.IO;
 using Org.BouncyCastle.Crypto;

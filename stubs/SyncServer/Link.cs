@@ -1,5 +1,5 @@
 // Part of the stand-in for the sync server: one TCP connection from a client. It tells the
-// connection kinds apart (protocol.md §1.2): an RSA opening block starts the main session or an
+// connection kinds apart: an RSA opening block starts the main session or an
 // own-connection command; the clear header {5, user id} starts a proxySync connection keyed with
 // that user's session key (relay and store-and-forward).
 using System;

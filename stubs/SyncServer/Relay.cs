@@ -1,4 +1,4 @@
-// Part of the stand-in for the sync server: the ProxySync relay (protocol.md §2.5). A asks for
+// Part of the stand-in for the sync server: the ProxySync relay. A asks for
 // peer B with ProxySync, B is told with a PROXY_REQUEST push and answers on its own connection
 // with ProxySyncResponse; both get Status 1 and from then on their bytes are piped unchanged.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Part of the stand-in for the sync server: store-and-forward (protocol.md §2.5). Encrypted file
+// Part of the stand-in for the sync server: store-and-forward. Encrypted file
 // versions and messages are kept as opaque blobs for the peers they are meant for, announced
 // with FILE Stored="1" / STORED_MESSAGE, and handed out with GetFile / GetMessage.
 using System;

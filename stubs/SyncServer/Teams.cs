@@ -1,5 +1,5 @@
 // Part of the stand-in for the sync server: sync folders (teams), their members and invitations
-// (protocol.md §2.2 and the pushes of §2.4).
+// and the pushes about them.
 using System;
 using System.Globalization;
 using System.Linq;

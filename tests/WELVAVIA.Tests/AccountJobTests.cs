@@ -9,7 +9,7 @@ using Xunit;
 namespace WELVAVIA.Tests
 {
 	/// <summary>
-	/// The account jobs (J1 register and sign in, J2 account header, B2 logon at start, B10 online
+	/// The account jobs (register and sign in, the account header, the logon at start, the online
 	/// state) through the calls the first-start assistant and MainClass make, against the stand-in.
 	/// </summary>
 	public class AccountJobTests

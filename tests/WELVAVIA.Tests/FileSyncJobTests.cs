@@ -191,7 +191,7 @@ namespace WELVAVIA.Tests
 		}
 
 		/// <summary>
-		/// The New sync folder assistant on an existing folder (J3), with one invitation.
+		/// The New sync folder assistant on an existing folder, with one invitation.
 		/// </summary>
 		public static void Share(string name, string folder, Role role, long sizeLimit = 0, QuotaSizeLimitExceededAction action = QuotaSizeLimitExceededAction.WarningOnly)
 		{
@@ -210,7 +210,7 @@ namespace WELVAVIA.Tests
 		}
 
 		/// <summary>
-		/// The accept assistant's folder page applied on an empty folder (J4).
+		/// The accept assistant's folder page applied on an empty folder.
 		/// </summary>
 		private static void Join(string name, string folder)
 		{
@@ -235,7 +235,7 @@ namespace WELVAVIA.Tests
 	}
 
 	/// <summary>
-	/// The file-sync jobs (B3, B4, the relay, store-and-forward, J13, J24) between the two members
+	/// The file-sync jobs (changes sent and pulled, the relay, store-and-forward, the transfer status, the unpermitted-change and size-limit dialogs) between the two members
 	/// of FileSyncPair, and the rules the transfers rest on.
 	/// </summary>
 	public class FileSyncJobTests : IClassFixture<FileSyncPair>

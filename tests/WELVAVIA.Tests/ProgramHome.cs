@@ -142,7 +142,7 @@ namespace WELVAVIA.Tests
 
 		/// <summary>
 		/// Ends the program and starts it again on its data, as a restart does up to the window:
-		/// MainClass.Main's steps for a known account, with StartSyncAdmin queued (B2).
+		/// MainClass.Main's steps for a known account, with StartSyncAdmin queued.
 		/// </summary>
 		public void Restart()
 		{
@@ -165,7 +165,7 @@ namespace WELVAVIA.Tests
 		}
 
 		/// <summary>
-		/// Registers a new account as the first-start assistant does (J1); true when it is made.
+		/// Registers a new account as the first-start assistant does; true when it is made.
 		/// </summary>
 		public bool Register(string name, string email, string password)
 		{

@@ -15,7 +15,7 @@ namespace WELVAVIA.Tests
 {
 	/// <summary>
 	/// Preferences, devices, account removal, licence, shop and report links, about, quit, a
-	/// missing sync folder at start, and the licence and log timers (J14-J21, J23, J25, B7, B8),
+	/// missing sync folder at start, and the licence and log timers,
 	/// through the calls the program's widgets and timers make, on a fresh account.
 	/// </summary>
 	public class RemainingJobTests : IDisposable
@@ -61,7 +61,7 @@ namespace WELVAVIA.Tests
 		}
 
 		/// <summary>
-		/// A sync folder on an existing directory, as the New sync folder assistant makes it (J3).
+		/// A sync folder on an existing directory, as the New sync folder assistant makes it.
 		/// </summary>
 		private static bool NewSyncFolder(string name, string folder)
 		{
@@ -118,7 +118,7 @@ namespace WELVAVIA.Tests
 		{
 			string first = App.ThisPeer.PeerName;
 			_home.NewDevice();
-			// signing in on a second computer of the same name gives it the next free name (J1)
+			// signing in on a second computer of the same name gives it the next free name
 			Assert.True(App.P2PProcessor.CreateUserAccount("pia@test.example", "Pia Test", first + "1", "secret1", true, false));
 			App.SavePeerInfo(false, "Pia Test", "pia@test.example");
 			Assert.True(ProgramHome.Wait(() => App.P2PConnected));

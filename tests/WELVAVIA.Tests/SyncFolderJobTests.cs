@@ -12,7 +12,7 @@ using Xunit;
 namespace WELVAVIA.Tests
 {
 	/// <summary>
-	/// The sync-folder jobs (J3-J12) through the calls the assistants, the context menu and the
+	/// The sync-folder jobs through the calls the assistants, the context menu and the
 	/// details view make, with two accounts against the stand-in: Alice owns the folders, Bob is
 	/// invited. One program runs at a time, so the other account's data waits beside it.
 	/// </summary>
@@ -64,7 +64,7 @@ namespace WELVAVIA.Tests
 		}
 
 		/// <summary>
-		/// What the New sync folder assistant sets up before its folder page is applied (J3).
+		/// What the New sync folder assistant sets up before its folder page is applied.
 		/// </summary>
 		private static void NewCacheNetwork(string name)
 		{
@@ -122,7 +122,7 @@ namespace WELVAVIA.Tests
 		}
 
 		/// <summary>
-		/// The accept assistant's folder page applied on an empty folder of Bob's (J4).
+		/// The accept assistant's folder page applied on an empty folder of Bob's.
 		/// </summary>
 		private string Join(GuiCacheNetwork invited)
 		{
