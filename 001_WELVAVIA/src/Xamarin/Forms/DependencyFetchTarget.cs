@@ -1,4 +1,4 @@
-namespace TormeTro
+namespace Xamarin.Forms
 {
 	/// <summary>
 	/// An unset field holds GlobalInstance, the 0 value.
