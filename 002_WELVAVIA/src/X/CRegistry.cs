@@ -12,8 +12,7 @@ public CRegistry() { }
 /// </summary>
 public static bool GetRegistrySetting<T>(string key, string valueName, ref T value, bool throwErrorIfNotFound = false)
 {
-bool rv = false;
-return rv;
+return false;
 }
 
 /// <summary>

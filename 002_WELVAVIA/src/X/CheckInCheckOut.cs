@@ -66,7 +66,7 @@ namespace WELVAVIA.X
 			}
 		}
 
-		#region AccessMethodHightlander
+		#region AccessMethods
 		public string GetServerResponse()
 		{
 			return _serverResponse;
@@ -125,7 +125,7 @@ namespace WELVAVIA.X
 			}
 		}
 
-		#region AccessMethodHightlander
+		#region AccessMethods
 		public string GetServerResponse()
 		{
 			return _serverResponse;

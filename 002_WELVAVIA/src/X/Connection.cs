@@ -1390,10 +1390,10 @@ namespace WELVAVIA.X
                     {
                         Logger.DebugOutput("Error: Do not know server address and port.");
                     }
-                    Logger.DebugOutput("Connection to HTTP proxy server at " + strAddress + ":" + ((ushort)port).ToString());
+                    Logger.DebugOutput("Connection to HTTP proxy server at " + strAddress + ":" + port.ToString());
                     // For an HTTP proxy the tunnel is requested in clear text before any encrypted
                     // data is sent. The reply is handled in OnReadComplete.
-                    string conmand = "CONNECT " + strAddress + ":" + ((ushort)port).ToString() + " HTTP/1.1\r\nUser-agent: Mozilla/4.0\r\n\r\n";
+                    string conmand = "CONNECT " + strAddress + ":" + port.ToString() + " HTTP/1.1\r\nUser-agent: Mozilla/4.0\r\n\r\n";
                     Send(conmand);
                     this.State = ConnectionState.AwaitProxyResponse;
                     Receive();

@@ -235,8 +235,7 @@ namespace WELVAVIA.X
 			var fileStream = GenerateStreamFromString(pemString);
 			TextReader textReader = new StreamReader(fileStream);
 			var pemReader = new PemReader(textReader);
-			AsymmetricKeyParameter read = (AsymmetricKeyParameter)pemReader.ReadObject();
-			return read;
+			return (AsymmetricKeyParameter)pemReader.ReadObject();
 		}
 		
 		public static AsymmetricKeyParameter GetPrivateKeyFromString(string pemString)
@@ -249,8 +248,7 @@ namespace WELVAVIA.X
 				return ((AsymmetricCipherKeyPair)read).Private;
 			else
 			{
-				var t = (AsymmetricKeyParameter)read;
-				return t;
+				return (AsymmetricKeyParameter)read;
 			}
 		}
 		

@@ -1767,8 +1767,8 @@ namespace WELVAVIA.X {
 			request.SetAttribute("PublicKey", encryptor.PublicKeyString);
 
 			// Handle NextMessageUniqueId
-			string wheatstoneServer = string.Empty;
-			 _eventManager.Settings.Load(_eventManager.AccountFolder, ref wheatstoneServer);
+			string errorMessage = string.Empty;
+			 _eventManager.Settings.Load(_eventManager.AccountFolder, ref errorMessage);
 			// With UserUniqueId at 0, SendXmlRequest sends AddUser with the server public key and
 			// the default key, not through the session.
 			_eventManager.Settings.UserUniqueId = 0;

@@ -78,8 +78,7 @@ namespace WELVAVIA.X
       System.Runtime.Serialization.Formatters.Binary.BinaryFormatter binForm = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
       memStream.Write(arrBytes, 0, arrBytes.Length);
       memStream.Seek(0, System.IO.SeekOrigin.Begin);
-      Object obj = (Object)binForm.Deserialize(memStream);
-      return obj;
+      return binForm.Deserialize(memStream);
     }
 
 
@@ -235,8 +234,8 @@ namespace WELVAVIA.X
       string root = Path.GetPathRoot(path);
       if (root.StartsWith(@"\\"))
         return true;
-      var wq = new DriveInfo(root);
-      if (wq.DriveType == DriveType.Network)
+      var drive = new DriveInfo(root);
+      if (drive.DriveType == DriveType.Network)
         return true;
 
       return false;
