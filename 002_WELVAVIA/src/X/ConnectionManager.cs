@@ -394,7 +394,7 @@ namespace WELVAVIA.X
             _workspaceManager.RegisterOnlineNotification(new Action(OnOnline));
 
             // Register protocol listener
-            RegisterProtocolConsumer(13, new Connection.ConnectionEventHandler(CreateDiscoverRespond));
+            RegisterProtocolConsumer((byte)P2PTask.PEER_DISC_TYPE, new Connection.ConnectionEventHandler(CreateDiscoverRespond));
         }
 
         public void StopListening()

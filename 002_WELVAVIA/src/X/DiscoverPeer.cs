@@ -318,7 +318,7 @@ namespace WELVAVIA.X
             // TaskType 13 is the protocol id the receiving side registers for discovery hellos,
             // and its first byte selects the handler there.
             byte[] bytes = Utilities.StructToArray<PEER_DISCOVER64>(new PEER_DISCOVER64() {
-                TaskType = 13,
+                TaskType = P2PTask.PEER_DISC_TYPE,
                 PeerUniqueId = _eventManager.WorkspaceManager.LocalPeerUniqueId() });
             
             Logger.DebugOutput("Sending hello to " + peer.UsernameAndDevice() + " using connection " + _connection.Index);
@@ -349,7 +349,7 @@ namespace WELVAVIA.X
                 PEER_DISCOVER_RESPONSE64 response = Utilities.ArrayToStruct<PEER_DISCOVER_RESPONSE64>(bytes, 0);
                 // 14 is the only accepted reply type. Any other type counts as failure of this
                 // address and moves on to the next.
-                if (response.TaskType == 14)
+                if (response.TaskType == P2PTask.PEER_DISC_RESPONSE)
                 {
                     Peer targetPeer;
                     // A reply carrying another peer's id records nothing, and the worker moves on

@@ -101,7 +101,7 @@ namespace WELVAVIA.X
 		{
 			PEER_DISCOVER_RESPONSE64 resp = new PEER_DISCOVER_RESPONSE64();
 			resp.PeerUniqueId = _workspaceManager.LocalPeerUniqueId();
-			resp.TaskType = 14;
+			resp.TaskType = P2PTask.PEER_DISC_RESPONSE;
 			
 			byte[] arr = Utilities.StructToArray<PEER_DISCOVER_RESPONSE64>(resp);
 			_connection.Send(arr, null);

@@ -641,7 +641,7 @@ namespace WELVAVIA.X
 				}
 				// A file stuck in SyncError only because of a long name goes back to SyncRequired
 				// once renamed, if its old path was within 260 characters.
-				if (SyncStatus == FileSyncStatus.SyncError && (TeamSharePath + Filename).Length > 252 && (TeamSharePath + OrigFilename).Length <= 260 && !IsLatest(false))
+				if (SyncStatus == FileSyncStatus.SyncError && (TeamSharePath + Filename).Length > 252 && (TeamSharePath + OrigFilename).Length <= P2PConst.MAX_PATH && !IsLatest(false))
 				{
 					SetSyncStatus (FileSyncStatus.SyncRequired, true);
 				}
@@ -903,19 +903,19 @@ namespace WELVAVIA.X
 			// else, 0 in sync; a check out by this user wins over any status.
 			if (CheckOutUserUniqueId == GetSettings().UserUniqueId)
 			{
-				iconStatus = 1;
+				iconStatus = P2PConst.ICON_CHECKOUT_ME;
 			}
 			else if (SyncStatus != FileSyncStatus.InSync)
 			{
-				iconStatus = 3;
+				iconStatus = P2PConst.ICON_SYNC_ERROR;
 			}
 			else if (CheckOutUserUniqueId != 0)
 			{
-				iconStatus = 2;
+				iconStatus = P2PConst.ICON_CHECKOUT_OTHER;
 			}
 			else
 			{
-				iconStatus = 0;
+				iconStatus = P2PConst.ICON_SHARED;
 			}
 
 			return iconStatus;
@@ -1519,7 +1519,7 @@ namespace WELVAVIA.X
 				// only when the old path was within 260 characters.
 				if(GetFullPathName().Length > 252)
 				{
-					if((teamPath + OrigFilename).Length <= 260)
+					if((teamPath + OrigFilename).Length <= P2PConst.MAX_PATH)
 					{
 						CreateFilenameTooLongWarning ();
 						Save();

@@ -23,7 +23,7 @@ namespace WELVAVIA.X
 		/// start).
 		/// </summary>
 		const ulong TempFileUniqueIdBase = 9223372036000000000;
-		const long LargeFileSize = 52428800;
+		const long LargeFileSize = P2PConst.LARGE_FILESIZELIMIT;
 
 		static readonly MethodInfo StartServerUpdateMethod = typeof(ServerUpdate).GetMethod("Start", new Type[] { typeof(File), typeof(ServerUpdate) });
 

@@ -58,7 +58,7 @@ namespace WELVAVIA.X
 			_workspaceManager = workspaceManager;
 			_totalBlocks = 0;
 			_blocksReceived = 0;
-			_blockSize = 500;
+			_blockSize = FileCheckSum.BLOCK_SIZE;
 			_gotFileListHeader = false;
 			_fileUIDsReceived = 0;
 			_fileListSize = 0;
@@ -676,7 +676,7 @@ namespace WELVAVIA.X
 							}
 						}
 						_syncFilePos += sizeToRead;
-						sizeToRead = (int)_syncFile.IncrementPosition((long)sizeToRead, _blockSize);
+						sizeToRead = (int)_syncFile.IncrementPosition(sizeToRead, _blockSize);
 						sizeToRead = Math.Min(sizeToRead, _blockSize);
 						
 						if (sizeToRead == 0)
@@ -716,7 +716,7 @@ namespace WELVAVIA.X
 						i++;
 						_syncFilePos++;
 
-						sizeToRead = (int)_syncFile.IncrementPosition((long)1, sizeToRead);
+						sizeToRead = (int)_syncFile.IncrementPosition(1, sizeToRead);
 						sizeToRead = Math.Min(sizeToRead, _blockSize);
 						
 						if (sizeToRead == 0)

@@ -304,7 +304,7 @@ namespace WELVAVIA.X
 
             if (_connection != null)
             {
-                byte[] buffer = new byte[] {0};
+                byte[] buffer = new byte[] {(byte)TaskType.FILE_SYNC_COMPLETE};
 	            Connection connection = _connection;
                 bool finally_sendZeroCommand = false;
 	            // Send a zero command to let the other side know we are done
@@ -761,7 +761,7 @@ namespace WELVAVIA.X
                 return false;
             }
 
-            if (targetFile.FileSize < 1000 || localFileSize > 1073741824 || targetFile.FileSize > 1073741824)
+            if (targetFile.FileSize < 1000 || localFileSize > P2PConst.GB || targetFile.FileSize > P2PConst.GB)
             {
                 return false;
             }
@@ -1687,8 +1687,8 @@ namespace WELVAVIA.X
             sync_request.FileUniqueId     = targetFile.UniqueId;
             long fileSize = IOFile.GetSize(targetFile.GetFullPathName());
             
-            sync_request.NumCheckSums = (ulong)(fileSize / 500);
-            if ((fileSize % 500) > 0)
+            sync_request.NumCheckSums = (ulong)(fileSize / FileCheckSum.BLOCK_SIZE);
+            if ((fileSize % FileCheckSum.BLOCK_SIZE) > 0)
             {
                 sync_request.NumCheckSums++;
             }

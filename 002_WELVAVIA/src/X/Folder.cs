@@ -53,7 +53,7 @@ namespace WELVAVIA.X {
 
             // Files whose target path is longer than 260 characters are not logged as problem
             // rows.
-            if(problemFile.Item2.Length <= 260) {
+            if(problemFile.Item2.Length <= P2PConst.MAX_PATH) {
               ProblemFile rowToAdd = new ProblemFile(_eventManager, _fileManager);
               rowToAdd.LocalFilename = problemFile.Item1;
               rowToAdd.LocalFolder = FullPath();

@@ -54,7 +54,7 @@ namespace WELVAVIA.X
 		{
 			// The message is 9 bytes: one type byte, then the file id in machine byte order.
 			byte[] buffer = new byte[1 + 8];
-			buffer[0] = 47;
+			buffer[0] = P2PTask.CHECKSUM_ERROR;
 			Buffer.BlockCopy(BitConverter.GetBytes(_fileUniqueId), 0, buffer, 1, 8);
 			connection.Send(buffer, _peer.PublicKey, true);
 			// The connection is handed back right after sending, and no reply is awaited.

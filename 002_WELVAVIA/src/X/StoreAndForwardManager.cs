@@ -357,7 +357,7 @@ namespace WELVAVIA.X
           storedFile.Peers.Remove(peer);
         }
         //Don't save files > 50 MB or in 0 size
-        if (storedFile.Peers.Count > 0 && file.FileSize < 52428800)
+        if (storedFile.Peers.Count > 0 && file.FileSize < P2PConst.LARGE_FILESIZELIMIT)
           _storedFiles[file.UniqueId] = storedFile;
       }
     }
