@@ -1669,9 +1669,9 @@ namespace WELVAVIA.Mac
                             rtext = rtext.Replace("#NetworkName#", curFSNetwork.NetworkName);
                             rtext = rtext.Replace("#quot#", "\"");
 
-                            string div1 = L8n.LocalizedString("Key_ForThisComputer");
-                            string div2 = L8n.LocalizedString("Key_ForAllMembers");
-                            resultCode = this.ShowTwoOptions(rtext, div1, div2);
+                            string option1 = L8n.LocalizedString("Key_ForThisComputer");
+                            string option2 = L8n.LocalizedString("Key_ForAllMembers");
+                            resultCode = this.ShowTwoOptions(rtext, option1, option2);
                             doDelete = resultCode == DialogResult.Option2;
                         }
                     }
@@ -2047,15 +2047,15 @@ namespace WELVAVIA.Mac
                         rtext = rtext.Replace("#NetworkName#", curOLNetwork.NetworkName);
                         rtext = rtext.Replace("#quot#", "\"");
 
-                        string div1 = L8n.LocalizedString("Key_RemovePeerFromNetwork");
-                        div1 = div1.Replace("#PeerName#", peerName);
-                        div1 = div1.Replace("#quot#", "\"");
+                        string option1 = L8n.LocalizedString("Key_RemovePeerFromNetwork");
+                        option1 = option1.Replace("#PeerName#", peerName);
+                        option1 = option1.Replace("#quot#", "\"");
 
-                        string div2 = L8n.LocalizedString("Key_RemoveUserFromNetwork");
-                        div2 = div2.Replace("#UserName#", userName);
-                        div2 = div2.Replace("#quot#", "\"");
+                        string option2 = L8n.LocalizedString("Key_RemoveUserFromNetwork");
+                        option2 = option2.Replace("#UserName#", userName);
+                        option2 = option2.Replace("#quot#", "\"");
 
-                        resultCode = this.ShowTwoOptions(rtext, div1, div2);
+                        resultCode = this.ShowTwoOptions(rtext, option1, option2);
                     }
                     else
                     {
@@ -2257,15 +2257,15 @@ namespace WELVAVIA.Mac
                         rtext = rtext.Replace("#NetworkType#", L8n.LocalizedString("Key_SyncFolder"));
                         rtext = rtext.Replace("#quot#", "\"");
 
-                        string div1 = L8n.LocalizedString("Key_RemovePeerFromNetwork");
-                        div1 = div1.Replace("#PeerName#", peerName);
-                        div1 = div1.Replace("#quot#", "\"");
+                        string option1 = L8n.LocalizedString("Key_RemovePeerFromNetwork");
+                        option1 = option1.Replace("#PeerName#", peerName);
+                        option1 = option1.Replace("#quot#", "\"");
 
-                        string div2 = L8n.LocalizedString("Key_RemoveUserFromNetwork");
-                        div2 = div2.Replace("#UserName#", userName);
-                        div2 = div2.Replace("#quot#", "\"");
+                        string option2 = L8n.LocalizedString("Key_RemoveUserFromNetwork");
+                        option2 = option2.Replace("#UserName#", userName);
+                        option2 = option2.Replace("#quot#", "\"");
 
-                        resultCode = this.ShowTwoOptions(rtext, div1, div2);
+                        resultCode = this.ShowTwoOptions(rtext, option1, option2);
                     }
                     else
                     {

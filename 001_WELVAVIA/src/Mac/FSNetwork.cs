@@ -785,37 +785,37 @@ namespace WELVAVIA.Mac
 		/// <returns>True: all mandatory present, False: some missing</returns>
 		private bool CheckMandatory()
 		{
-			string aus = "";
+			string missed = "";
 			if (strNetworkID == "")
-				aus = aus + " - No NetworkID defined";
+				missed = missed + " - No NetworkID defined";
 			if (strNetworkName == "")
-				aus = aus + " - No Network name defined";
+				missed = missed + " - No Network name defined";
 			if (strManagerEMail == "")
-				aus = aus + " - No strManagerEMail defined";
+				missed = missed + " - No strManagerEMail defined";
 			if (strManagerUserName == "")
-				aus = aus + " - No strManagerUserName defined";
+				missed = missed + " - No strManagerUserName defined";
 			if (strManagerUserID == "")
-				aus = aus + " - No strManagerUserID defined";
+				missed = missed + " - No strManagerUserID defined";
 			if (strManagerPeerName == "")
-				aus = aus + " - No strManagerPeerName defined";
+				missed = missed + " - No strManagerPeerName defined";
 			if (strManagerPeerID == "")
-				aus = aus + " - No strManagerPeerID defined";
+				missed = missed + " - No strManagerPeerID defined";
 			if (status != NetworkStatus.Invited)
 			{
 				if (this.strFileSharingPath == "")
-					aus = aus + " - No filesharing path defined";
+					missed = missed + " - No filesharing path defined";
 				if (this.oPeers == null)
-					aus = aus + " - No Peers collection defined";
+					missed = missed + " - No Peers collection defined";
 				if (thisPeer == null)
-					aus = aus + " - No thisPeer defined";
+					missed = missed + " - No thisPeer defined";
 				// For invited status teams is yet null
 				if (p2pTeam == null)
-					aus = aus + " - No p2pTeam found";
+					missed = missed + " - No p2pTeam found";
 			}
-			if (aus == "")
+			if (missed == "")
 				return true;
 			
-			AppManager.Instance.InfoLog.Write("FSNetwork object does not contain all required information: " + aus, true);
+			AppManager.Instance.InfoLog.Write("FSNetwork object does not contain all required information: " + missed, true);
 			return false;
 		}
 

@@ -68,7 +68,7 @@ namespace WELVAVIA.Mac
 
             string path = AppManager.Instance.CacheGeneral.networkCopy.FSPath;
             long currentFolderSize = AppManager.Instance.CacheGeneral.networkCopy.CurrentSFolderSize;
-            double qouraSize = AppManager.Instance.CacheGeneral.networkCopy.QuotaSize;
+            double quotaSize = AppManager.Instance.CacheGeneral.networkCopy.QuotaSize;
             int warningLimit = AppManager.Instance.CacheGeneral.networkCopy.QuotaWarningLimit;
             QuotaSizeLimitExceededAction quotaAction = AppManager.Instance.CacheGeneral.networkCopy.QuotaSizeExceededAction;
 
@@ -100,13 +100,13 @@ namespace WELVAVIA.Mac
                 double defaultSize = 0;
 
                 // If QS > 0 then use QS
-                if (qouraSize > 0)
+                if (quotaSize > 0)
                 {
-                    defaultSize = qouraSize;
+                    defaultSize = quotaSize;
                 }
 
                 // If QS = 0 then use the size of the folder content + 10%
-                else if (qouraSize == 0 && currentFolderSize > 0)
+                else if (quotaSize == 0 && currentFolderSize > 0)
                 {
                     // With no quota set, the suggested limit is the folder size plus 10%, e.g. a
                     // 500 MiB folder suggests 550 MiB. If both the quota and the folder size are
@@ -186,7 +186,7 @@ namespace WELVAVIA.Mac
             {
                 double availableDiskSpace = Convert.ToDouble(_availableDiskSpace);
 
-                if (qouraSize >= availableDiskSpace)
+                if (quotaSize >= availableDiskSpace)
                 {
                     FolderSizeLimitText.AttributedStringValue = new NSAttributedString(FolderSizeLimitText.StringValue, foregroundColor: NSColor.Red);
 
@@ -203,13 +203,13 @@ namespace WELVAVIA.Mac
                 double warningRemainingMultiplicator = 1 + warningRemainingPercent / 100;
                 double currentFolderSizeDouble = Convert.ToDouble(currentFolderSize);
 
-                if (qouraSize > 0)
+                if (quotaSize > 0)
                 {
                     // A quota still above the current size is shown as stored. Otherwise the shown
                     // limit is derived from the current size.
-                    if (currentFolderSize < qouraSize)
+                    if (currentFolderSize < quotaSize)
                     {
-                        sizeLimit = qouraSize;
+                        sizeLimit = quotaSize;
                     }
                     else
                     {
@@ -259,7 +259,7 @@ namespace WELVAVIA.Mac
                 AvailableDiskSpaceLabel.AttributedStringValue = new NSAttributedString(AvailableDiskSpaceLabel.StringValue, foregroundColor: NSColor.Red);
             }
 
-            if (qouraSize <= Convert.ToDouble(currentFolderSize) && qouraSize != 0)
+            if (quotaSize <= Convert.ToDouble(currentFolderSize) && quotaSize != 0)
             {
                 CurrentFolderSizeLabel.AttributedStringValue = new NSAttributedString(CurrentFolderSizeLabel.StringValue, foregroundColor: NSColor.Red);
                 FolderSizeLimitText.AttributedStringValue = new NSAttributedString(FolderSizeLimitText.StringValue, foregroundColor: NSColor.Red);

@@ -12,30 +12,30 @@ namespace WELVAVIA.X
 	public class FileList
 	{
 		// UID int to File
-		private Dictionary<ulong, File> _dict0;
+		private Dictionary<ulong, File> _filesById;
 
 		// File_FullPathNameLowerCase, UID
-		private Dictionary<string, ulong> _dict1;
-		private Dictionary<string, ulong> _dict2;
-		private Dictionary<string, ulong> _dict3; // Short File Name
-		private Dictionary<string, ulong> _dict4;
+		private Dictionary<string, ulong> _idsByFullPathNameLowerCase;
+		private Dictionary<string, ulong> _idsByLocalFilenameAndTeamLowerCase;
+		private Dictionary<string, ulong> _idsByFullShortFilenameLowerCase; // Short File Name
+		private Dictionary<string, ulong> _idsByFilenameAndTeamLowerCase;
 
 		public Dictionary<ulong, File>.ValueCollection Values
 		{
 			get
 			{
-				return _dict0.Values;
+				return _filesById.Values;
 			}
 		}
 
 		public FileList()
 		{
 			// create empty dictionaries..
-			_dict0 = new Dictionary<ulong, File>();
-			_dict1 = new Dictionary<string, ulong>();
-			_dict2 = new Dictionary<string, ulong>();
-			_dict3 = new Dictionary<string, ulong>();
-			_dict4 = new Dictionary<string, ulong>();
+			_filesById = new Dictionary<ulong, File>();
+			_idsByFullPathNameLowerCase = new Dictionary<string, ulong>();
+			_idsByLocalFilenameAndTeamLowerCase = new Dictionary<string, ulong>();
+			_idsByFullShortFilenameLowerCase = new Dictionary<string, ulong>();
+			_idsByFilenameAndTeamLowerCase = new Dictionary<string, ulong>();
 		}
 
 		/// <summary>
@@ -48,25 +48,25 @@ namespace WELVAVIA.X
 				return;
 			
 			ulong id = file.UniqueId;
-			string key1 = file.GetFullPathNameLowerCase();
-			string key2 = file.GetLocalFilenameAndTeamLowerCase();
-			string key3 = file.GetFullShortFilenameLowerCase();
-			string key4 = file.GetFilenameAndTeamLowerCase();
+			string fullPathNameKey = file.GetFullPathNameLowerCase();
+			string localFilenameAndTeamKey = file.GetLocalFilenameAndTeamLowerCase();
+			string fullShortFilenameKey = file.GetFullShortFilenameLowerCase();
+			string filenameAndTeamKey = file.GetFilenameAndTeamLowerCase();
 
-			if (!_dict0.ContainsKey(id))
-				_dict0.Add(id, file);
+			if (!_filesById.ContainsKey(id))
+				_filesById.Add(id, file);
 
-			if (!_dict1.ContainsKey(key1))
-				_dict1.Add(key1, file.UniqueId);
+			if (!_idsByFullPathNameLowerCase.ContainsKey(fullPathNameKey))
+				_idsByFullPathNameLowerCase.Add(fullPathNameKey, file.UniqueId);
 
-			if (!_dict2.ContainsKey(key2))
-				_dict2.Add(key2, file.UniqueId);
+			if (!_idsByLocalFilenameAndTeamLowerCase.ContainsKey(localFilenameAndTeamKey))
+				_idsByLocalFilenameAndTeamLowerCase.Add(localFilenameAndTeamKey, file.UniqueId);
 			
-			if (!_dict3.ContainsKey(key3))
-				_dict3.Add(key3, file.UniqueId);
+			if (!_idsByFullShortFilenameLowerCase.ContainsKey(fullShortFilenameKey))
+				_idsByFullShortFilenameLowerCase.Add(fullShortFilenameKey, file.UniqueId);
 
-			if (!_dict4.ContainsKey(key4))
-				_dict4.Add(key4, file.UniqueId);
+			if (!_idsByFilenameAndTeamLowerCase.ContainsKey(filenameAndTeamKey))
+				_idsByFilenameAndTeamLowerCase.Add(filenameAndTeamKey, file.UniqueId);
 		}
 
 		/// <summary>
@@ -79,31 +79,31 @@ namespace WELVAVIA.X
 				return;
 
 			ulong id = file.UniqueId;
-			string key1 = file.GetFullPathNameLowerCase();
-			string key2 = file.GetLocalFilenameAndTeamLowerCase();
-			string key3 = file.GetFullShortFilenameLowerCase();
-			string key4 = file.GetFilenameAndTeamLowerCase();
+			string fullPathNameKey = file.GetFullPathNameLowerCase();
+			string localFilenameAndTeamKey = file.GetLocalFilenameAndTeamLowerCase();
+			string fullShortFilenameKey = file.GetFullShortFilenameLowerCase();
+			string filenameAndTeamKey = file.GetFilenameAndTeamLowerCase();
 
-			if (_dict0.ContainsKey(id))
-				_dict0.Remove(id);
+			if (_filesById.ContainsKey(id))
+				_filesById.Remove(id);
 			
-			if (_dict1.ContainsKey(key1))
-				_dict1.Remove(key1);
+			if (_idsByFullPathNameLowerCase.ContainsKey(fullPathNameKey))
+				_idsByFullPathNameLowerCase.Remove(fullPathNameKey);
 			
-			if (_dict2.ContainsKey(key2))
-				_dict2.Remove(key2);
+			if (_idsByLocalFilenameAndTeamLowerCase.ContainsKey(localFilenameAndTeamKey))
+				_idsByLocalFilenameAndTeamLowerCase.Remove(localFilenameAndTeamKey);
 			
-			if (_dict3.ContainsKey(key3))
-				_dict3.Remove(key3);
+			if (_idsByFullShortFilenameLowerCase.ContainsKey(fullShortFilenameKey))
+				_idsByFullShortFilenameLowerCase.Remove(fullShortFilenameKey);
 			
-			if (_dict4.ContainsKey(key4))
-				_dict4.Remove(key4);
+			if (_idsByFilenameAndTeamLowerCase.ContainsKey(filenameAndTeamKey))
+				_idsByFilenameAndTeamLowerCase.Remove(filenameAndTeamKey);
 		}
 
 		public File FindById(ulong id)
 		{
-			if (_dict0.ContainsKey(id))
-				return _dict0[id];
+			if (_filesById.ContainsKey(id))
+				return _filesById[id];
 			
 			return null;
 		}
@@ -114,12 +114,12 @@ namespace WELVAVIA.X
 		/// </summary>
 		public File FindByFullPathNameLowerCase(string v)
 		{
-			if (_dict1.ContainsKey(v))
+			if (_idsByFullPathNameLowerCase.ContainsKey(v))
 			{
-				ulong id = _dict1[v];
+				ulong id = _idsByFullPathNameLowerCase[v];
 				
-				if (_dict0.ContainsKey(id))
-					return _dict0[id];
+				if (_filesById.ContainsKey(id))
+					return _filesById[id];
 			}
 			
 			return null;
@@ -127,12 +127,12 @@ namespace WELVAVIA.X
 
 		public File FindByLocalFilenameAndTeamLowerCase(string v)
 		{
-			if (_dict2.ContainsKey(v))
+			if (_idsByLocalFilenameAndTeamLowerCase.ContainsKey(v))
 			{
-				ulong id = _dict2[v];
+				ulong id = _idsByLocalFilenameAndTeamLowerCase[v];
 				
-				if (_dict0.ContainsKey(id))
-					return _dict0[id];
+				if (_filesById.ContainsKey(id))
+					return _filesById[id];
 			}
 			
 			return null;
@@ -140,12 +140,12 @@ namespace WELVAVIA.X
 
 		public File FindByFullShortFilenameLowerCase(string v)
 		{
-			if (_dict3.ContainsKey(v))
+			if (_idsByFullShortFilenameLowerCase.ContainsKey(v))
 			{
-				ulong id = _dict3[v];
+				ulong id = _idsByFullShortFilenameLowerCase[v];
 				
-				if (_dict0.ContainsKey(id))
-					return _dict0[id];
+				if (_filesById.ContainsKey(id))
+					return _filesById[id];
 			}
 			
 			return null;
@@ -153,12 +153,12 @@ namespace WELVAVIA.X
 
 		public File FindByFilenameAndTeamLowerCase(string v)
 		{
-			if (_dict4.ContainsKey(v))
+			if (_idsByFilenameAndTeamLowerCase.ContainsKey(v))
 			{
-				ulong id = _dict4[v];
+				ulong id = _idsByFilenameAndTeamLowerCase[v];
 				
-				if (_dict0.ContainsKey(id))
-					return _dict0[id];
+				if (_filesById.ContainsKey(id))
+					return _filesById[id];
 			}
 			
 			return null;

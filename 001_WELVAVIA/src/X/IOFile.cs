@@ -200,12 +200,12 @@ namespace WELVAVIA.X {
       Utilities.GetFoldersUnderFolder(ref folders, folderPath);
       folders.Add(folderPath);
 
-      var filedeleted = false;
-      var folderdeleted = false;
+      var otherFilesRemain = false;
+      var folderNotDeleted = false;
 
       //check if we need to delete this folder... we don't need to if all we have is .syn stuff, or otherfiles shared among computers
       if (files.Count > sharedFiles.Count) {
-        filedeleted = true;
+        otherFilesRemain = true;
       }
 
       //find out what our '.syn' files are and delete them
@@ -235,12 +235,12 @@ namespace WELVAVIA.X {
         if (Directory.Exists(fldr) && Utilities.IsFolderEmpty(fldr)) {
           if (!Delete(fldr, false, true)) {
             //only say failed if it actually exists
-            folderdeleted = true;
+            folderNotDeleted = true;
           }
         }
       }
 
-      return (!folderdeleted && !filedeleted);
+      return (!folderNotDeleted && !otherFilesRemain);
     }
 
     /// <summary>

@@ -83,18 +83,18 @@ namespace WELVAVIA.X {
     /// Not locked itself; it is called from Add under the lock.
     /// </summary>
     public static TextWriter GetFileWriter() {
-      DateTime nn = DateTime.Now;
+      DateTime now = DateTime.Now;
       // Any later day, month or year starts a new file. For example, going from the 31st to the
       // 1st still rolls over because the month is greater.
-      if (nn.Day > _lastWrite.Day || nn.Month > _lastWrite.Month || nn.Year > _lastWrite.Year) {
+      if (now.Day > _lastWrite.Day || now.Month > _lastWrite.Month || now.Year > _lastWrite.Year) {
         if (_fileWriter != null) {
           _fileWriter.Dispose();
           _fileWriter = null;
         }
       }
-      _lastWrite = nn;
+      _lastWrite = now;
       if (_fileWriter == null) {
-        var fn = Path.Combine(Folder,BaseName + "_" + nn.ToString("yyyyMMdd") + ".log");
+        var fn = Path.Combine(Folder,BaseName + "_" + now.ToString("yyyyMMdd") + ".log");
         CurrentFilename = fn;
 
         //if there is already logfile with that name, they try to app to it, so I need to write "start" into a copy first

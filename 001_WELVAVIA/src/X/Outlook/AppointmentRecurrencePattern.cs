@@ -91,7 +91,7 @@ namespace WELVAVIA.X.Outlook
 			// Exception blocks are read only when the count is nonzero, matches the modified count
 			// in the inner pattern and is under 500. Otherwise they are skipped, and the reserved
 			// block read below starts where the exception blocks would have been.
-			if(_exceptionCount != 0 && _exceptionCount == this._recurrencePattern.ModifiedInstanceCount && _exceptionCount < 500)
+			if(_exceptionCount != 0 && _exceptionCount == this._recurrencePattern.ModifiedInstanceCount && _exceptionCount < MaxEntriesSmall)
             {
 				for (int i = 0; i < _exceptionCount; i++)
 					{
@@ -169,7 +169,7 @@ namespace WELVAVIA.X.Outlook
 
 			// The extended block has one entry per ExceptionInfo entry, indexed by i, so it is
 			// read only after the first loop filled _exceptionInfo.
-			if (_exceptionCount != 0 && _exceptionCount == this._recurrencePattern.ModifiedInstanceCount && _exceptionCount < 500)
+			if (_exceptionCount != 0 && _exceptionCount == this._recurrencePattern.ModifiedInstanceCount && _exceptionCount < MaxEntriesSmall)
             {
 				if(_exceptionInfo.Count > 0)
                 {
@@ -267,7 +267,7 @@ namespace WELVAVIA.X.Outlook
 					Frequency = RecurrenceFrequency.Weekly;
 					break;
 				case IdGroup.IDC_RCEV_PAT_ORB_MONTHLY:
-					if (_recurrencePattern.PatternType == 3)
+					if (_recurrencePattern.PatternType == (ushort)RecurrenceType.rptMonthNth)
 						{
 						Frequency = RecurrenceFrequency.MonthlyNth;
 						}
@@ -280,12 +280,12 @@ namespace WELVAVIA.X.Outlook
 					Frequency = RecurrenceFrequency.Yearly;
 					break;
 				}
-			if (Frequency == RecurrenceFrequency.Daily && _recurrencePattern.PatternType == 0)
+			if (Frequency == RecurrenceFrequency.Daily && _recurrencePattern.PatternType == (ushort)RecurrenceType.rptMinute)
 				{
 				// Daily periods are stored in minutes, so 2880 gives an interval of 2 days.
 				Interval = (int)(_recurrencePattern.Period / 1440);
 				}
-			else if (Frequency == RecurrenceFrequency.Yearly && _recurrencePattern.PatternType == 2)
+			else if (Frequency == RecurrenceFrequency.Yearly && _recurrencePattern.PatternType == (ushort)RecurrenceType.rptMonth)
 				{
 				// Yearly periods are stored in months, so 24 gives an interval of 2 years.
 				Interval = (int)(_recurrencePattern.Period / 12);
@@ -294,14 +294,14 @@ namespace WELVAVIA.X.Outlook
 				{
 				Interval = ((int)_recurrencePattern.Period);
 				}
-			// 8227 is the no-end value that GetEndType writes for EndBy.NoEnd.
-			if (_recurrencePattern.EndType == 8227u)
+			// IDC_RCEV_PAT_ERB_NOEND is the no-end value that GetEndType writes for EndBy.NoEnd.
+			if (_recurrencePattern.EndType == (uint)IdGroup.IDC_RCEV_PAT_ERB_NOEND)
 				{
 				EndMethod = EndBy.NoEnd;
 				}
 			else
 				{
-				if (_recurrencePattern.EndType != 8225u && _recurrencePattern.OccurrenceCount != 0)
+				if (_recurrencePattern.EndType != (uint)IdGroup.IDC_RCEV_PAT_ERB_END && _recurrencePattern.OccurrenceCount != 0)
 					{
 					EndMethod = EndBy.OccurencesCount;
 					Count = (int)_recurrencePattern.OccurrenceCount;
@@ -318,7 +318,7 @@ namespace WELVAVIA.X.Outlook
 
 			if (Frequency == RecurrenceFrequency.Weekly)
 				{
-				DayOfWeekMask = (DayOfWeek)(int)_recurrencePattern.PatternTypeSpecific.WeekRecurrencePattern;
+				DayOfWeekMask = (DayOfWeek)_recurrencePattern.PatternTypeSpecific.WeekRecurrencePattern;
 				}
 			else if (Frequency == RecurrenceFrequency.Monthly)
 				{
@@ -327,7 +327,7 @@ namespace WELVAVIA.X.Outlook
 			else if (Frequency == RecurrenceFrequency.MonthlyNth)
 				{
 				WeekInterval = (int)_recurrencePattern.PatternTypeSpecific.MonthNthRecurrencePattern.N;
-				DayOfWeekMask = (DayOfWeek)(int)_recurrencePattern.PatternTypeSpecific.MonthNthRecurrencePattern.DayOfWeek;
+				DayOfWeekMask = (DayOfWeek)_recurrencePattern.PatternTypeSpecific.MonthNthRecurrencePattern.DayOfWeek;
 				}
 			else if (Frequency == RecurrenceFrequency.Yearly)
 				{
@@ -560,13 +560,13 @@ namespace WELVAVIA.X.Outlook
 			switch (frequency)
 				{
 				case RecurrenceFrequency.Daily:
-					return 8202;
+					return (ushort)IdGroup.IDC_RCEV_PAT_ORB_DAILY;
 				case RecurrenceFrequency.Weekly:
-					return 8203;
+					return (ushort)IdGroup.IDC_RCEV_PAT_ORB_WEEKLY;
 				case RecurrenceFrequency.Monthly:
-					return 8204;
+					return (ushort)IdGroup.IDC_RCEV_PAT_ORB_MONTHLY;
 				case RecurrenceFrequency.Yearly:
-					return 8205;
+					return (ushort)IdGroup.IDC_RCEV_PAT_ORB_YEARLY;
 				default:
 					return 0;
 				}
@@ -577,13 +577,13 @@ namespace WELVAVIA.X.Outlook
 			switch ((IdGroup)frequency)
 				{
 				case IdGroup.IDC_RCEV_PAT_ORB_DAILY:
-					return 0;
+					return (ushort)RecurrenceType.rptMinute;
 				case IdGroup.IDC_RCEV_PAT_ORB_WEEKLY:
-					return 1;
+					return (ushort)RecurrenceType.rptWeek;
 				case IdGroup.IDC_RCEV_PAT_ORB_MONTHLY:
-					return 2;
+					return (ushort)RecurrenceType.rptMonth;
 				case IdGroup.IDC_RCEV_PAT_ORB_YEARLY:
-					return 2;
+					return (ushort)RecurrenceType.rptMonth;
 				default:
 					return 0;
 				}
@@ -615,11 +615,11 @@ namespace WELVAVIA.X.Outlook
 			switch (endType)
 				{
 				case EndBy.Date:
-					return 8225u;
+					return (uint)IdGroup.IDC_RCEV_PAT_ERB_END;
 				case EndBy.OccurencesCount:
-					return 8226u;
+					return (uint)IdGroup.IDC_RCEV_PAT_ERB_AFTERNOCCUR;
 				case EndBy.NoEnd:
-					return 8227u;
+					return (uint)IdGroup.IDC_RCEV_PAT_ERB_NOEND;
 				}
 			return 0;
 			}
@@ -703,11 +703,11 @@ namespace WELVAVIA.X.Outlook
 						{
 						// For daily rules, a range from the 1st to the 3rd gives a count of 3. The
 						// interval is not applied.
-						count = ((int)((TimeSpan)(DtEnd - DtStart)).TotalDays) + 1;
+						count = ((int)(DtEnd - DtStart).TotalDays) + 1;
 						}
 					else if (Frequency == RecurrenceFrequency.Weekly)
 						{
-						count = (int)((((TimeSpan)(DtEnd - DtStart)).TotalDays) / 7) + 1;
+						count = (int)(((DtEnd - DtStart).TotalDays) / 7) + 1;
 						}
 					else if (Frequency == RecurrenceFrequency.Monthly || Frequency == RecurrenceFrequency.MonthlyNth)
 						{

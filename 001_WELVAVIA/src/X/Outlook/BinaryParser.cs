@@ -91,8 +91,8 @@ namespace WELVAVIA.X.Outlook
 			if (!CheckRemainingBytes(ushortSize))
 				return 0;
 			// GetBytes does not advance, so the offset is moved here.
-			byte[] result = GetBytes(2);
-			_offset += 2;
+			byte[] result = GetBytes(ushortSize);
+			_offset += ushortSize;
 			return BitConverter.ToUInt16(result, 0);
 			}
 

@@ -96,25 +96,21 @@ namespace WELVAVIA.X.Outlook
             DeletedInstanceCount = GetUInt32();
             // A count of zero or 500 and above reads no dates, yet the following fields are still
             // read at the current position, assuming no date entries follow.
-            if (DeletedInstanceCount != 0 && DeletedInstanceCount < 500)
+            if (DeletedInstanceCount != 0 && DeletedInstanceCount < MaxEntriesSmall)
             { // rough guess for plausibility
                 for (int i = 0; i < DeletedInstanceCount; i++)
                 {
-                    uint buffer = 0;
-                    buffer = GetUInt32();
-                    DeletedInstanceDates.Add(buffer);
+                    DeletedInstanceDates.Add(GetUInt32());
                 }
             }
             ModifiedInstanceCount = GetUInt32();
             // Modified dates are only read when their count does not exceed the deleted count, so
             // a larger count also skips its entries.
-            if (ModifiedInstanceCount != 0 && ModifiedInstanceCount <= DeletedInstanceCount && ModifiedInstanceCount < 500)
+            if (ModifiedInstanceCount != 0 && ModifiedInstanceCount <= DeletedInstanceCount && ModifiedInstanceCount < MaxEntriesSmall)
             { // rough guess for plausibility
                 for (int i = 0; i < ModifiedInstanceCount; i++)
                 {
-                    uint buffer = 0;
-                    buffer = GetUInt32();
-                    ModifiedInstanceDates.Add(buffer);
+                    ModifiedInstanceDates.Add(GetUInt32());
                 }
             }
             // These are read right after the modified dates, so a skipped date list above shifts
