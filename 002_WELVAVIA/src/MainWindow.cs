@@ -118,11 +118,10 @@ public class MainWindow: Gtk.Window
 			Translate();	
 		});	
 		
-		System.Threading.TimerCallback callback = new System.Threading.TimerCallback(UITimerCallback);
 		// The timer fires at once and then every 1000 ms on a thread-pool thread, so
 		// UITimerCallback must not touch GTK widgets directly; RefreshStatusBar hands the label
 		// update to Application.Invoke. The timer is held in a field so it stays alive.
-		uiTimer = new System.Threading.Timer(callback, null, 0, 1000);
+		uiTimer = new System.Threading.Timer(UITimerCallback, null, 0, 1000);
 	}
 	
 	private void Translate()
@@ -430,19 +429,19 @@ public class MainWindow: Gtk.Window
 					// Device Name already exists?
 					if(deviceNames.Contains(peerName))
 					{
-						bool isGuelle = false;
+						bool isSameDevice = false;
 						
-						for(int i = 0; i < deviceNames.Count && !isGuelle; i++)
+						for(int i = 0; i < deviceNames.Count && !isSameDevice; i++)
 						{
 							// A device counts as this machine only if both the name and the MAC
 							// match on the same entry. The loop stops at the first match.
 							if(deviceNames[i] == peerName && deviceMacs[i] == Utilities.GetMacAddress())
 							{
-								isGuelle = true;
+								isSameDevice = true;
 							}
 						}		
 						
-						if(isGuelle)
+						if(isSameDevice)
 						{
 							string question = L8n.LocalizedString("Key_AccountComputerNameAlreadyExists1");
 							question = question.Replace("#PeerName#", peerName);

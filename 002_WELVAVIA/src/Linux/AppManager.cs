@@ -76,8 +76,8 @@ namespace WELVAVIA.Linux
 
         // role and right management
         private RightManagementWrapper _rightManagement;
-        private OLNetworkPermissions[] _olPermissions = new OLNetworkPermissions[7];
-        private FSNetworkPermissions[] _fsPermissions = new FSNetworkPermissions[7];
+        private OLNetworkPermissions[] _olPermissions = new OLNetworkPermissions[(int)Role.Number];
+        private FSNetworkPermissions[] _fsPermissions = new FSNetworkPermissions[(int)Role.Number];
 
         private UnpermittedOperationQueue _unpermittedOperations;
         private Hashtable _ownDevices = new Hashtable();
@@ -238,12 +238,12 @@ namespace WELVAVIA.Linux
             _unpermittedOperations = new UnpermittedOperationQueue();
 
             // create access right collections
-            for (int i = 0; i <= 6; i++)
+            for (int i = 0; i < (int)Role.Number; i++)
             {
                 _fsPermissions[i] = new FSNetworkPermissions((Role)i);
             }
 
-            for (int i = 0; i <= 6; i++)
+            for (int i = 0; i < (int)Role.Number; i++)
             {
                 _olPermissions[i] = new OLNetworkPermissions((Role)i);
             }
@@ -1616,16 +1616,16 @@ namespace WELVAVIA.Linux
 
                     if (!bDelete)
                     {
-                        bool otherPeerWithSameEmail = true;
+                        bool noOtherPeerWithSameEmail = true;
                         foreach (SNNetworkPeer peer in networkFS.Peers)
                         {
                             if (peer.PeerID != _thisPeer.PeerID && peer.UserEmail.ToLower() == _thisPeer.EmailAddress.ToLower())
                             {
-                                otherPeerWithSameEmail = false;
+                                noOtherPeerWithSameEmail = false;
                                 break;
                             }
                         }
-                        if (!otherPeerWithSameEmail)
+                        if (!noOtherPeerWithSameEmail)
                             _leavedTeamIDs.Add(networkFS.P2PTeamID);
                     }
                     else
@@ -1872,12 +1872,12 @@ namespace WELVAVIA.Linux
                 }
 
                 // other peers with the same email?
-                bool sameEmail = true;
+                bool noOtherPeerWithSameEmail = true;
                 foreach (SNNetworkPeer peer in networkOL.Peers)
                 {
                     if (peer.UserEmail.ToLower() == p2pPeer.UserEmail.ToLower() && peer.PeerID != p2pPeer.PeerID)
                     {
-                        sameEmail = false;
+                        noOtherPeerWithSameEmail = false;
                         break;
                     }
                 }
@@ -1899,7 +1899,7 @@ namespace WELVAVIA.Linux
                     }
                 }
 
-                if (sameEmail)
+                if (noOtherPeerWithSameEmail)
                 {
                     // only one peer with the given email address
                     if (lastManager)
@@ -2018,7 +2018,7 @@ namespace WELVAVIA.Linux
                 {
                     if (bRemoveUser)
                     {
-                        if (sameEmail)
+                        if (noOtherPeerWithSameEmail)
                         {
                             // ask if really remove the user
                             string strQu;
@@ -2101,12 +2101,12 @@ namespace WELVAVIA.Linux
                 }
 
                 // other peers with the same email?
-                bool sameEmail = true;
+                bool noOtherPeerWithSameEmail = true;
                 foreach (SNNetworkPeer peer in networkFS.Peers)
                 {
                     if (peer.UserEmail.ToLower() == p2pPeer.UserEmail.ToLower() && peer.PeerID != p2pPeer.PeerID)
                     {
-                        sameEmail = false;
+                        noOtherPeerWithSameEmail = false;
                         break;
                     }
                 }
@@ -2128,7 +2128,7 @@ namespace WELVAVIA.Linux
                     }
                 }
                 // last user in the network with the email address
-                if (sameEmail)
+                if (noOtherPeerWithSameEmail)
                 {
                     // only one peer with the given email address
                     if (lastManager)
@@ -2248,7 +2248,7 @@ namespace WELVAVIA.Linux
                 {
                     if (bRemoveUser)
                     {
-                        if (sameEmail)
+                        if (noOtherPeerWithSameEmail)
                         {
                             // ask for remove user
                             string strQu;

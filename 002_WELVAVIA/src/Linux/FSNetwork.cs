@@ -249,8 +249,8 @@ namespace WELVAVIA.Linux
 				    		   newDoc, 
 				    		   newPeerInfo, 
 				    		   true,
-				    		   Convert.ToInt64(this.lngQuotaSizeLimit),
-				    		   Convert.ToInt64(this.lngCurrentNetworkSize),
+				    		   this.lngQuotaSizeLimit,
+				    		   this.lngCurrentNetworkSize,
 				    		   Convert.ToUInt32(this.intQuotaWarningLimit),
 				    		   newQuotaAction );
 				// InvalidParameterError is shown to the user as a bad folder path; any other error
@@ -508,30 +508,30 @@ namespace WELVAVIA.Linux
 			try
 			{
 				// Read from Xml
-				strNetworkID = oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkID']").Attributes.GetNamedItem("value").Value.ToString();
-				strNetworkName = oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkName']").Attributes.GetNamedItem("value").Value.ToString();
-				strManagerPeerID = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerPeerID']").Attributes.GetNamedItem("value").Value.ToString();
-				strManagerPeerName = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerPeerName']").Attributes.GetNamedItem("value").Value.ToString();
-				strManagerUserID = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerUserID']").Attributes.GetNamedItem("value").Value.ToString();
-				strManagerUserName = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerUserName']").Attributes.GetNamedItem("value").Value.ToString();
-				strManagerEMail = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerEMail']").Attributes.GetNamedItem("value").Value.ToString();
+				strNetworkID = oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkID']").Attributes.GetNamedItem("value").Value;
+				strNetworkName = oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkName']").Attributes.GetNamedItem("value").Value;
+				strManagerPeerID = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerPeerID']").Attributes.GetNamedItem("value").Value;
+				strManagerPeerName = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerPeerName']").Attributes.GetNamedItem("value").Value;
+				strManagerUserID = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerUserID']").Attributes.GetNamedItem("value").Value;
+				strManagerUserName = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerUserName']").Attributes.GetNamedItem("value").Value;
+				strManagerEMail = oDocument.SelectSingleNode("/NetworkInfo/param[@name='managerEMail']").Attributes.GetNamedItem("value").Value;
 				// The quota entries are optional, so team data written without them is still
 				// accepted and the values already set by the constructor are kept.
 				if(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaLimt']") != null)
 				{
-					this.lngQuotaSizeLimit = Convert.ToInt64(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaLimt']").Attributes.GetNamedItem("value").Value.ToString());
+					this.lngQuotaSizeLimit = Convert.ToInt64(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaLimt']").Attributes.GetNamedItem("value").Value);
 				}
 				if(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkCurrentSize']") != null)
 				{
-					this.lngCurrentNetworkSize = Convert.ToInt64(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkCurrentSize']").Attributes.GetNamedItem("value").Value.ToString());
+					this.lngCurrentNetworkSize = Convert.ToInt64(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkCurrentSize']").Attributes.GetNamedItem("value").Value);
 				}
 				if(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaWarning']") != null)
 				{
-					this.intQuotaWarningLimit = Convert.ToInt32(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaWarning']").Attributes.GetNamedItem("value").Value.ToString());
+					this.intQuotaWarningLimit = Convert.ToInt32(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaWarning']").Attributes.GetNamedItem("value").Value);
 				}
 				if(oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaSizeExceededAction']") != null)
 				{
-					string actionNetworkQuotaSizeExceededAction = oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaSizeExceededAction']").Attributes.GetNamedItem("value").Value.ToString();
+					string actionNetworkQuotaSizeExceededAction = oDocument.SelectSingleNode("/NetworkInfo/param[@name='networkQuotaSizeExceededAction']").Attributes.GetNamedItem("value").Value;
 					// The texts "WarningOnly", "DeleteFile" and "Unused" are kept as is; any other
 					// stored action is read back as MoveFile.
 					if (actionNetworkQuotaSizeExceededAction == "WarningOnly")
@@ -565,7 +565,7 @@ namespace WELVAVIA.Linux
 
 		private void ShutDownNetwork(string err)
 		{
-			bool keepP2PTeam = false;
+			bool remove = false;
 			
 			AppManager.Instance.InfoLog.Write("FSNetwork.ShutDownNetwork()", true);
 			// An invited network is shut down by declining its invitation; a joined one by
@@ -575,18 +575,18 @@ namespace WELVAVIA.Linux
 				if (p2pInvitation != null)
 				{
 					AppManager.Instance.InfoLog.Write("TeamInfo of invitation corrupted: " + this.p2pInvitation.TeamName + " -> Respond reject invitation", true);
-					keepP2PTeam = this.DeclineInvitation(); 
+					remove = this.DeclineInvitation(); 
 					this.p2pInvitation = null;
 				}
 			}
 			else
 			{
-				keepP2PTeam = DeleteOrLeave(false);
+				remove = DeleteOrLeave(false);
 			}
 			AppManager.Instance.InfoLog.Write("SyncNetwork removed: " + err + " ;ID: " + strNetworkID, false);
 			// The network is taken out of the application list only when the decline or leave
 			// succeeded; on failure it stays listed.
-			if (keepP2PTeam == true)
+			if (remove == true)
 			{
 				AppManager.Instance.RemoveFSNetworkFromList(this.strNetworkID, true); 
 			}
@@ -916,12 +916,12 @@ namespace WELVAVIA.Linux
 					if (oStream != null)
 						oStream.Close();
 				}
-				string strType = oDocument.SelectSingleNode("/PrivateNetworkInfo/param[@name='networkType']").Attributes.GetNamedItem("value").Value.ToString();
+				string strType = oDocument.SelectSingleNode("/PrivateNetworkInfo/param[@name='networkType']").Attributes.GetNamedItem("value").Value;
 				this.type = (NetworkType) Enum.Parse(typeof(NetworkType), strType);
-				string strStatus = oDocument.SelectSingleNode("/PrivateNetworkInfo/param[@name='networkStatus']").Attributes.GetNamedItem("value").Value.ToString();
+				string strStatus = oDocument.SelectSingleNode("/PrivateNetworkInfo/param[@name='networkStatus']").Attributes.GetNamedItem("value").Value;
 				this.status = (NetworkStatus) Enum.Parse(typeof(NetworkStatus), strStatus);
-				this.strNetworkID = oDocument.SelectSingleNode("/PrivateNetworkInfo/param[@name='networkID']").Attributes.GetNamedItem("value").Value.ToString();
-				this.strNetworkName = oDocument.SelectSingleNode("/PrivateNetworkInfo/param[@name='networkName']").Attributes.GetNamedItem("value").Value.ToString();
+				this.strNetworkID = oDocument.SelectSingleNode("/PrivateNetworkInfo/param[@name='networkID']").Attributes.GetNamedItem("value").Value;
+				this.strNetworkName = oDocument.SelectSingleNode("/PrivateNetworkInfo/param[@name='networkName']").Attributes.GetNamedItem("value").Value;
 				
 				// Outgoing invitations are kept only for a ready network; an invited network
 				// starts with none.

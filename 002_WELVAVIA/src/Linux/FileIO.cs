@@ -86,23 +86,23 @@ namespace WELVAVIA.Linux {
 				return true;
 
 			FileStream __stream = null;
-			bool __max = false;
-			int __counter = 0;
+			bool unlocked = false;
+			int attempts = 0;
 			// Capping at half of Int32.MaxValue keeps iWaitInSeconds * 2 from overflowing into a
 			// negative loop bound.
 			if (iWaitInSeconds > Int32.MaxValue / 2)
 				iWaitInSeconds = Int32.MaxValue / 2;
 			// Each failed attempt sleeps 500 ms, so two attempts per second; a wait of 0 or less
 			// makes no attempt and returns false for an existing file.
-			while (!__max && __counter < iWaitInSeconds * 2) {
+			while (!unlocked && attempts < iWaitInSeconds * 2) {
 				try {
 
 					__stream = System.IO.File.Open(strPath, FileMode.Open, FileAccess.Read, FileShare.Read);
 					__stream.Close();
-					__max = true;
+					unlocked = true;
 				} catch {
-					__max = false;
-					__counter++;
+					unlocked = false;
+					attempts++;
 					System.Threading.Thread.Sleep(500);
 				} finally {
 					if (__stream != null) {
@@ -110,7 +110,7 @@ namespace WELVAVIA.Linux {
 					}
 				}
 			}
-			return __max;
+			return unlocked;
 		}
 
 		public static bool WaitForUnlockWrite(string strPath, int iWaitInSeconds) {
@@ -119,20 +119,20 @@ namespace WELVAVIA.Linux {
 				return true;
 
 			FileStream __stream = null;
-			bool __max = false;
-			int __counter = 0;
+			bool unlocked = false;
+			int attempts = 0;
 			if (iWaitInSeconds > Int32.MaxValue / 2)
 				iWaitInSeconds = Int32.MaxValue / 2;
-			while (!__max && __counter < iWaitInSeconds * 2) {
+			while (!unlocked && attempts < iWaitInSeconds * 2) {
 				try {
 
 					// Write access is requested here, not ReadWrite as in CheckForUnlockWrite.
 					__stream = System.IO.File.Open(strPath, FileMode.Open, FileAccess.Write, FileShare.Write);
 					__stream.Close();
-					__max = true;
+					unlocked = true;
 				} catch {
-					__max = false;
-					__counter++;
+					unlocked = false;
+					attempts++;
 					System.Threading.Thread.Sleep(500);
 				} finally {
 					if (__stream != null) {
@@ -140,7 +140,7 @@ namespace WELVAVIA.Linux {
 					}
 				}
 			}
-			return __max;
+			return unlocked;
 		}
 
 		public static bool CreateDirectory(string strPath) {

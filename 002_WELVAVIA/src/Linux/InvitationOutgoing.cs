@@ -78,29 +78,29 @@ namespace WELVAVIA.Linux
 		/// node is an empty OutgoingInvitation node
 		public void AppendToXml(System.Xml.XmlNode node)
 		{
-			String type2;
+			String typeName;
 			// Any value other than EMail or Username is written as "OwnComputers", so the strings
 			// must stay in step with the reader's checks.
 			if (type == InvitationType.EMail)
 			{
-				type2 = "EMail";
+				typeName = "EMail";
 			}
 			else
 			{
 				if (type == InvitationType.Username)
 				{
-					type2 = "Username";
+					typeName = "Username";
 				}
 				else
 				{
-					type2 = "OwnComputers";
+					typeName = "OwnComputers";
 				}
 			}
 			// The element is named "Invitation" and appended as a child of node rather than
 			// filling node itself.
 			System.Xml.XmlElement elem = node.OwnerDocument.CreateElement("Invitation");
 			
-			elem.SetAttribute("type", type2);
+			elem.SetAttribute("type", typeName);
 			
 			elem.SetAttribute("receiver", receiver);
 			

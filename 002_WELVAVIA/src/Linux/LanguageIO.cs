@@ -442,13 +442,13 @@ namespace WELVAVIA.Linux
 			return bSuccess;
 		}
 
-		private bool LoadLanguageResourcesFromFile(string defaultLngResFilePath, out Hashtable res)
+		private bool LoadLanguageResourcesFromFile(string langFilePath, out Hashtable res)
 		{
 			res = new Hashtable();
 
 			try
 			{
-				using (StreamReader readRes = new StreamReader(defaultLngResFilePath))
+				using (StreamReader readRes = new StreamReader(langFilePath))
 				{
 					while (readRes.Peek() != -1)
 					{

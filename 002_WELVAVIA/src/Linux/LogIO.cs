@@ -539,13 +539,13 @@ namespace WELVAVIA.Linux
                     }
                 }
             }
-            long ungenutzterPlatz = resSpace - totalSize;
+            long unusedSpace = resSpace - totalSize;
             if (partsLeft > 0
-                && ungenutzterPlatz > 0)
+                && unusedSpace > 0)
             {
                 // Leftover space is spread evenly over the remaining categories. Example:
                 // 6,000,000 unused with 5 parts left adds 1,200,000.
-                resSpace = resSpace + ungenutzterPlatz / partsLeft;
+                resSpace = resSpace + unusedSpace / partsLeft;
             }
             return resSpace;
         }

@@ -294,12 +294,12 @@ namespace WELVAVIA.Linux
             // temporary folder.
             foreach (DictionaryEntry entry in _notAvailablePaths)
             {
-                bool foldersetDone = true;
+                bool continueSelectFolders = true;
                 string user_set_path = string.Empty;
 
-                // foldersetDone turns false only on cancel. user_set_path is reset to empty after
+                // continueSelectFolders turns false only on cancel. user_set_path is reset to empty after
                 // every failed choice, so the question is asked again.
-                while (foldersetDone && user_set_path == string.Empty)
+                while (continueSelectFolders && user_set_path == string.Empty)
                 {
                     string missingFolder = entry.Value.ToString();
                     string message = L8n.LocalizedString("Key_SyncFolderCanNotBeFound") + " #quot#" + missingFolder + "#quot#\n\n" + L8n.LocalizedString("Key_SyncFolderNotFoundWarning");
@@ -384,12 +384,12 @@ namespace WELVAVIA.Linux
                     }
                     else
                     {
-                        foldersetDone = false;
+                        continueSelectFolders = false;
                     }
                 }
                 // Teams the user did not give a working folder get the temporary folder reserved
                 // above. If it cannot be created the process exits with code 5.
-                if (user_set_path == string.Empty || !foldersetDone)
+                if (user_set_path == string.Empty || !continueSelectFolders)
                 {
                     string tmpDir = fsNetworksWithTmpPath[entry.Key].ToString();
                     try
@@ -852,7 +852,7 @@ namespace WELVAVIA.Linux
         }
 
         /// <summary>
-        /// Outlook networks are looked up first. isFSNetwork stays true for the Outlook path and
+        /// Outlook networks are looked up first. isOLNetwork stays true for the Outlook path and
         /// turns false for a file-sharing network, and the text key chosen below follows that flag.
         /// </summary>
         private void InvitationDeleted(ulong teamId)
@@ -861,7 +861,7 @@ namespace WELVAVIA.Linux
             bool removed = false;
             string networkName = String.Empty;
             string networkId = String.Empty;
-            bool isFSNetwork = true;
+            bool isOLNetwork = true;
             if (olNetwork != null)
             {
                 // invitation deleted -> remove network                            
@@ -880,7 +880,7 @@ namespace WELVAVIA.Linux
                     removed = AppManager.Instance.RemoveFSNetworkFromList(fsNetwork.NetworkID, true);
                     networkName = fsNetwork.NetworkName;
                     networkId = fsNetwork.NetworkID;
-                    isFSNetwork = false;
+                    isOLNetwork = false;
                 }
             }
 
@@ -890,7 +890,7 @@ namespace WELVAVIA.Linux
                 //close "network invitation" message in GUI
                 AppManager.Instance.CloseMessageToGUI(UserNotification.MessageType.ShowNewNetwork, networkId, String.Empty);
 
-                if (isFSNetwork)
+                if (isOLNetwork)
                 {
                     txt = L8n.LocalizedString("Key_OLGroupInvitationDeleted");
                 }
@@ -1594,10 +1594,10 @@ namespace WELVAVIA.Linux
         /// </summary>
         public P2PFile GetFile(string filename, ulong teamId)
         {
-            P2PFile files = _p2p.GetFileByRelativeName(filename, teamId);
-            if (files != null && files.Filename.Equals(filename))
+            P2PFile file = _p2p.GetFileByRelativeName(filename, teamId);
+            if (file != null && file.Filename.Equals(filename))
             {
-                return files;
+                return file;
             }
             return null;
         }

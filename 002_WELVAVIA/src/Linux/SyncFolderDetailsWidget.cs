@@ -340,8 +340,8 @@ namespace WELVAVIA.Linux
 		{
 			AssistantPageInfo[] pages;
 
-			NewSyncFolder4Widget newSyncFolder4Widget4 = new NewSyncFolder4Widget();
-			InvitationSentWidget invitationSentWidget5 = new InvitationSentWidget();
+			NewSyncFolder4Widget inviteWidget = new NewSyncFolder4Widget();
+			InvitationSentWidget invitationSentWidget = new InvitationSentWidget();
 
 			// Only two pages: the invitation form (Confirm type, so Apply fires on it) and a
 			// summary.
@@ -350,8 +350,8 @@ namespace WELVAVIA.Linux
 				new AssistantPageInfo() { Widget = null, Index = -1, Title = L8n.LocalizedString("Key_Finish"), PageType = Gtk.AssistantPageType.Summary, Complete = true}
 			};
 
-			pages[0].Widget = newSyncFolder4Widget4;
-			pages[1].Widget = invitationSentWidget5;
+			pages[0].Widget = inviteWidget;
+			pages[1].Widget = invitationSentWidget;
 
 			Gtk.Assistant assistant = new Gtk.Assistant();
 			assistant.WidthRequest = 420;
@@ -385,15 +385,15 @@ namespace WELVAVIA.Linux
 					foreach(Role role in _invitableRoles){
 						roleList.Add(AppManager.Instance.RightManagement.GetRoleAsString(role));
 					}
-					newSyncFolder4Widget4.SetInviteeRoles(roleList);
-					newSyncFolder4Widget4.EnableInviteOtherUsers();
+					inviteWidget.SetInviteeRoles(roleList);
+					inviteWidget.EnableInviteOtherUsers();
 				}					
 			};
 			assistant.Apply += delegate(object _s, EventArgs _e) {
 				if (assistant.CurrentPage == 0) {
 					// A failed check shows the message and sets CurrentPage to -1, leaving the
 					// other steps undone.
-					if (!X.Utilities.IsEmailAddress(newSyncFolder4Widget4.InviteeEmail)) {
+					if (!X.Utilities.IsEmailAddress(inviteWidget.InviteeEmail)) {
 						string message = L8n.LocalizedString("Key_InvalidEmailAddress");
 						AppManager.Instance.ShowMessage(message, "WELVAVIA", false, (Window)assistant.Toplevel);
 						assistant.CurrentPage = -1;
@@ -404,11 +404,11 @@ namespace WELVAVIA.Linux
 					AppManager.Instance.CacheGeneral = new CacheGeneral ();
 					AppManager.Instance.CacheGeneral.networkCopy = this._syncFolder;
 					AppManager.Instance.CacheGeneral.usersToInvite.Clear ();
-					AppManager.Instance.CacheGeneral.usersToInvite.Add (newSyncFolder4Widget4.InviteeEmail);
+					AppManager.Instance.CacheGeneral.usersToInvite.Add (inviteWidget.InviteeEmail);
 					AppManager.Instance.CacheGeneral.usersRole.Clear ();
 					// SelectedRoleIndex has to be a valid index into _invitableRoles as filled on
 					// page 0.
-					AppManager.Instance.CacheGeneral.usersRole.Add ((Role)_invitableRoles[newSyncFolder4Widget4.SelectedRoleIndex]);
+					AppManager.Instance.CacheGeneral.usersRole.Add ((Role)_invitableRoles[inviteWidget.SelectedRoleIndex]);
 
 					int count = 0;
 					bool licenseExceeded = false;

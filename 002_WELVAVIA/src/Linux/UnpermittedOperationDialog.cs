@@ -35,13 +35,13 @@ namespace WELVAVIA.Linux
 		public bool CheckboxChecked { get { return checkbuttonSuppress.Active; } }
 
 		/// <summary>
-		/// file1 and file2 are shown on separate lines with a blank line between them; an empty
-		/// file2 leaves trailing blank lines.
+		/// filenameOld and filenameNew are shown on separate lines with a blank line between them; an empty
+		/// filenameNew leaves trailing blank lines.
 		/// </summary>
-		public void Init(string text, string file1, string file2, string checkbox, string button)
+		public void Init(string text, string filenameOld, string filenameNew, string checkbox, string button)
 		{
 			labelOperation.Text = text;
-			labelFilename.Text = file1 + "\n\n" + file2;
+			labelFilename.Text = filenameOld + "\n\n" + filenameNew;
 
 			// Only checkbox texts longer than 65 characters are split, at the last space at or
 			// before index 65, into two lines; the check button does not wrap by itself.
