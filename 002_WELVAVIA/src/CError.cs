@@ -81,9 +81,7 @@ namespace WELVAVIA
 				if(_error != 0)
 					return string.Empty;
 
-				string ret = string.Empty;
-
-				return ret ;
+				return string.Empty;
 			}
 
 			public void LogFatalError()

@@ -286,8 +286,6 @@ namespace WELVAVIA
 
 			public byte[] GetBuffer(int size, int pos = 0)
 			{
-				byte[] debugData = null;
-
 				if(_decryptedSize >= size + pos)
 				{
 					return Utilities.SubArray(_decryptedBuffer, pos, size);
@@ -297,7 +295,7 @@ namespace WELVAVIA
 					return Utilities.SubArray(_buffer, pos + 16, size);
 				}			
 
-				return debugData;
+				return null;
 			}
 
 			public string GetAllDataAsString()

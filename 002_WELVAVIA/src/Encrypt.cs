@@ -156,11 +156,11 @@ namespace WELVAVIA
 
 			public void PrepareForNewMessage()
 			{
-				byte[] lastIv = new byte[16];
-				Buffer.BlockCopy(_iv, 0, lastIv, 0, 16);
+				byte[] lastIv = new byte[IV_SIZE];
+				Buffer.BlockCopy(_iv, 0, lastIv, 0, IV_SIZE);
 				
 				Reset(_symmetricKey, 0);
-				Buffer.BlockCopy(lastIv, 0, _iv, 0, 16);
+				Buffer.BlockCopy(lastIv, 0, _iv, 0, IV_SIZE);
 
 				_ivAdded = true;
 			}
@@ -222,9 +222,7 @@ namespace WELVAVIA
 					throw new ArgumentException("Data length is larger than allowed size");
 				}
 				
-				List<byte> encData = new List<byte>();
-				encData.AddRange(encoder.ProcessBlock(data, 0, data.Length));
-				return encData.ToArray();
+				return encoder.ProcessBlock(data, 0, data.Length);
 			}
 
 			private AsymmetricKeyParameter GetPublicKeyFromStringPem(string pemString)
@@ -269,7 +267,7 @@ namespace WELVAVIA
 					_bytesProcessed = 0;
 					_usedSize = 0;
 					_rsaSize = 0;
-					_iv = Enumerable.Repeat(((byte)0x00), 16).ToArray();
+					_iv = Enumerable.Repeat(((byte)0x00), IV_SIZE).ToArray();
 					_ivAdded = false;
 
 					_messageSize = messageSize;
@@ -285,7 +283,7 @@ namespace WELVAVIA
 					_kIpad = Enumerable.Repeat(((byte)0x36), 64).ToArray();
 					_kOpad = Enumerable.Repeat(((byte)0x5c), 64).ToArray();
 
-					for (int i = 0; i < 32; i++)
+					for (int i = 0; i < KEY_SIZE; i++)
 					{
 						_kIpad[i] ^= _symmetricKey[i];
 						_kOpad[i] ^= _symmetricKey[i];
@@ -349,7 +347,7 @@ namespace WELVAVIA
 				// Set last 4 bytes of the iv to the message size
 				Buffer.BlockCopy(BitConverter.GetBytes(_messageSize), 0, _iv, 12, 4);
 
-				AddProcessed(_iv,16);
+				AddProcessed(_iv,IV_SIZE);
 			}
 			
 			private byte[] Crypt(bool forEncrypt, byte[] input, ICipherParameters parameters)

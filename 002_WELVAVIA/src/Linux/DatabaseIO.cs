@@ -131,7 +131,7 @@ namespace WELVAVIA.Linux
                     }
                     catch
                     {
-                        filesSizeAll = 2147483647;
+                        filesSizeAll = int.MaxValue;
                     }
 
                     myReader.Close();

@@ -263,7 +263,7 @@ namespace WELVAVIA.Linux
 			{
 				remainingPercent = 10;
 			}
-			else if ((int) quotaWarningLimit > 95)
+			else if (quotaWarningLimit > 95)
 			{
 				remainingPercent = 95;
 			}
@@ -301,8 +301,8 @@ namespace WELVAVIA.Linux
 
 			// A stored MoveFile selects index 1 (move to recycle bin); any other stored action
 			// selects index 0.
-			if ((int)AppManager.Instance.CacheGeneral.networkCopy.QuotaSizeExceededAction ==
-			    (int)QuotaSizeLimitExceededAction.MoveFile)
+			if (AppManager.Instance.CacheGeneral.networkCopy.QuotaSizeExceededAction ==
+			    QuotaSizeLimitExceededAction.MoveFile)
 			{
 				QuotaExceededAction = 1;
 			}
@@ -371,7 +371,7 @@ namespace WELVAVIA.Linux
 				LockControls();
 			}
 
-			if (folderSize >= Convert.ToInt64(_availableDiskSpace))
+			if (folderSize >= _availableDiskSpace)
 				SetRedAvailableDiskSpace();
 		}
 

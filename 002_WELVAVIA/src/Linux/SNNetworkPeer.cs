@@ -481,23 +481,23 @@ namespace WELVAVIA.Linux
 			{
 				// A missing userEmail attribute is tolerated and the earlier value is kept. Every
 				// other required attribute throws, which aborts the read.
-				strUserEmail  	= node.Attributes.GetNamedItem("userEmail").Value.ToString();
+				strUserEmail  	= node.Attributes.GetNamedItem("userEmail").Value;
 			} 
 			catch 
 			{
 			}
 			// read status
 
-			string statusStr   = node.Attributes.GetNamedItem("status").Value.ToString();
+			string statusStr   = node.Attributes.GetNamedItem("status").Value;
 			// Status must be an exact NetworkPeerStatus name; otherwise Enum.Parse throws.
 			status			    = (NetworkPeerStatus)Enum.Parse(typeof(NetworkPeerStatus), statusStr);
 
-			strUserName	 		= node.Attributes.GetNamedItem("userName").Value.ToString();
-			strUserID	   		= node.Attributes.GetNamedItem("userID").Value.ToString();
-			strPeerName	 		= node.Attributes.GetNamedItem("peerName").Value.ToString();
-			strPeerID			= node.Attributes.GetNamedItem("peerID").Value.ToString();
+			strUserName	 		= node.Attributes.GetNamedItem("userName").Value;
+			strUserID	   		= node.Attributes.GetNamedItem("userID").Value;
+			strPeerName	 		= node.Attributes.GetNamedItem("peerName").Value;
+			strPeerID			= node.Attributes.GetNamedItem("peerID").Value;
 			
-			string id			= node.Attributes.GetNamedItem("p2pPeerID").Value.ToString();
+			string id			= node.Attributes.GetNamedItem("p2pPeerID").Value;
 			p2pPeerID			= UInt64.Parse( id ); 
 			
 			XmlNode roleNode  = node.Attributes.GetNamedItem("role");

@@ -604,7 +604,7 @@ namespace WELVAVIA.Linux
 			else
 				if( iTotalLogSize < 5 )
 					iTotalLogSize = 5;
-			iTotalLogSize = (int)(iTotalLogSize / 5) * 5;
+			iTotalLogSize = (iTotalLogSize / 5) * 5;
 			// Must list the same values, in the same order, as the comboboxTotalLogSize entries in
 			// Build. OK parses the entry text back, not this array.
 			int[] logSizes = {5, 10, 15, 20, 25, 30};

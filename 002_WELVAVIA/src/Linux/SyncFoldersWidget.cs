@@ -81,15 +81,15 @@ namespace WELVAVIA.Linux
 				switch (status) {
 				case OnlineStatus.Online:
 					this.imageOnlineStatus.Pixbuf = new Pixbuf (
-						Assembly.GetExecutingAssembly(), "WELVAVIA.Linux.Resources.Header Online Transparent.png") as Pixbuf;
+						Assembly.GetExecutingAssembly(), "WELVAVIA.Linux.Resources.Header Online Transparent.png");
 					break;
 				case OnlineStatus.Offline:
 					this.imageOnlineStatus.Pixbuf = new Pixbuf (
-						Assembly.GetExecutingAssembly(), "WELVAVIA.Linux.Resources.Header Offline Transparent.png") as Pixbuf;
+						Assembly.GetExecutingAssembly(), "WELVAVIA.Linux.Resources.Header Offline Transparent.png");
 					break;
 				case OnlineStatus.Paused:
 					this.imageOnlineStatus.Pixbuf = new Pixbuf (
-						Assembly.GetExecutingAssembly(), "WELVAVIA.Linux.Resources.Header Paused2 Transparent.png") as Pixbuf;
+						Assembly.GetExecutingAssembly(), "WELVAVIA.Linux.Resources.Header Paused2 Transparent.png");
 					break;
 				}
 			});

@@ -207,7 +207,7 @@ namespace WELVAVIA.Linux
 			this.buttonCancel.UseUnderline = true;
 			this.buttonCancel.Label = "gtk-cancel";
 			// -6 is Gtk.ResponseType.Cancel, so Run returns Cancel when this button is pressed.
-			this.AddActionWidget (this.buttonCancel, -6);
+			this.AddActionWidget (this.buttonCancel, (int)Gtk.ResponseType.Cancel);
 			Gtk.ButtonBox.ButtonBoxChild w13 = ((Gtk.ButtonBox.ButtonBoxChild)(w12 [this.buttonCancel]));
 			w13.Expand = false;
 			w13.Fill = false;
@@ -221,7 +221,7 @@ namespace WELVAVIA.Linux
 			this.buttonOk.Label = "gtk-ok";
 			// -5 is Gtk.ResponseType.Ok; callers compare Run's result against it before reading
 			// SelectedOption.
-			this.AddActionWidget (this.buttonOk, -5);
+			this.AddActionWidget (this.buttonOk, (int)Gtk.ResponseType.Ok);
 			Gtk.ButtonBox.ButtonBoxChild w14 = ((Gtk.ButtonBox.ButtonBoxChild)(w12 [this.buttonOk]));
 			w14.Position = 1;
 			w14.Expand = false;
