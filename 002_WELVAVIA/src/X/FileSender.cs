@@ -544,7 +544,7 @@ namespace WELVAVIA.X
 							DebugLog("There are currently too many large file transfers via Proxy, do not send file " + _fileName);
 							if (_peer != null)
 							{
-								if (StoredFileReceiver.CompareVersions(_peer.Version, "3.3.000.000") < 0)
+								if (Utilities.CompareVersions(_peer.Version, "3.3.000.000") < 0)
 								{
 									ResetForNextFile();
 								}
@@ -874,7 +874,7 @@ namespace WELVAVIA.X
 
 		bool DoRSync()
 		{
-			if (StoredFileReceiver.CompareVersions(_peer.Version, "1.0.0.6") < 0)
+			if (Utilities.CompareVersions(_peer.Version, "1.0.0.6") < 0)
 			{
 				return false;
 			}
@@ -1266,7 +1266,7 @@ namespace WELVAVIA.X
 					DebugLog("There are currently too many large file transfers via Proxy, do not send file " + _fileName);
 					if (_peer != null)
 					{
-						if (StoredFileReceiver.CompareVersions(_peer.Version, "3.3.000.000") < 0)
+						if (Utilities.CompareVersions(_peer.Version, "3.3.000.000") < 0)
 						{
 							ResetForNextFile();
 						}

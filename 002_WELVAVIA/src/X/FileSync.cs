@@ -1381,7 +1381,7 @@ namespace WELVAVIA.X
                 Peer peer;
                 if (_eventManager.WorkspaceManager.GetPeer(out peer, _file.SourcePeerUniqueId))
                 {
-                    if (StoredFileReceiver.CompareVersions(peer.Version, "3.0.0.000.000") < 0)
+                    if (Utilities.CompareVersions(peer.Version, "3.0.0.000.000") < 0)
                     {
                         DebugLog("Updating peer doesn't have xls checksum fix");
                         recalculatedFileCheckSum = IOFile.GetMd5CheckSumOverlapped(_file.GetFullPathName() + ".syn");

@@ -127,7 +127,7 @@ namespace WELVAVIA.X
             {
                 // new folder was introduced in file overlap client version, so always use it by default
                 // this is important for aborting syncing files that are currently open and are different
-                if (CompareVersions(peer.Version, "3.0.0.000.000") < 0)
+                if (Utilities.CompareVersions(peer.Version, "3.0.0.000.000") < 0)
                 {
                     checkSum = IOFile.GetMd5CheckSumOverlapped(file.GetFullPathName() + ".syn", false);
                 }
@@ -232,20 +232,6 @@ namespace WELVAVIA.X
                 }
             }
             return false;
-        }
-
-        internal static int CompareVersions(string a, string b)
-        {
-            string[] pa = a.Split('.');
-            string[] pb = b.Split('.');
-            for (int i = 0; i < Math.Max(pa.Length, pb.Length); i++)
-            {
-                long na = 0, nb = 0;
-                if (i < pa.Length) long.TryParse(pa[i], out na);
-                if (i < pb.Length) long.TryParse(pb[i], out nb);
-                if (na != nb) return na < nb ? -1 : 1;
-            }
-            return 0;
         }
 
         public TransferQueueStatus GetTransferStatus()

@@ -118,6 +118,24 @@ namespace WELVAVIA.X
       return Utilities.GetSyncVersion();
     }
 
+    /// <summary>
+    /// Compares dotted version strings part by part as numbers, so "10.0" is newer than "3.3.000.000";
+    /// a missing or unreadable part counts as 0.
+    /// </summary>
+    public static int CompareVersions(string a, string b)
+    {
+      string[] pa = a.Split('.');
+      string[] pb = b.Split('.');
+      for (int i = 0; i < Math.Max(pa.Length, pb.Length); i++)
+      {
+        long na = 0, nb = 0;
+        if (i < pa.Length) long.TryParse(pa[i], out na);
+        if (i < pb.Length) long.TryParse(pb[i], out nb);
+        if (na != nb) return na < nb ? -1 : 1;
+      }
+      return 0;
+    }
+
     public static byte[] SubArray(byte[] source, int offset, int length)
     {
       byte[] block = new byte[length];
