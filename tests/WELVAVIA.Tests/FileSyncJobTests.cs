@@ -330,6 +330,15 @@ namespace WELVAVIA.Tests
 
 			System.IO.File.Delete(Path.Combine(_pair.BobProject, "sub", "new.txt"));
 			Assert.True(ProgramHome.Wait(() => _pair.Item("/sub/new.txt") == null));
+
+			// a folder deleted with a folder and a file in it goes to the server as that folder alone
+			string deep = Path.Combine(_pair.BobProject, "notes", "inner", "deep.txt");
+			Directory.CreateDirectory(Path.GetDirectoryName(deep));
+			System.IO.File.WriteAllText(deep, "deep");
+			Assert.True(ProgramHome.Wait(() => _pair.Item("/notes/inner/deep.txt") != null));
+			Directory.Delete(Path.Combine(_pair.BobProject, "notes"), true);
+			Assert.True(ProgramHome.Wait(() => _pair.Item("/notes") == null && _pair.Item("/notes/inner") == null && _pair.Item("/notes/inner/deep.txt") == null));
+			Assert.False(ProgramHome.Wait(() => FileSyncPair.Log().Contains("Server failed to delete folder"), 3));
 		}
 
 		[Fact]

@@ -32,11 +32,10 @@ namespace WELVAVIA.X
                 return 0;
             }
             
-            // The hash includes ActionTime and the full name, so items that are equal under this
-            // comparer can still hash differently.
             int nameHashCode = elem.Name == null ? 0 : elem.Name.GetHashCode();
             int actionTimeHashCode = elem.ActionTime.GetHashCode();
-            return nameHashCode ^ actionTimeHashCode;
+            // A parent and its child must share a hash, so the same value is returned for all items.
+            return 0;
         }
     }
 }

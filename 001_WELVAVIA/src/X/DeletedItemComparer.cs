@@ -31,11 +31,10 @@ namespace WELVAVIA.X
                 return 0;
             }
             
-            // The hash combines the full name with ActionTime, so it is not consistent with the
-            // prefix-based Equals.
             int nameHashCode = elem.Name == null ? 0 : elem.Name.GetHashCode();
             int actionTimeHashCode = elem.ActionTime.GetHashCode();
-            return nameHashCode ^ actionTimeHashCode;
+            // A parent and its child must share a hash, so the same value is returned for all items.
+            return 0;
         }
     }
 }

@@ -2041,9 +2041,7 @@ namespace WELVAVIA.X
             lock(_addedItems) {
                 if (_addedItems.Count > 0)
                 {
-                    // The return value of Distinct is not kept, so this call alone does not change
-                    // _addedItems.
-                    _addedItems.Distinct(new AddedItemComparer(now - FileChangeDelay));
+                    _addedItems.IntersectWith(_addedItems.Distinct(new AddedItemComparer(now - FileChangeDelay)).ToList());
                 }
             }
 
@@ -2051,13 +2049,15 @@ namespace WELVAVIA.X
             if (_renamedItems.Count > 0)
             {
                 _renamedItems.Sort((elem1, elem2) => FolderNameCompareLesser(elem1.Name, elem2.Name));
-                _renamedItems.Distinct(new RenamedItemComparer(now - FileChangeDelay));
+                List<RenamedItem> keptRenames = _renamedItems.Distinct(new RenamedItemComparer(now - FileChangeDelay)).ToList();
+                _renamedItems.RemoveAll(item => !keptRenames.Contains(item));
             }
 
             if (_deletedItems.Count > 0)
             {
                 _deletedItems.Sort((elem1, elem2) => FolderNameCompareLesser(elem1.Name, elem2.Name));
-                _deletedItems.Distinct(new DeletedItemComparer(now - FileChangeDelay));
+                List<DeletedItem> keptDeletes = _deletedItems.Distinct(new DeletedItemComparer(now - FileChangeDelay)).ToList();
+                _deletedItems.RemoveAll(item => !keptDeletes.Contains(item));
             }
         }
 

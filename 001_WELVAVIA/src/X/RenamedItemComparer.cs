@@ -32,12 +32,11 @@ namespace WELVAVIA.X
                 return 0;
             }
             
-            // The hash uses the full names and ActionTime, so matches that differ in either will
-            // hash apart.
             int nameHashCode = elem.Name == null ? 0 : elem.Name.GetHashCode();
             int newNameHashCode = elem.NewName == null ? 0 : elem.NewName.GetHashCode();
             int actionTimeHashCode = elem.ActionTime.GetHashCode();
-            return nameHashCode ^ newNameHashCode ^ actionTimeHashCode;
+            // A parent and its child must share a hash, so the same value is returned for all items.
+            return 0;
         }
     }
 }

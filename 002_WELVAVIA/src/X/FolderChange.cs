@@ -1764,7 +1764,7 @@ namespace WELVAVIA.X
 				{
 					// The dedupe runs under the lock on _addedItems. The comparer is given the
 					// delay cut-off.
-					_addedItems.Distinct(new AddedItemComparer(now - FileChangeDelay));
+					_addedItems.IntersectWith(_addedItems.Distinct(new AddedItemComparer(now - FileChangeDelay)).ToList());
 				}
 			}
 			if (_renamedItems.Count > 0)
@@ -1772,12 +1772,14 @@ namespace WELVAVIA.X
 				// Renames and deletes are sorted case-insensitively by name before dedupe, which
 				// puts parents ahead of their children.
 				_renamedItems.Sort(delegate(RenamedItem elem1, RenamedItem elem2) { return FolderNameCompareLesser(elem1.Name, elem2.Name); });
-				_renamedItems.Distinct(new RenamedItemComparer(now - FileChangeDelay));
+				List<RenamedItem> keptRenames = _renamedItems.Distinct(new RenamedItemComparer(now - FileChangeDelay)).ToList();
+				_renamedItems.RemoveAll(item => !keptRenames.Contains(item));
 			}
 			if (_deletedItems.Count > 0)
 			{
 				_deletedItems.Sort(delegate(DeletedItem elem1, DeletedItem elem2) { return FolderNameCompareLesser(elem1.Name, elem2.Name); });
-				_deletedItems.Distinct(new DeletedItemComparer(now - FileChangeDelay));
+				List<DeletedItem> keptDeletes = _deletedItems.Distinct(new DeletedItemComparer(now - FileChangeDelay)).ToList();
+				_deletedItems.RemoveAll(item => !keptDeletes.Contains(item));
 			}
 		}
 

@@ -170,7 +170,7 @@ namespace WELVAVIA.X {
 
     /// <summary>
     /// No match when elem2.Name is not longer than elem1.Name. This relation is not
-    /// symmetric and does not match GetHashCode, so it cannot be used for hashed lookups.
+    /// symmetric: elem1 is the parent.
     /// </summary>
     public bool Equals(AddedItem elem1, AddedItem elem2) {
       // Added item 1 is equal to item2 if item2 is a child of item1 and if the time between the two events isn't too high
@@ -189,8 +189,8 @@ namespace WELVAVIA.X {
       //Get hash code for the ActionTime field.
       int hashActionTime = elem.ActionTime.GetHashCode();
 
-      //Combine the hash codes.
-      return hashName ^ hashActionTime;
+      // A parent and its child must share a hash, so the same value is returned for all items.
+      return 0;
     }
 
     UInt64 _now;
