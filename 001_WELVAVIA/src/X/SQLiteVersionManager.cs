@@ -13,6 +13,10 @@ namespace WELVAVIA.X
         public const string VersionTableName = "version_data";
         private SQLiteManagerDB _db;
         /// <summary>
+        /// The file the open connection is to.
+        /// </summary>
+        private string _dbFile;
+        /// <summary>
         /// Set once ValidateDBContent has run, so the file-size check runs at most once for each
         /// instance.
         /// </summary>
@@ -79,11 +83,12 @@ namespace WELVAVIA.X
 
             try
             {
-                // If a connection is already open, this returns true even when that connection is
-                // to a different network's file.
-                if (_db.IsOpen())
+                // An open connection is kept only when it is to this network's file.
+                if (_db.IsOpen() && _dbFile == hdbFile)
                     return true;
+                _db.Close();
                 _db.Open(hdbFile);
+                _dbFile = hdbFile;
             }
             catch (Exception ex)
             {
