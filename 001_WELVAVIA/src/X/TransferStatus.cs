@@ -48,8 +48,8 @@ namespace WELVAVIA.X
         {
             get
             {
-                _comFromPeer.Init(_fromPeer);
                 UpdateStatus(true);
+                _comFromPeer.Init(_fromPeer);
                 return _comFromPeer;
             }
         }
@@ -57,8 +57,8 @@ namespace WELVAVIA.X
         {
             get
             {
-                _comFromServer.Init(_fromServer);
                 UpdateStatus(true);
+                _comFromServer.Init(_fromServer);
                 return _comFromServer;
             }
         }
@@ -66,15 +66,14 @@ namespace WELVAVIA.X
         {
             get
             {
-                _comToServer.Init(_toServer);
                 UpdateStatus(true);
+                _comToServer.Init(_toServer);
                 return _comToServer;
             }
         }
 
         /// <summary>
-        /// The status objects start empty, so the getters return zero totals until the first
-        /// refresh.
+        /// The status objects start empty until the first refresh.
         /// </summary>
         public TransferStatus()
         {
