@@ -784,9 +784,12 @@ namespace WELVAVIA.Mac
 
             TeamTableDataSource.Items.Clear();
 
-            foreach (GuiCacheNetwork networkData in _guiCache.FilesharingNetworks)
+            lock (_guiCache.FilesharingNetworks.SyncRoot)
             {
-                TeamTableDataSource.Items.Add(networkData);
+                foreach (GuiCacheNetwork networkData in _guiCache.FilesharingNetworks)
+                {
+                    TeamTableDataSource.Items.Add(networkData);
+                }
             }
 
             if (null == TeamTableDelegate) TeamTableDelegate = new TeamTableDelegate(TeamTableDataSource);
@@ -2668,17 +2671,20 @@ namespace WELVAVIA.Mac
         {
             bool result = false;
 
-            foreach (GuiCacheNetwork network in _guiCache.FilesharingNetworks)
+            lock (_guiCache.FilesharingNetworks.SyncRoot)
             {
-                foreach (GuiCacheNetworkPeer peer in network.Peers)
+                foreach (GuiCacheNetwork network in _guiCache.FilesharingNetworks)
                 {
-                    if (peer.PeerName == deviceName)
+                    foreach (GuiCacheNetworkPeer peer in network.Peers)
                     {
-                        result = true;
-                        break;
+                        if (peer.PeerName == deviceName)
+                        {
+                            result = true;
+                            break;
+                        }
                     }
+                    if (result) break;
                 }
-                if (result) break;
             }
 
             if (!result)

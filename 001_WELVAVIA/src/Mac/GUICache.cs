@@ -444,9 +444,11 @@ namespace WELVAVIA.Mac {
 		
 		public GuiCacheNetwork GetFSGuiCacheNetworkById (String netId){
 			if(this.filesharingNetworks == null) return null;
-			foreach( GuiCacheNetwork n in this.filesharingNetworks ) {
-				if( n.ID == netId ){
-					return n;
+			lock (this.filesharingNetworks.SyncRoot) {
+				foreach( GuiCacheNetwork n in this.filesharingNetworks ) {
+					if( n.ID == netId ){
+						return n;
+					}
 				}
 			}
 			return null;

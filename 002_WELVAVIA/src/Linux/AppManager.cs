@@ -782,9 +782,12 @@ namespace WELVAVIA.Linux
 
             this.TeamTableDataSource.Items.Clear();
 
-            foreach (GuiCacheNetwork l_network in this._guiCache.FilesharingNetworks)
+            lock (this._guiCache.FilesharingNetworks.SyncRoot)
             {
-                this.TeamTableDataSource.Items.Add(l_network);
+                foreach (GuiCacheNetwork l_network in this._guiCache.FilesharingNetworks)
+                {
+                    this.TeamTableDataSource.Items.Add(l_network);
+                }
             }
         }
 
@@ -2564,19 +2567,22 @@ namespace WELVAVIA.Linux
         {
             bool bIsInNetwork = false;
 
-            foreach (GuiCacheNetwork network in _guiCache.FilesharingNetworks)
+            lock (_guiCache.FilesharingNetworks.SyncRoot)
             {
-                foreach (GuiCacheNetworkPeer peer in network.Peers)
+                foreach (GuiCacheNetwork network in _guiCache.FilesharingNetworks)
                 {
-                    if (peer.PeerName == deviceName)
+                    foreach (GuiCacheNetworkPeer peer in network.Peers)
                     {
-                        bIsInNetwork = true;
+                        if (peer.PeerName == deviceName)
+                        {
+                            bIsInNetwork = true;
+                            break;
+                        }
+                    }
+                    if (bIsInNetwork)
+                    {
                         break;
                     }
-                }
-                if (bIsInNetwork)
-                {
-                    break;
                 }
             }
 

@@ -438,18 +438,21 @@ namespace WELVAVIA.Linux
 		}
 
 		/// <summary>
-		/// Reads without the lock. It returns the cached instance itself, not a copy, so changes to
-		/// it are seen by every reader until the next refresh swaps the list.
+		/// Reads under the list's lock, as the refresh swaps it. It returns the cached instance itself,
+		/// not a copy, so changes to it are seen by every reader until the next refresh swaps the list.
 		/// </summary>
 		public GuiCacheNetwork GetFSGuiCacheNetworkById(string netId)
 		{
 			if(this.filesharingNetworks == null)
 				return null;
 
-			foreach(GuiCacheNetwork net in this.filesharingNetworks)
+			lock(this.filesharingNetworks.SyncRoot)
 			{
-				if(net.ID == netId)
-					return net;
+				foreach(GuiCacheNetwork net in this.filesharingNetworks)
+				{
+					if(net.ID == netId)
+						return net;
+				}
 			}
 
 			return null;
