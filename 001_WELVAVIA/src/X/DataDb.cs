@@ -29,11 +29,7 @@ namespace WELVAVIA.X {
       public int LocalVersion { get; set; }
       public int SyncType { get; set; }
       public int SyncStatus { get; set; }
-      /// <summary>
-      /// Stored as int here, while the projection and the entity use long, so sizes above
-      /// Int32.MaxValue do not fit this column type.
-      /// </summary>
-      public int FileSize { get; set; }
+      public long FileSize { get; set; }
       [MaxLength(40)]
       public string CheckSum { get; set; }
       [MaxLength(40)]

@@ -29,11 +29,7 @@ namespace WELVAVIA.X {
 			public int LocalVersion { get; set; }
 			public int SyncType { get; set; }
 			public int SyncStatus { get; set; }
-			/// <summary>
-			/// Held as int here while FileEntity reads FileSize as Int64, so the join query can
-			/// return sizes this row class cannot hold.
-			/// </summary>
-			public int FileSize { get; set; }
+			public Int64 FileSize { get; set; }
 			[MaxLength(40)]
 			public string CheckSum { get; set; }
 			[MaxLength(40)]
