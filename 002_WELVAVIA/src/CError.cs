@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace WELVAVIA
 {
@@ -103,6 +104,24 @@ namespace WELVAVIA
 				if(!System.IO.Directory.Exists(folder))
 					return true;
 				return System.IO.Directory.GetFiles (folder).Length == 0;
+			}
+
+			/// <summary>
+			/// The files under the folder, at any depth, that cannot be opened for reading; a
+			/// missing folder has none.
+			/// </summary>
+			public static long GetLockedFilenamesUnderFolder(out List<string> filenames, string folder)
+			{
+				List<string> files = new List<string>();
+				Utilities.GetFilenamesUnderFolder(ref files, folder, true);
+				filenames = files.FindAll(IOFile.IsFileLocked);
+				return filenames.Count;
+			}
+
+			public static bool IsFolderDeletable(string folder)
+			{
+				List<string> lockedFiles;
+				return GetLockedFilenamesUnderFolder(out lockedFiles, folder) == 0;
 			}
 		}
 	}

@@ -32,6 +32,10 @@ namespace WELVAVIA.X {
     }
 
     public void Start() {
+      // Wait lets go of an ended thread, so a second run needs a new one
+      if (_thread == null) {
+        _thread = new Thread(ThreadFunction);
+      }
       _thread.Start(this);
     }
 

@@ -64,10 +64,10 @@ namespace WELVAVIA.X
             switch (_method)
             {
                 case MethodToCall.GetLockedFilenamesUnderFolderMethod:
-                    GetLockedFilenamesUnderFolder(out _filenames, _folder);
+                    _numFiles = FileUtility.GetLockedFilenamesUnderFolder(out _filenames, _folder);
                     break;
                 case MethodToCall.IsFolderDeletableMethod:
-                    _response = IsFolderDeletable(_folder);
+                    _response = FileUtility.IsFolderDeletable(_folder);
                     break;
             }
             // The caller waits on this event, so it must be set after the result fields are
