@@ -11,6 +11,7 @@ namespace WELVAVIA.X
 		private static object _lock = new object();
 		private SQLite3.Result _errno;
 		private int _rowsAffected;
+		private long _lastInsertId;
 
 		// Constructors
 		public
@@ -37,6 +38,8 @@ namespace WELVAVIA.X
 					_errno = 0;
 					var cmd = Database.Connection.CreateCommand(sql);
 					_rowsAffected = cmd.ExecuteNonQuery();
+					// Read under the same lock, so another thread's insert cannot come between.
+					_lastInsertId = SQLite3.LastInsertRowid(Database.Connection.Handle);
 					return true;
 				}
 				catch ( SQLiteException ex )
@@ -73,8 +76,8 @@ namespace WELVAVIA.X
 		public T
 		LastInsertID<T>()
 		{
-			string sql = "select last_insert_rowid()";
-			return ExecuteScalar<T>(sql);
+			// The row id of this instance's last Execute; 0 when nothing was inserted yet.
+			return (T)Convert.ChangeType(_lastInsertId, typeof(T));
 		}
 
 		public IEnumerable<ItemID>

@@ -165,8 +165,7 @@ namespace WELVAVIA.X
 			}
 			if (this.New)
 			{
-				// Read the new row id before any other statement runs on the connection, since
-				// last_insert_rowid reflects only the latest insert.
+				// The new row id, as Execute read it under the lock of the insert.
 				this.UniqueId = (ulong)query.LastInsertID<long>();
 				
 				// Team is not stored in ProblemFile, so it is looked up here to match what a

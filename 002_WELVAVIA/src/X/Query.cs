@@ -13,6 +13,7 @@ namespace WELVAVIA.X
 		
 		private SQLite3.Result _errno;
 		private int _rowsAffected;
+		private long _lastInsertId;
 		private static object _lock = new object();
 			
 		#endregion
@@ -45,6 +46,8 @@ namespace WELVAVIA.X
 					SQLiteCommand command = new SQLiteCommand(Database.Connection);
 					command.CommandText = sql;
 					_rowsAffected = command.ExecuteNonQuery();
+					// Read under the same lock, so another thread's insert cannot come between.
+					_lastInsertId = SQLite3.LastInsertRowid(Database.Connection.Handle);
 					return true;
 				}
 				catch (SQLiteException ex)
@@ -80,9 +83,8 @@ namespace WELVAVIA.X
         
 		public T LastInsertID<T>()
 		{
-			string sql = "select last_insert_rowid()";
-			// Goes through ExecuteScalar, so a failure yields 0 rather than an exception.
-			return ExecuteScalar<T>(sql);
+			// The row id of this instance's last Execute; 0 when nothing was inserted yet.
+			return (T)System.Convert.ChangeType(_lastInsertId, typeof(T));
 		}
         
 		public IEnumerable<ItemID> GetListID(string sql)
