@@ -121,13 +121,15 @@ namespace WELVAVIA.Linux
 			// the main loop, so the device list appears after the constructor returns.
 			CreateDeviceList();
 			
-			// event handler for language change
-			AppManager.Instance.LanguageChanged += delegate {  
+			// event handler for language change, let go of when the dialog is destroyed
+			Action translate = delegate {  
             	  Gtk.Application.Invoke (delegate(object sender, EventArgs e) {
             	  Translate();
 				});
 				
 			};
+			AppManager.Instance.LanguageChanged += translate;
+			this.Destroyed += delegate { AppManager.Instance.LanguageChanged -= translate; };
 			
 		}
 		
