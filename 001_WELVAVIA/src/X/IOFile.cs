@@ -38,7 +38,7 @@ namespace WELVAVIA.X {
         if (creationDisposition == FileMode.Create) {
           //make sure the folder exists if this is a create
           var fldr = Path.GetDirectoryName(fileName);
-          if (!Directory.Exists(fldr)) {
+          if (!string.IsNullOrEmpty(fldr) && !Directory.Exists(fldr)) {
             Directory.CreateDirectory(fldr);
           }
         }
