@@ -435,6 +435,8 @@ namespace WELVAVIA.Tests
 				TransferStatusItem running = row();
 				Assert.Equal(TransferDirection.DownloadTransfer, running.Direction);
 				Assert.Equal("Project", running.TeamName);
+				Assert.Contains(FileSyncPair.Alice, running.Sender);
+				Assert.DoesNotContain(FileSyncPair.Alice, running.Recipient);
 				Assert.Matches(@"^\d+% \(\d+/39062 KB\)$", running.Progress);
 				Assert.EndsWith(" (KB/s)", running.Speed);
 				Assert.Equal(TransferType.DirectTransfer.ToString(), running.ConnectionType);

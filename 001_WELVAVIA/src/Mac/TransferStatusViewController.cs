@@ -117,7 +117,7 @@ namespace WELVAVIA.Mac
 					var receiver = "";
 					WELVAVIA.X.P2PPeer source = null;
 					WELVAVIA.X.P2PPeer target = null;
-					if (t.ActiveTransfer.Direction == WELVAVIA.X.TransferDirection.UploadTransfer)
+					if (t.ActiveTransfer.Direction == WELVAVIA.X.TransferDirection.DownloadTransfer)
 					{
 						// An id of zero or less means no peer, so the server is shown.
 						if (t.ActiveTransfer.PeerUniqueId > 0)
@@ -133,7 +133,7 @@ namespace WELVAVIA.Mac
 							sender = L8n.LocalizedString("Key_Server");
 						}
 
-						// For uploads the local peer is shown as receiver; for downloads it is
+						// For downloads the local peer is shown as receiver; for uploads it is
 						// shown as sender below.
 						target = AppManager.Instance.P2PProcessor.GetPeer(AppManager.Instance.P2PProcessor.PeerUniqueId);
 						if (target != null)

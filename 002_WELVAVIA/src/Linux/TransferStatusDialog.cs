@@ -320,10 +320,10 @@ namespace WELVAVIA.Linux
                     WELVAVIA.X.P2PPeer recipient = null;
                     WELVAVIA.X.P2PPeer sender = null;
 
-                    // For an incoming transfer the recipient is looked up from the transfer's peer
+                    // For an outgoing transfer the recipient is looked up from the transfer's peer
                     // and the sender from the local PeerUniqueId. A PeerUniqueId of 0 or less
                     // skips the lookup, and any side with no peer shows the Server label.
-                    if (transfer.ActiveTransfer.Direction == WELVAVIA.X.TransferDirection.DownloadTransfer)
+                    if (transfer.ActiveTransfer.Direction == WELVAVIA.X.TransferDirection.UploadTransfer)
                     {
                         if (transfer.ActiveTransfer.PeerUniqueId > 0)
                         {
@@ -352,7 +352,7 @@ namespace WELVAVIA.Linux
                     }
                     else
                     {
-                        // An outgoing transfer is the mirror case: the recipient comes from the
+                        // An incoming transfer is the mirror case: the recipient comes from the
                         // local peer and the sender from the transfer's peer.
                         recipient = AppManager.Instance.P2PProcessor.GetPeer(AppManager.Instance.P2PProcessor.PeerUniqueId);
 
