@@ -100,6 +100,15 @@ namespace WELVAVIA.Tests
 		[Fact]
 		public void PreferencesAreSavedToDataDbAndGConfAndKeptOverARestart()
 		{
+			// a cleared proxy port is not saved, and OK still stores the settings after it
+			bool popup = !App.IniData.ShowUnreadPopup;
+			SettingsDialog dialog = new SettingsDialog();
+			dialog.ManualProxyPort = string.Empty;
+			dialog.ShowPopupOnChanges = popup;
+			Handle(dialog, "OnButtonOkClicked");
+			dialog.Destroy();
+			Assert.Equal(0, App.IniData.ManualProxyPort);
+			Assert.Equal(popup, App.IniData.ShowUnreadPopup);
 			App.P2PProcessor.SetAndSaveSetting("Connections", "3");
 			App.IniData.OverAllLogSize = 25;
 			// only the English language file ships: German shows its texts

@@ -803,10 +803,14 @@ namespace WELVAVIA.Linux
 			AppManager.Instance.P2PProcessor.SetAndSaveSetting("ProxyServerAddress", ManualProxyName);
 			AppManager.Instance.IniData.ManualProxyAddress = ManualProxyName;
 			
-			AppManager.Instance.P2PProcessor.SetAndSaveSetting("ProxyServerPort", ManualProxyPort);
-			// The port entry must hold a plain integer. Empty or non-numeric text makes int.Parse
-			// throw, and then nothing from here on is stored.
-			AppManager.Instance.IniData.ManualProxyPort = int.Parse(ManualProxyPort);
+			// A port entry that is empty or not a plain integer is not saved, so the port saved
+			// before stays, and the settings after it are still stored.
+			int port;
+			if (int.TryParse(ManualProxyPort, out port))
+			{
+				AppManager.Instance.P2PProcessor.SetAndSaveSetting("ProxyServerPort", ManualProxyPort);
+				AppManager.Instance.IniData.ManualProxyPort = port;
+			}
 
 			// Any index other than 0 is saved as "socks5". The type is stored lowercase in both
 			// places.
