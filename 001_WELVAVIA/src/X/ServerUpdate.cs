@@ -842,10 +842,12 @@ namespace WELVAVIA.X
                                     {
                                         Logger.Add("ServerUpdate.DELETE_FILE - Server failed to delete file " + _fileInfo.Filename + ". " + response.GetAttribute("Message"), true);
                                         // A failure on the last queued id is logged and stops
-                                        // here. Failures that still have ids queued fall through,
-                                        // so the local record is still deleted.
+                                        // here. Failures that still have ids queued keep the
+                                        // local record and go on with the next id.
                                         return;
                                     }
+                                    Start();
+                                    return;
                                 }
                                 else
                                 {

@@ -663,12 +663,15 @@ namespace WELVAVIA.X {
 							long status = long.Parse(response.GetAttribute("Status"));
 							if (status != 1) { // Failed
 								if (!_inSyncOperation) {
-									// A failure outside a synchronous call with no ids left ends
-									// here, without deleting locally or completing.
+									// A failure outside a synchronous call keeps the local record.
+									// With no ids left it ends here, without completing; else the
+									// next id is sent.
 									if (FileUniqueIds.Count == 0) {
 										Logger.Add("ServerUpdate.DELETE_FILE - Server failed to delete file " + _fileInfo.Filename + ". " + response.GetAttribute("Message"));
 										return;
 									}
+									Start();
+									return;
 								} else {
 									_eventManager.SetLastError((P2PError)long.Parse(response.GetAttribute("Error")));
 								}
