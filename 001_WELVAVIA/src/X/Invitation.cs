@@ -91,8 +91,8 @@ namespace WELVAVIA.X
         public bool RemoveUser(string email)
         {
             _eventManager.SetLastError(P2PError.Success);
-            // An id of 0 means the invitation was never loaded from storage.
-            if (UniqueId == 0)
+            // A team id of 0 means the invitation was never filled in.
+            if (TeamUniqueId == 0)
             {
                 _eventManager.SetLastError(P2PError.ObjectNotRetrieved);
                 return false;
@@ -113,7 +113,7 @@ namespace WELVAVIA.X
             // The local sent-invitation record is removed only after the server reports success.
             if (error == P2PError.Success)
             {
-                _eventManager.WorkspaceManager.DeleteSentInvitation(UniqueId, email);
+                _eventManager.WorkspaceManager.DeleteSentInvitation(TeamUniqueId, email);
                 return true;
             }
             return false;

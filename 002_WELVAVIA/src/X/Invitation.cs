@@ -81,9 +81,9 @@ namespace WELVAVIA.X
         {
             _eventManager.SetLastError(P2PError.Success);
 
-            // UniqueId stays 0 until the invitation has been loaded or saved, and the server call
+            // TeamUniqueId stays 0 until the invitation has been filled in, and the server call
             // needs it.
-            if (UniqueId == 0)
+            if (TeamUniqueId == 0)
             {
                 _eventManager.SetLastError(P2PError.ObjectNotRetrieved);
                 return false;
@@ -105,7 +105,7 @@ namespace WELVAVIA.X
             {
                 // The local sent-invitation record is dropped only after the server confirms, so a
                 // failed call leaves it in place.
-                _eventManager.WorkspaceManager.DeleteSentInvitation(UniqueId, email);
+                _eventManager.WorkspaceManager.DeleteSentInvitation(TeamUniqueId, email);
                 return true;
             }
 
