@@ -182,9 +182,9 @@ namespace WELVAVIA.X {
     [Table("MessageRecipient")]
     public class MessageRecipient {
       /// <summary>
-      /// The message id alone is the key, so each message can have only one recipient row.
+      /// The message id is indexed rather than the key, so a message can hold several recipient rows.
       /// </summary>
-      [PrimaryKey]
+      [Indexed]
       public long MessageUniqueId { get; set; }
       [Indexed]
       public long PeerUniqueId { get; set; }

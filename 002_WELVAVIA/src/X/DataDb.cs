@@ -172,10 +172,10 @@ namespace WELVAVIA.X {
 		{
 			public MessageRecipient() {}
 			/// <summary>
-			/// MessageUniqueId alone is the key, so the table holds at most one recipient row per
-			/// message.
+			/// MessageUniqueId is indexed rather than the key, so a message can hold several
+			/// recipient rows.
 			/// </summary>
-			[PrimaryKey]
+			[Indexed]
 			public Int64 MessageUniqueId { get; set; }
 			[Indexed]
 			public Int64 PeerUniqueId { get; set; }

@@ -82,8 +82,8 @@ CREATE TABLE "Message" (
 	"Stored" INTEGER NOT NULL DEFAULT 0
 );
 
--- DataDb.cs marks MessageUniqueId alone as the key, but X/Message.cs stores one row per
--- recipient of a message and updates and deletes by the pair, so the pair is the key here.
+-- X/Message.cs stores one row per recipient of a message and updates and deletes by the pair, so
+-- the pair is the key here.
 CREATE TABLE "MessageRecipient" (
 	"MessageUniqueId" INTEGER NOT NULL,
 	"PeerUniqueId" INTEGER NOT NULL DEFAULT 0,
@@ -167,9 +167,8 @@ CREATE TABLE "Team" (
 	"SizeLimitAction" INTEGER NOT NULL DEFAULT 0
 );
 
--- DataDb.cs marks TeamUniqueId alone as the key, but a team has many member peers: X/PeerEntity.cs
--- AddToTeam inserts one row per (team, peer) after checking the pair, and X/TeamPeer.cs updates by
--- the pair, so the pair is the key here.
+-- A team has many member peers: X/PeerEntity.cs AddToTeam inserts one row per (team, peer) after
+-- checking the pair, and X/TeamPeer.cs updates by the pair, so the pair is the key here.
 CREATE TABLE "TeamPeer" (
 	"TeamUniqueId" INTEGER NOT NULL,
 	"PeerUniqueId" INTEGER NOT NULL DEFAULT 0,
